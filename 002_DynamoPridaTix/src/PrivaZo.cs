@@ -728,7 +728,7 @@ namespace Dynamo.PridaTix
 
             // Any of these UI objects gives the Dynamo dispatcher; if none exists yet, resync runs
             // inline.
-            var disp = (DispatcherObject)_toolbarButton ?? _extensionMenuItem ?? _viewLoadedParams?.DynamoWindow;
+            var disp = (DispatcherObject)_toolbarButton ?? (DispatcherObject)_extensionMenuItem ?? _viewLoadedParams?.DynamoWindow;
             if (disp != null && !disp.Dispatcher.CheckAccess())
                 disp.Dispatcher.BeginInvoke(DispatcherPriority.Normal, (Action)resync);
             else

@@ -1,0 +1,87 @@
+// Stand-in for the host program's members that the Assistant extension calls and that take no WPF type
+// (view-extension base, IDSDK status, start page flag, logger), written from its calls.
+using System.ComponentModel;
+using Dynamo.Logging;
+
+namespace Dynamo.Wpf.Extensions
+{
+    /// <summary>A view extension with empty defaults; the host calls Closed when its side-bar tab closes.</summary>
+    public abstract class ViewExtensionBase : IViewExtension
+    {
+        public abstract string UniqueId { get; }
+        public abstract string Name { get; }
+        public virtual void Startup(ViewStartupParams viewStartupParams) { }
+        public virtual void Loaded(ViewLoadedParams viewLoadedParams) { }
+        public virtual void Shutdown() { }
+        public virtual void Dispose() { }
+        public virtual void Closed() { }
+    }
+
+    public partial class ViewLoadedParams
+    {
+        /// <summary>Whether the host's identity library is initialised; null when the host has not said.</summary>
+        public bool? IsIDSDKInitialized { get; set; }
+    }
+}
+
+namespace Dynamo.ViewModels
+{
+    public partial class DynamoViewModel : INotifyPropertyChanged
+    {
+        private bool showStartPage;
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        /// <summary>True while the start page is shown instead of a graph.</summary>
+        public bool ShowStartPage
+        {
+            get => showStartPage;
+            set
+            {
+                if (showStartPage == value) return;
+                showStartPage = value;
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ShowStartPage)));
+            }
+        }
+    }
+}
+
+namespace Dynamo.Models
+{
+    public partial class DynamoModel
+    {
+        public DynamoLogger Logger { get; } = new DynamoLogger();
+    }
+}
+
+namespace Dynamo.Logging
+{
+    public enum WarningLevel { Mild }
+
+    /// <summary>The host's log: every line logged is raised for the host to print.</summary>
+    public class DynamoLogger : ILogSource
+    {
+        public event Action<ILogMessage> MessageLogged;
+
+        public void Log(string message) => MessageLogged?.Invoke(LogMessage.Info(message));
+    }
+
+    public static class LogMessageWarnings
+    {
+        extension(LogMessage)
+        {
+            public static ILogMessage Warning(string message, WarningLevel level) => new WarningMessage(message);
+        }
+
+        private sealed record WarningMessage(string Message) : ILogMessage
+        {
+            public LogLevel Level => LogLevel.Warning;
+        }
+    }
+}
+
+namespace Dynamo.Utilities
+{
+    /// <summary>Marks the host's utilities namespace, which extensions import.</summary>
+    internal static class UtilitiesNamespace { }
+}
