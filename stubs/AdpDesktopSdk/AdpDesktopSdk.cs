@@ -58,11 +58,6 @@ namespace Autodesk.ADPDesktopSDK
     {
         public enum UpdateType { AAU_UpdateType_Register, AAU_UpdateType_UnRegister }
 
-        // An in-process server entry's "callback" field: the address of this function, which takes a
-        // UTF-8 JSON-RPC request and returns a UTF-8 reply allocated with CoTaskMem (zero when none).
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
-        private delegate IntPtr McpExecuteCallback(IntPtr requestUtf8);
-
         private static readonly object Gate = new();
         private static readonly Dictionary<string, CallbackInterface> Callbacks = new();
         private static readonly Dictionary<string, JsonValue> Panels = new();
@@ -171,12 +166,14 @@ namespace Autodesk.ADPDesktopSDK
             return code;
         }
 
-        private static string CallServer(IntPtr callback, string request)
+        // An in-process server entry's "callback" field is the address of a function that takes a UTF-8
+        // JSON-RPC request and returns a UTF-8 reply allocated with CoTaskMem (zero when none).
+        private static unsafe string CallServer(IntPtr callback, string request)
         {
             var input = Marshal.StringToCoTaskMemUTF8(request);
             try
             {
-                var output = Marshal.GetDelegateForFunctionPointer<McpExecuteCallback>(callback)(input);
+                var output = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr>)callback)(input);
                 if (output == IntPtr.Zero) return null;
                 try { return Marshal.PtrToStringUTF8(output); }
                 finally { Marshal.FreeCoTaskMem(output); }
