@@ -16,12 +16,12 @@ namespace Autodesk.DesignScript.Geometry
 
         // This overload exists because every ITransformableEntity call below returns the general
         // interface, not the coordinate-system one.
-        private static Geometry.CoordinateSystem Wrap(ITransformableEntity coordinateSystem)
+        private static CoordinateSystem Wrap(ITransformableEntity coordinateSystem)
         {
             // The `as` cast turns a transform result that is not a coordinate-system entity into
             // null, and the Wrap below maps null to null. Such a result reaches the caller as null
             // and never throws here.
-            return Geometry.CoordinateSystem.Wrap(
+            return CoordinateSystem.Wrap(
                 coordinateSystem as ICoordinateSystemEntity);
         }
 
@@ -77,13 +77,13 @@ namespace Autodesk.DesignScript.Geometry
         /// </summary>
         /// <param name="origin">The origin.</param>
         /// <returns name="CoordinateSystem">CoordinateSystem by origin</returns>
-        public static CoordinateSystem ByOrigin([DefaultArgument("Autodesk.DesignScript.Geometry.Point.ByCoordinates(0, 0, 0)")] Geometry.Point origin)
+        public static CoordinateSystem ByOrigin([DefaultArgument("Autodesk.DesignScript.Geometry.Point.ByCoordinates(0, 0, 0)")] Point origin)
         {
             // Unlike the numeric overloads, no scaleFactor division or extents check happens here.
             // The point is passed as its host entity.
             return Wrap(
                 HostFactory.Factory.CoordinateSystemByOrigin(
-                    Geometry.Point.Unwrap(origin)));
+                    Point.Unwrap(origin)));
         }
 
         /// <summary>
@@ -97,7 +97,7 @@ namespace Autodesk.DesignScript.Geometry
             // any host call.
             return Wrap(
                 HostFactory.Factory.CoordinateSystemByPlane(
-                    Geometry.Plane.Unwrap(plane)));
+                    Plane.Unwrap(plane)));
         }
 
         /// <summary>
@@ -109,13 +109,13 @@ namespace Autodesk.DesignScript.Geometry
         /// <param name="xAxis">The X-Axis.</param>
         /// <param name="yAxis">The Y-Axis.</param>
         /// <returns name="CoordinateSystem">CoordinateSystem by vectors</returns>
-        public static CoordinateSystem ByOriginVectors([DefaultArgument("Autodesk.DesignScript.Geometry.Point.ByCoordinates(0, 0, 0)")] Geometry.Point origin, [DefaultArgument("Autodesk.DesignScript.Geometry.Vector.ByCoordinates(1, 0, 0)")] Vector xAxis, [DefaultArgument("Autodesk.DesignScript.Geometry.Vector.ByCoordinates(0, 1, 0)")] Vector yAxis)
+        public static CoordinateSystem ByOriginVectors([DefaultArgument("Autodesk.DesignScript.Geometry.Point.ByCoordinates(0, 0, 0)")] Point origin, [DefaultArgument("Autodesk.DesignScript.Geometry.Vector.ByCoordinates(1, 0, 0)")] Vector xAxis, [DefaultArgument("Autodesk.DesignScript.Geometry.Vector.ByCoordinates(0, 1, 0)")] Vector yAxis)
         {
             // The axes are unwrapped and passed as given. Nothing here checks that they are unit
             // length or perpendicular.
             return Wrap(
                 HostFactory.Factory.CoordinateSystemByOriginVectors(
-                    Geometry.Point.Unwrap(origin),
+                    Point.Unwrap(origin),
                     Vector.Unwrap(xAxis),
                     Vector.Unwrap(yAxis)));
         }
@@ -131,14 +131,14 @@ namespace Autodesk.DesignScript.Geometry
         /// <param name="zAxis">The Z-Axis.</param>
         /// <returns name="CoordinateSystem">CoordinateSystem by vectors</returns>
         public static CoordinateSystem ByOriginVectors(
-            [DefaultArgument("Autodesk.DesignScript.Geometry.Point.ByCoordinates(0, 0, 0)")] Geometry.Point origin,
+            [DefaultArgument("Autodesk.DesignScript.Geometry.Point.ByCoordinates(0, 0, 0)")] Point origin,
             [DefaultArgument("Autodesk.DesignScript.Geometry.Vector.ByCoordinates(1, 0, 0)")] Vector xAxis,
             [DefaultArgument("Autodesk.DesignScript.Geometry.Vector.ByCoordinates(0, 1, 0)")] Vector yAxis,
             [DefaultArgument("Autodesk.DesignScript.Geometry.Vector.ByCoordinates(0, 0, 1)")] Vector zAxis)
         {
             return Wrap(
                 HostFactory.Factory.CoordinateSystemByOriginVectors(
-                    Geometry.Point.Unwrap(origin),
+                    Point.Unwrap(origin),
                     Vector.Unwrap(xAxis),
                     Vector.Unwrap(yAxis),
                     Vector.Unwrap(zAxis)));
@@ -272,11 +272,11 @@ namespace Autodesk.DesignScript.Geometry
         /// Translates the CoordinateSystem along the provided direction vector by a distance.
         /// </summary>
         /// <param name="direction">The direction vector along which to translate the CoordinateSystem.</param>
-        public CoordinateSystem Translate(Geometry.Vector direction)
+        public CoordinateSystem Translate(Vector direction)
         {
             // No division happens here. The vector is handed over as its host entity, and its own
             // length sets the distance.
-            return Wrap(((ITransformableEntity)CoordinateSystemEntity).Translate(Geometry.Vector.Unwrap(direction)));
+            return Wrap(((ITransformableEntity)CoordinateSystemEntity).Translate(Vector.Unwrap(direction)));
         }
 
         /// <summary>
@@ -284,12 +284,12 @@ namespace Autodesk.DesignScript.Geometry
         /// </summary>
         /// <param name="direction">The direction vector along which to translate the CoordinateSystem.</param>
         /// <param name="distance">Distance to translate the CoordinateSystem.</param>
-        public CoordinateSystem Translate(Geometry.Vector direction, [Scaling(Scaling.ScalingDimensionEnum.Default)] double distance = 0.0)
+        public CoordinateSystem Translate(Vector direction, [Scaling(Scaling.ScalingDimensionEnum.Default)] double distance = 0.0)
         {
             DesignScriptEntity.CheckArgsForAsmExtents(distance);
             // Only the distance is divided by scaleFactor. The direction vector is passed as its
             // host entity unchanged.
-            return Wrap(((ITransformableEntity)CoordinateSystemEntity).Translate(Geometry.Vector.Unwrap(direction), distance / scaleFactor));
+            return Wrap(((ITransformableEntity)CoordinateSystemEntity).Translate(Vector.Unwrap(direction), distance / scaleFactor));
         }
 
         /// <summary>
@@ -322,11 +322,11 @@ namespace Autodesk.DesignScript.Geometry
         /// <param name="origin">The origin point about which to rotate the CoordinateSystem.</param>
         /// <param name="axis">The axis vector about which to rotate the CoordinateSystem.</param>
         /// <param name="degrees">The angle (in degrees) by which to rotate the CoordinateSystem.</param>
-        public CoordinateSystem Rotate(Geometry.Point origin, Geometry.Vector axis, double degrees = 0.0)
+        public CoordinateSystem Rotate(Point origin, Vector axis, double degrees = 0.0)
         {
             // Degrees are an angle and are passed through unscaled. Only the Rotate overloads here
             // take degrees; the cylindrical and spherical constructors take radians.
-            return Wrap(((ITransformableEntity)CoordinateSystemEntity).Rotate(Geometry.Point.Unwrap(origin), Geometry.Vector.Unwrap(axis), degrees));
+            return Wrap(((ITransformableEntity)CoordinateSystemEntity).Rotate(Point.Unwrap(origin), Vector.Unwrap(axis), degrees));
         }
 
         /// <summary>
@@ -336,7 +336,7 @@ namespace Autodesk.DesignScript.Geometry
         /// <param name="degrees">The angle (in degrees) by which to rotate the CoordinateSystem.</param>
         public CoordinateSystem Rotate(Plane basePlane, double degrees = 0.0)
         {
-            return Wrap(((ITransformableEntity)CoordinateSystemEntity).Rotate(Geometry.Plane.Unwrap(basePlane), degrees));
+            return Wrap(((ITransformableEntity)CoordinateSystemEntity).Rotate(Plane.Unwrap(basePlane), degrees));
         }
 
         /// <summary>
@@ -372,7 +372,7 @@ namespace Autodesk.DesignScript.Geometry
         /// <param name="zamount">The amount by which to scale the CoordinateSystem about the local Z axis.</param>
         public CoordinateSystem Scale(Plane plane, double xamount = 1.0, double yamount = 1.0, double zamount = 1.0)
         {
-            return Wrap(((ITransformableEntity)CoordinateSystemEntity).Scale(Geometry.Plane.Unwrap(plane), xamount, yamount, zamount));
+            return Wrap(((ITransformableEntity)CoordinateSystemEntity).Scale(Plane.Unwrap(plane), xamount, yamount, zamount));
         }
 
         /// <summary>
@@ -381,9 +381,9 @@ namespace Autodesk.DesignScript.Geometry
         /// <param name="basePoint">The origin of the transform.</param>
         /// <param name="from">The start point of the transform.</param>
         /// <param name="to">The end point of the transform</param>
-        public CoordinateSystem Scale(Geometry.Point basePoint, Geometry.Point from, Geometry.Point to)
+        public CoordinateSystem Scale(Point basePoint, Point from, Point to)
         {
-            return Wrap(((ITransformableEntity)CoordinateSystemEntity).Scale(Geometry.Point.Unwrap(basePoint), Point.Unwrap(from), Point.Unwrap(to)));
+            return Wrap(((ITransformableEntity)CoordinateSystemEntity).Scale(Point.Unwrap(basePoint), Point.Unwrap(from), Point.Unwrap(to)));
         }
 
         /// <summary>
@@ -392,9 +392,9 @@ namespace Autodesk.DesignScript.Geometry
         /// <param name="basePoint">The origin.</param>
         /// <param name="from">Where from point (for identifying the direction of measurement).</param>
         /// <param name="to">Where to point (for identifying the direction of measurement).</param>
-        public CoordinateSystem Scale1D(Geometry.Point basePoint, Geometry.Point from, Geometry.Point to)
+        public CoordinateSystem Scale1D(Point basePoint, Point from, Point to)
         {
-            return Wrap(((ITransformableEntity)CoordinateSystemEntity).Scale1D(Geometry.Point.Unwrap(basePoint), Point.Unwrap(from), Point.Unwrap(to)));
+            return Wrap(((ITransformableEntity)CoordinateSystemEntity).Scale1D(Point.Unwrap(basePoint), Point.Unwrap(from), Point.Unwrap(to)));
         }
 
         /// <summary>
@@ -403,7 +403,7 @@ namespace Autodesk.DesignScript.Geometry
         /// <param name="basePlane">The base Plane.</param>
         /// <param name="from">Where from point (for identifying the direction of measurement).</param>
         /// <param name="to">Where to point (for identifying the direction of measurement).</param>
-        public CoordinateSystem Scale2D(Plane basePlane, Geometry.Point from, Geometry.Point to)
+        public CoordinateSystem Scale2D(Plane basePlane, Point from, Point to)
         {
             return Wrap(((ITransformableEntity)CoordinateSystemEntity).Scale2D(Plane.Unwrap(basePlane), Point.Unwrap(from), Point.Unwrap(to)));
         }
@@ -414,7 +414,7 @@ namespace Autodesk.DesignScript.Geometry
         /// <param name="mirrorPlane">The plane about which to mirror.</param>
         public CoordinateSystem Mirror(Plane mirrorPlane)
         {
-            return Wrap(((ITransformableEntity)CoordinateSystemEntity).Mirror(Geometry.Plane.Unwrap(mirrorPlane)));
+            return Wrap(((ITransformableEntity)CoordinateSystemEntity).Mirror(Plane.Unwrap(mirrorPlane)));
         }
 
         #endregion
@@ -550,9 +550,9 @@ namespace Autodesk.DesignScript.Geometry
         /// <summary>
         /// Returns the Origin of the CoordinateSystem.
         /// </summary>
-        public Geometry.Point Origin
+        public Point Origin
         {
-            get { return (Geometry.Point.Wrap(CoordinateSystemEntity.Origin)); }
+            get { return (Point.Wrap(CoordinateSystemEntity.Origin)); }
         }
 
         /// <summary>
