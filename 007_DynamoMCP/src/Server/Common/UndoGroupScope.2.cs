@@ -7,61 +7,6 @@ using System.Threading;
 namespace Dynamo.MCP.Server.Common
 {
     /// <summary>
-    /// Outcome of opening an undo group.
-    /// </summary>
-    /// <param name="GroupId">
-    /// The id the caller passes to <c>close_undo_group</c>. Freshly issued per open.
-    /// </param>
-    /// <param name="Label">The label Dynamo shows for the group in its undo menu.</param>
-    /// <param name="GroupingSupported">
-    /// True when the running Dynamo build exposes a group API and the group is actually open.
-    /// False means edits in this scope are NOT collapsed into one undo step — the tool keeps
-    /// working without grouping.
-    /// </param>
-    /// <param name="UnsupportedReason">
-    /// Why grouping is unavailable (wrong Dynamo version, no active workspace, …). Empty when
-    /// <see cref="GroupingSupported"/> is true.
-    /// </param>
-    /// <param name="AutoClosedPrevious">
-    /// Non-null when this open found a group already open and closed it first.
-    /// </param>
-    internal sealed record UndoGroupOpenResult(
-        string GroupId,
-        string Label,
-        bool GroupingSupported,
-        string UnsupportedReason,
-        UndoGroupCloseResult AutoClosedPrevious);
-
-    /// <summary>
-    /// Outcome of closing an undo group.
-    /// </summary>
-    /// <param name="GroupId">Id of the group this action closed.</param>
-    /// <param name="Label">Label the group carried.</param>
-    /// <param name="CommandCount">Dynamo commands executed while the group was open.</param>
-    /// <param name="GroupingSupported">False when the group was not grouped or could not be closed.</param>
-    /// <param name="ClosedBy">
-    /// Why the close happened: <see cref="UndoGroupScope.ClosedByCaller"/>,
-    /// <see cref="UndoGroupScope.ClosedByAutoClose"/> (a new open displaced it),
-    /// <see cref="UndoGroupScope.ClosedBySessionEnd"/>,
-    /// <see cref="UndoGroupScope.ClosedByIdleTimeout"/>, or
-    /// <see cref="UndoGroupScope.ClosedByProcessExit"/>.
-    /// </param>
-    /// <param name="CloseSucceeded">
-    /// False when the provider refused to close; the group then stays open.
-    /// </param>
-    /// <param name="CloseFailureReason">
-    /// Why closing failed, when <see cref="CloseSucceeded"/> is false.
-    /// </param>
-    internal sealed record UndoGroupCloseResult(
-        string GroupId,
-        string Label,
-        int CommandCount,
-        bool GroupingSupported,
-        string ClosedBy,
-        bool CloseSucceeded,
-        string CloseFailureReason);
-
-    /// <summary>
     /// Process-wide, single-open undo group scope behind <c>begin_undo_group</c> /
     /// <c>close_undo_group</c>. Collapses a deliberate batch of MCP edits into ONE Dynamo
     /// undo step instead of one per executed command.
