@@ -28,3 +28,65 @@ namespace Dynamo.Logging
         public override string ToString() => $"{Level}: {Message}";
     }
 }
+
+namespace Dynamo.Logging
+{
+    public enum Actions { Start, End, Create, Delete, Add, Changed, Click, Custom, Executed, Export, MCP, Play, Run, Search, VisualizationOnOff }
+
+    /// <summary>The host's usage analytics. The stand-in sends nothing anywhere.</summary>
+    public static class Analytics
+    {
+        public static void TrackEvent(Actions action, string category, string description, int? value = null) { }
+
+        public static void TrackException(Exception ex, bool isFatal) { }
+    }
+
+    /// <summary>A notice for the user, raised by the logger.</summary>
+    public class NotificationMessage(string sender, string shortMessage, string detailedMessage, string title)
+    {
+        public string Sender { get; } = sender;
+        public string ShortMessage { get; } = shortMessage;
+        public string DetailedMessage { get; } = detailedMessage;
+        public string Title { get; } = title;
+    }
+
+    /// <summary>The host's log: it keeps every line in memory and appends it to its file.</summary>
+    public class DynamoLogger
+    {
+        private readonly object gate = new();
+        private readonly System.Text.StringBuilder text = new();
+
+        public DynamoLogger(string logDirectory)
+        {
+            LogPath = Path.Combine(logDirectory, $"dynamoLog_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}_{Environment.ProcessId}.txt");
+        }
+
+        public event Action<NotificationMessage> NotificationLogged;
+
+        public string LogPath { get; }
+        public string LogText { get { lock (gate) return text.ToString(); } }
+        public List<NotificationMessage> StartupNotifications { get; } = new();
+
+        public void Log(string message) => Log(message, LogLevel.Console);
+
+        public void Log(string message, LogLevel level)
+        {
+            var line = $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} : {(level == LogLevel.Error ? "ERROR: " : "")}{message}";
+            lock (gate)
+            {
+                text.AppendLine(line);
+                try { File.AppendAllText(LogPath, line + Environment.NewLine); }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+            }
+        }
+
+        public void LogError(string error) => Log(error, LogLevel.Error);
+
+        /// <summary>Logs a notice and raises it to listeners.</summary>
+        public void LogNotification(string sender, string title, string shortMessage, string detailedMessage)
+        {
+            Log($"{sender}: {shortMessage}");
+            NotificationLogged?.Invoke(new NotificationMessage(sender, shortMessage, detailedMessage, title));
+        }
+    }
+}

@@ -1,15 +1,56 @@
 // Stand-in for the host program's view model and view-extension API (Dynamo.ViewModels,
 // Dynamo.Wpf.Extensions). The host's window is not rebuilt: HostWindow only carries its DataContext.
 using Dynamo.Extensions;
+using Dynamo.Graph;
+using Dynamo.Graph.Workspaces;
 using Dynamo.Models;
+using Dynamo.Wpf.ViewModels.Watch3D;
 
 namespace Dynamo.ViewModels
 {
     public partial class DynamoViewModel
     {
-        public DynamoViewModel(DynamoModel model) { Model = model; }
+        public DynamoViewModel(DynamoModel model)
+        {
+            Model = model;
+            // A view model exists only when the host runs with its UI.
+            model.State = DynamoModel.DynamoModelState.StartedUI;
+        }
 
         public DynamoModel Model { get; }
+        public HomeWorkspaceModel HomeSpace => Model.CurrentWorkspace as HomeWorkspaceModel;
+        public WorkspaceViewModel CurrentSpaceViewModel => new(Model.CurrentWorkspace);
+        public DefaultWatch3DViewModel BackgroundPreviewViewModel { get; } = new();
+        public bool ShowStartPage { get; set; }
+        /// <summary>The side bar's tabs (each with a Tag); the stand-in shows none.</summary>
+        public List<object> SideBarTabItems { get; } = new();
+
+        public void ExecuteCommand(DynamoModel.RecordableCommand command) => Model.ExecuteCommand(command);
+
+        /// <summary>Replaces the home workspace with an empty one.</summary>
+        public void MakeNewHomeWorkspace(object parameter)
+        {
+            Selection.DynamoSelection.Instance.ClearSelection();
+            Model.CurrentWorkspace = new HomeWorkspaceModel(Model.EngineController);
+        }
+
+        /// <summary>Placeholder: saving is not written yet.</summary>
+        public void SaveAs(string path, SaveContext saveContext, bool isBackup = false)
+            => throw new NotSupportedException("Saving a workspace is not supported by this stand-in yet.");
+    }
+
+    public class WorkspaceViewModel(WorkspaceModel model)
+    {
+        public WorkspaceModel Model { get; } = model;
+    }
+}
+
+namespace Dynamo.Wpf.ViewModels.Watch3D
+{
+    /// <summary>The background 3D preview. The stand-in draws nothing, so there is nothing to delete.</summary>
+    public class DefaultWatch3DViewModel
+    {
+        public void DeleteGeometryForIdentifier(string identifier, bool shouldDraw = true) { }
     }
 }
 
@@ -40,7 +81,7 @@ namespace Dynamo.Wpf.Extensions
 
     public partial class ViewLoadedParams
     {
-        public ViewLoadedParams(ViewModels.DynamoViewModel viewModel)
+        public ViewLoadedParams(Dynamo.ViewModels.DynamoViewModel viewModel)
         {
             DynamoWindow = new HostWindow { DataContext = viewModel };
             CommandExecutive = new ExtensionCommandExecutive(viewModel.Model);

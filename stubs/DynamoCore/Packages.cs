@@ -1,0 +1,114 @@
+// Stand-in for the host program's packages, node search and Python engines (Dynamo.PackageManager,
+// Dynamo.Search, Dynamo.PythonServices), written from this project's calls.
+using System.Collections.ObjectModel;
+using Dynamo.Models;
+using Dynamo.Search.SearchElements;
+
+namespace Dynamo.PackageManager
+{
+    public static class DynamoModelExtensions
+    {
+        public static PackageManagerExtension GetPackageManagerExtension(this DynamoModel model) => model?.PackageManager;
+    }
+
+    public class PackageManagerExtension
+    {
+        public PackageLoader PackageLoader { get; } = new();
+    }
+
+    /// <summary>The packages loaded into the session (none unless added).</summary>
+    public class PackageLoader
+    {
+        private readonly List<Package> localPackages = new();
+
+        public event Action<Package> PackgeLoaded;
+        public event Action<Package> PackageRemoved;
+
+        public IEnumerable<Package> LocalPackages => localPackages;
+
+        internal void Add(Package package)
+        {
+            localPackages.Add(package);
+            PackgeLoaded?.Invoke(package);
+        }
+
+        internal void Remove(Package package)
+        {
+            if (localPackages.Remove(package))
+                PackageRemoved?.Invoke(package);
+        }
+    }
+
+    public class Package(string name, string rootDirectory)
+    {
+        public string Name { get; } = name;
+        public string RootDirectory { get; } = rootDirectory;
+        public string NodeDocumentaionDirectory { get; } = Path.Combine(rootDirectory, "doc");
+        public PackageLoadState LoadState { get; } = new();
+        public List<PackageAssembly> LoadedAssemblies { get; } = new();
+        public List<CustomNodeInfo> LoadedCustomNodes { get; } = new();
+    }
+
+    public class PackageAssembly(string name, string localFilePath)
+    {
+        public string Name { get; } = name;
+        public string LocalFilePath { get; } = localFilePath;
+    }
+
+    public class PackageLoadState
+    {
+        public enum StateTypes { None, Loaded, Unloaded, Error }
+
+        public StateTypes State { get; internal set; } = StateTypes.Loaded;
+    }
+}
+
+namespace Dynamo.Search
+{
+    /// <summary>The node library as search sees it.</summary>
+    public class NodeSearchModel
+    {
+        internal List<NodeSearchElement> entries = new();
+
+        public IEnumerable<NodeSearchElement> Entries => entries;
+    }
+}
+
+namespace Dynamo.Search.SearchElements
+{
+    /// <summary>One entry of the node library.</summary>
+    public abstract class NodeSearchElement
+    {
+        public string Name { get; set; }
+        public string FullName { get; set; }
+        public string CreationName { get; set; }
+        public string FullCategoryName { get; set; }
+        public string Description { get; set; } = string.Empty;
+        public string Assembly { get; set; }
+        public bool IsVisibleInSearch { get; set; } = true;
+        public IEnumerable<Tuple<string, string>> InputParameters { get; set; } = new List<Tuple<string, string>>();
+        public ICollection<string> SearchKeywords { get; } = new List<string>();
+    }
+
+    public class CustomNodeSearchElement(Guid id, string path) : NodeSearchElement
+    {
+        public Guid ID { get; } = id;
+        public string Path { get; } = path;
+    }
+}
+
+namespace Dynamo.PythonServices
+{
+    public class PythonEngine(string name)
+    {
+        public string Name { get; } = name;
+    }
+
+    /// <summary>The Python engines installed in the host; the stand-in has none.</summary>
+    public class PythonEngineManager
+    {
+        public static PythonEngineManager Instance { get; } = new();
+
+        public ObservableCollection<PythonEngine> AvailableEngines { get; } = new();
+    }
+}

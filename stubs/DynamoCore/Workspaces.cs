@@ -1,0 +1,245 @@
+// Stand-in for the host program's workspaces (Dynamo.Graph.Workspaces), written from this project's calls.
+using Dynamo.Core;
+using Dynamo.Engine;
+using Dynamo.Graph;
+using Dynamo.Graph.Annotations;
+using Dynamo.Graph.Connectors;
+using Dynamo.Graph.Nodes;
+using Dynamo.Graph.Notes;
+using Dynamo.Models;
+
+namespace Dynamo.Graph.Workspaces
+{
+    /// <summary>A graph: nodes (whose ports hold the connectors), notes and groups.</summary>
+    public abstract class WorkspaceModel
+    {
+        internal readonly List<NodeModel> nodes = new();
+        internal readonly List<NoteModel> notes = new();
+        internal readonly List<AnnotationModel> annotations = new();
+
+        public Guid Guid { get; } = Guid.NewGuid();
+        public string Name { get; set; } = "Home";
+        public string Description { get; set; } = string.Empty;
+        public string FileName { get; set; } = string.Empty;
+        public bool HasUnsavedChanges { get; set; }
+        public double ScaleFactor { get; set; } = 1.0;
+        public double X { get; set; }
+        public double Y { get; set; }
+        public double Zoom { get; set; } = 1.0;
+
+        public IEnumerable<NodeModel> Nodes => nodes;
+        public IEnumerable<NoteModel> Notes => notes;
+        public IEnumerable<AnnotationModel> Annotations => annotations;
+        public IEnumerable<ConnectorModel> Connectors =>
+            nodes.SelectMany(n => n.OutPorts).SelectMany(p => p.Connectors).Distinct();
+
+        public UndoRedoRecorder UndoRecorder { get; } = new();
+        public bool CanUndo => UndoRecorder.CanUndo;
+        public bool CanRedo => UndoRecorder.CanRedo;
+
+        /// <summary>Asks the engine to run the graph. Placeholder: the stand-in has no engine run yet.</summary>
+        public virtual void RequestRun() { }
+
+        /// <summary>Holds back graph runs until disposed; then requests one run if asked to.</summary>
+        public IDisposable BeginDelayedGraphExecution(bool requestRunOnDispose = true)
+            => new Scope(() => { if (requestRunOnDispose) RequestRun(); });
+
+        /// <summary>The package a node comes from; the stand-in's nodes come from none.</summary>
+        public PackageInfo GetNodePackage(NodeModel node) => null;
+
+        /// <summary>Undo recording. Placeholder: the stand-in records no undo yet.</summary>
+        public static void RecordModelForModification(ModelBase model, UndoRedoRecorder recorder) { }
+
+        public void RecordModelsForModification(IEnumerable<ModelBase> models) { }
+
+        /// <summary>Placeholder: JSON saving is not written yet.</summary>
+        public bool Save(string filePath, bool isBackup, EngineController engine)
+            => throw new NotSupportedException("Saving a workspace is not supported by this stand-in yet.");
+
+        /// <summary>Placeholder: JSON saving is not written yet.</summary>
+        public string ToJson(EngineController engine)
+            => throw new NotSupportedException("Workspace JSON is not supported by this stand-in yet.");
+
+        public string GetStringRepOfWorkspace() => ToJson(null);
+
+        // AI edit tracking: which nodes and wires an assistant turn changed.
+        private readonly List<AITurnSummary> turns = new();
+
+        public bool IsAIEditInProgress { get; set; }
+
+        public IDisposable BeginAIEdit()
+        {
+            IsAIEditInProgress = true;
+            return new Scope(() => IsAIEditInProgress = false);
+        }
+
+        public void StartAITurn(string turnId) => Turn(turnId);
+
+        public AITurnSummary GetAITurnSummary(string turnId) => turns.FirstOrDefault(t => t.TurnId == turnId);
+
+        public void RecordAINodeChange(Guid nodeId, AIChangeKind kind, string turnId, string inputName, string before, string after)
+        {
+            var turn = Turn(turnId);
+            var node = turn.Nodes.FirstOrDefault(n => n.NodeId == nodeId);
+            if (node == null)
+                turn.Nodes.Add(node = new AINodeChange { NodeId = nodeId, Kind = kind });
+            else if (kind == AIChangeKind.Modified && node.Kind == AIChangeKind.Moved)
+                node.Kind = kind;
+            if (inputName != null)
+                node.InputChanges.Add(new AIInputChange { InputName = inputName, Before = before, After = after });
+        }
+
+        public void RecordAINodeDeleted(Guid nodeId, string turnId)
+        {
+            var turn = Turn(turnId);
+            turn.Nodes.RemoveAll(n => n.NodeId == nodeId);
+            turn.DeletedNodeCount++;
+        }
+
+        public void RecordAIConnectorAdded(Guid startNode, int startIndex, Guid endNode, int endIndex, string turnId) => Turn(turnId);
+
+        public void RecordAIConnectorRemoved(Guid startNode, int startIndex, Guid endNode, int endIndex, string turnId)
+            => Turn(turnId).RemovedConnectorCount++;
+
+        private AITurnSummary Turn(string turnId)
+        {
+            var turn = GetAITurnSummary(turnId);
+            if (turn == null)
+                turns.Add(turn = new AITurnSummary { TurnId = turnId, TurnNumber = turns.Count + 1 });
+            return turn;
+        }
+
+        private sealed class Scope(Action onDispose) : IDisposable
+        {
+            public void Dispose()
+            {
+                onDispose?.Invoke();
+                onDispose = null;
+            }
+        }
+    }
+
+    public class AITurnSummary
+    {
+        public string TurnId { get; set; }
+        public int TurnNumber { get; set; }
+        public int DeletedNodeCount { get; set; }
+        public int RemovedConnectorCount { get; set; }
+        public List<AINodeChange> Nodes { get; } = new();
+    }
+
+    public class AINodeChange
+    {
+        public Guid NodeId { get; set; }
+        public AIChangeKind Kind { get; set; }
+        public List<AIInputChange> InputChanges { get; } = new();
+    }
+
+    public class AIInputChange
+    {
+        public string InputName { get; set; }
+        public string Before { get; set; }
+        public string After { get; set; }
+    }
+
+    /// <summary>The main graph of a session: it runs, and keeps extension data.</summary>
+    public class HomeWorkspaceModel : WorkspaceModel
+    {
+        public HomeWorkspaceModel(EngineController engineController) { EngineController = engineController; }
+
+        public EngineController EngineController { get; }
+        public RunSettings RunSettings { get; } = new();
+        public bool GraphRunInProgress { get; internal set; }
+        public bool HasRunWithoutCrash { get; internal set; } = true;
+        public List<ExtensionData> ExtensionData { get; } = new();
+
+        public void CreateNewExtensionData(string uniqueId, string name, string version, Dictionary<string, string> data)
+            => ExtensionData.Add(new ExtensionData(uniqueId, name, version, data));
+
+        public void UpdateExtensionData(string uniqueId, Dictionary<string, string> data)
+        {
+            var existing = ExtensionData.FirstOrDefault(x => x.ExtensionGuid == uniqueId);
+            if (existing != null)
+                existing.Data = data;
+        }
+
+        public bool TryGetMatchingWorkspaceData(string uniqueId, out Dictionary<string, string> data)
+        {
+            data = ExtensionData.FirstOrDefault(x => x.ExtensionGuid == uniqueId)?.Data;
+            return data != null;
+        }
+    }
+
+    /// <summary>The graph that defines a custom node.</summary>
+    public class CustomNodeWorkspaceModel : WorkspaceModel
+    {
+        public bool IsVisibleInDynamoLibrary { get; set; } = true;
+    }
+
+    /// <summary>Data an extension stores in a graph file.</summary>
+    public class ExtensionData(string extensionGuid, string name, string version, Dictionary<string, string> data)
+    {
+        public string ExtensionGuid { get; } = extensionGuid;
+        public string Name { get; } = name;
+        public string Version { get; } = version;
+        public Dictionary<string, string> Data { get; set; } = data;
+    }
+
+    /// <summary>The host's settings block of a saved graph.</summary>
+    public class DynamoPreferencesData(double scaleFactor, bool hasRunWithoutCrash, bool isVisibleInDynamoLibrary,
+        string version, string runType, string runPeriod)
+    {
+        public double ScaleFactor { get; } = scaleFactor;
+        public bool HasRunWithoutCrash { get; } = hasRunWithoutCrash;
+        public bool IsVisibleInDynamoLibrary { get; } = isVisibleInDynamoLibrary;
+        public string Version { get; } = version;
+        public string RunType { get; } = runType;
+        public string RunPeriod { get; } = runPeriod;
+    }
+
+    public class PackageInfo(string name)
+    {
+        public string Name { get; } = name;
+    }
+
+    /// <summary>Automatic layout: nodes in columns by their depth along the wires.</summary>
+    internal static class LayoutExtensions
+    {
+        internal static List<NodeModel> DoGraphAutoLayout(WorkspaceModel workspace)
+        {
+            var nodes = workspace.Nodes.ToList();
+            var depth = new Dictionary<NodeModel, int>();
+            int Depth(NodeModel node, int guard)
+            {
+                if (depth.TryGetValue(node, out var d)) return d;
+                var upstream = node.InPorts.SelectMany(p => p.Connectors).Select(c => c.Start.Owner).ToList();
+                d = guard > nodes.Count || upstream.Count == 0 ? 0 : upstream.Max(u => Depth(u, guard + 1)) + 1;
+                return depth[node] = d;
+            }
+
+            double x = 0;
+            foreach (var column in nodes.GroupBy(n => Depth(n, 0)).OrderBy(g => g.Key))
+            {
+                double y = 0;
+                foreach (var node in column)
+                {
+                    node.X = x;
+                    node.Y = y;
+                    y += node.Height + GraphLayout.Graph.VerticalNodeDistance;
+                }
+                x += column.Max(n => n.Width) + GraphLayout.Graph.HorizontalNodeDistance;
+            }
+            return nodes;
+        }
+    }
+}
+
+namespace Dynamo.Graph.Workspaces.GraphLayout
+{
+    /// <summary>Spacing used by the automatic layout.</summary>
+    internal class Graph
+    {
+        internal static double HorizontalNodeDistance = 100;
+        internal static double VerticalNodeDistance = 50;
+    }
+}
