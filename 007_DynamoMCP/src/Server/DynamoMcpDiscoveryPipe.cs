@@ -26,6 +26,7 @@ namespace Dynamo.MCP.Server
         private static readonly object _startLock = new();
         private static CancellationTokenSource? cts;
         private static Task? acceptLoop;
+        private static volatile byte[] payload;
 
         public static void Start(int port)
         {
@@ -35,10 +36,10 @@ namespace Dynamo.MCP.Server
                 if (cts is not null) return; // already running
 
                 cts = new CancellationTokenSource();
-                var payload = BuildPayload(port);
+                payload = BuildPayload(port);
                 var token = cts.Token;
 
-                acceptLoop = Task.Run(() => AcceptLoopAsync(payload, token));
+                acceptLoop = Task.Run(() => AcceptLoopAsync(token));
             }
         }
 
@@ -60,15 +61,20 @@ namespace Dynamo.MCP.Server
             try { t?.GetAwaiter().GetResult(); } catch (OperationCanceledException) { }
         }
 
-        private static byte[] BuildPayload(int port)
+        /// <summary>
+        /// Publishes the HTTP port to clients that connect from now on; null says HTTP is off.
+        /// </summary>
+        public static void SetHttpPort(int? port) => payload = BuildPayload(port);
+
+        private static byte[] BuildPayload(int? port)
         {
-            // For port 8080 this serializes to {"port":8080,"pipe":"autodesk-dynamo-mcp-server"}.
-            var data = new { port = port, pipe = "autodesk-dynamo-mcp-server" };
+            // For port 8080 this serializes to {"port":8080,"rpcPipe":"autodesk-dynamo-mcp-server"}.
+            var data = new { port = port, rpcPipe = DynamoMcpRequestPipe.PipeName };
             var json = JsonSerializer.Serialize(data);
             return Encoding.UTF8.GetBytes(json);
         }
 
-        private static async Task AcceptLoopAsync(byte[] payload, CancellationToken token)
+        private static async Task AcceptLoopAsync(CancellationToken token)
         {
             var pipeName = PipeName;
 

@@ -213,7 +213,7 @@ namespace Dynamo.MCP.Server
 
                 // A non-default source gives " (from …)"; a default scan that landed on 3963 gives
                 // "(default port 3962 was occupied)"; landing on 3962 adds nothing.
-                var portSource = startupResolution.Source != PortSource.Default
+                var portSource = startupResolution.Source != McpPortSource.DefaultScan
                     ? $" (from {startupResolution.SourceDescription})"
                     : (port != 3962 ? " (default port 3962 was occupied)" : string.Empty);
                 string successMessage = $"*** autodesk-dynamo-mcp-server started on http://localhost:{port}{portSource}. MCP endpoint available at /mcp (Streamable HTTP transport) ***";

@@ -48,7 +48,7 @@ namespace Dynamo.MCP.Server
 
             if (idsdk.Valid)
             {
-                McpClientTracker.OnValidated(IdsdkValidator.DescribeValidation(idsdk, jwksFallback: false));
+                McpClientTracker.OnValidated(IdsdkValidator.DescribeValidation(idsdk, servedByJwks: false));
                 return (true, null);
             }
 
@@ -66,7 +66,7 @@ namespace Dynamo.MCP.Server
             // The fallback validates against the same resource id as IDSDK.
             if (local.Valid)
             {
-                McpClientTracker.OnValidated(IdsdkValidator.DescribeValidation(idsdk, jwksFallback: true));
+                McpClientTracker.OnValidated(IdsdkValidator.DescribeValidation(idsdk, servedByJwks: true));
                 return (true, null);
             }
 

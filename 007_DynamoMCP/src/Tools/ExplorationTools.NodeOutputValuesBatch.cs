@@ -145,7 +145,7 @@ namespace Dynamo.MCP.Tools
         private static NodeOutputBatchItem BuildItem(NodeModel node, List<string> reasons)
         {
             var outputPorts = WorkspaceExecutionInternals.BuildOutputPort(
-                node, truncateStrings: false, maxListItems: 0, out int maxOutputPages);
+                node, shapeOnly: false, pageNumber: 0, out int maxOutputPages);
             return new NodeOutputBatchItem
             {
                 Found = true,

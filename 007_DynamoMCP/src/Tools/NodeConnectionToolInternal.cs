@@ -376,7 +376,7 @@ namespace Dynamo.MCP.Tools
                 var disconnectedInfo = new List<ConnectorInfo>();
 
                 // C14 batch all command executions under one delayed-execution scope.
-                using var delayedScope = DynamoToolHelper.BeginDelayedGraphExecution(reRunAfter: true);
+                using var delayedScope = DynamoToolHelper.BeginDelayedGraphExecution(requestRunOnDispose: true);
 
                 foreach (var connector in connectors)
                 {

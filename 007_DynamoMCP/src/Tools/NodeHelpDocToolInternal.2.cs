@@ -109,7 +109,7 @@ namespace Dynamo.MCP.Tools
                 return InvalidIncludeScreenshotError;
             }
 
-            var descriptionError = NodeHelpDocWriter.ValidateDescription(description, requireSentence: true);
+            var descriptionError = NodeHelpDocWriter.ValidateDescription(description, embedsImage: true);
             if (descriptionError != null)
             {
                 return descriptionError;
@@ -899,7 +899,7 @@ namespace Dynamo.MCP.Tools
                 }
             }
 
-            if (plan.Kind == NodeDocLayoutKind.Package)
+            if (plan.Kind == NodeDocLayoutKind.PackageDocs)
             {
                 warnings.Add(string.Format(CultureInfo.InvariantCulture, PackageFolderWarningFormat, plan.PackageName ?? "its package"));
             }

@@ -1126,8 +1126,8 @@ namespace Dynamo.MCP.Tools
                         Y = y
                     },
                     InitialValue = resolvedInitialValue,
-                    InputPorts = createdNode.ToInputPortInfos(ignoreDefaults: false, includeUsage: false),
-                    OutputPorts = createdNode.ToOutputPortInfos(ignoreDefaults: false, includeUsage: false)
+                    InputPorts = createdNode.ToInputPortInfos(includeDataType: false, includePortType: false),
+                    OutputPorts = createdNode.ToOutputPortInfos(includeDataType: false, includePortType: false)
                 };
 
                 return (true, nodeInfo, "");
@@ -1338,7 +1338,7 @@ namespace Dynamo.MCP.Tools
             {
                 var scriptKind = string.Equals(propertyName, "ScriptContent", System.StringComparison.Ordinal)
                     ? AaAuthorshipMarker.ScriptKind.Python
-                    : AaAuthorshipMarker.ScriptKind.DynamoString;
+                    : AaAuthorshipMarker.ScriptKind.CodeBlock;
                 // The marker is stamped with local time, and the stamped text replaces value. From
                 // here on, every comparison and write uses the stamped payload, not the caller's
                 // text.

@@ -52,7 +52,7 @@ namespace Dynamo.MCP.Tools
                 return new NoteOperationResponse(
                     success: true,
                     message: $"Retrieved {noteList.Count} note(s)",
-                    result: noteList
+                    notes: noteList
                 );
             }
             catch (Exception ex)
@@ -107,7 +107,7 @@ namespace Dynamo.MCP.Tools
                 int itemIndex = 0;
                 // Creation commands run while graph execution is delayed, and shouldRun is false,
                 // so adding notes alone never triggers a graph run.
-                using (DynamoToolHelper.BeginDelayedGraphExecution(shouldRun: false))
+                using (DynamoToolHelper.BeginDelayedGraphExecution(requestRunOnDispose: false))
                 {
                     foreach (var input in notes)
                     {
@@ -209,7 +209,7 @@ namespace Dynamo.MCP.Tools
                 var response = new NoteOperationResponse(
                     success: false,
                     message: $"Failed to create notes: {ex.Message}",
-                    result: createdResults
+                    notes: createdResults
                 );
                 response.Errors.AddRange(errors);
                 return response;
@@ -324,7 +324,7 @@ namespace Dynamo.MCP.Tools
             }
             catch (Exception ex)
             {
-                var response = new NoteOperationResponse(success: false, message: $"Failed to update notes: {ex.Message}", result: updated);
+                var response = new NoteOperationResponse(success: false, message: $"Failed to update notes: {ex.Message}", notes: updated);
                 response.Errors.AddRange(errors);
                 return response;
             }
@@ -361,7 +361,7 @@ namespace Dynamo.MCP.Tools
                 int itemIndex = 0;
                 // Deletions are grouped under delayed execution with shouldRun false, and one run
                 // is requested afterwards below, rather than once per deleted note.
-                using (DynamoToolHelper.BeginDelayedGraphExecution(shouldRun: false))
+                using (DynamoToolHelper.BeginDelayedGraphExecution(requestRunOnDispose: false))
                 {
                     foreach (var id in noteIds)
                     {

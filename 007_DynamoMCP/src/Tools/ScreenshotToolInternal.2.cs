@@ -504,7 +504,7 @@ namespace Dynamo.MCP.Tools
                 try
                 {
                     (byte[] data, int inlineWidth, int inlineHeight) = PngImageScaler.EncodeBounded(
-                        captureResult.Path, ComputeInlineMaxDimension(maxDimension));
+                        captureResult.Path, ComputeInlineMaxDimension(maxDimension), flattenOnto: null);
 
                     images = new[] { McpImageContent.FromPng(data) };
                     captureResult.InlineImageWidth = inlineWidth;

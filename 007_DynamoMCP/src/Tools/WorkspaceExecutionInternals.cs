@@ -699,7 +699,7 @@ namespace Dynamo.MCP.Tools
             }
         }
 
-        private static List<Data.OutputModels.OutputPortInfo> BuildOutputPort(NodeModel node, bool shapeOnly, int pageNumber, out int totalPages)
+        internal static List<Data.OutputModels.OutputPortInfo> BuildOutputPort(NodeModel node, bool shapeOnly, int pageNumber, out int totalPages)
         {
             object? computedValue = null;
 
@@ -1473,7 +1473,7 @@ namespace Dynamo.MCP.Tools
         // coords, zoom, RunType) through Dynamo's own save command — the MCP
         // supported boundary for persistence. Returns null on success, otherwise
         // an error message.
-        private static string? WriteWorkspaceWithViewData(WorkspaceModel workspace, string filePath)
+        internal static string? WriteWorkspaceWithViewData(WorkspaceModel workspace, string filePath)
         {
             var viewModel = DynamoToolHelper.PlayerHost?.DynamoViewModel;
             if (viewModel?.CurrentSpaceViewModel?.Model != workspace)

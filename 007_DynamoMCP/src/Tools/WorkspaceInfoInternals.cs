@@ -8,7 +8,6 @@ using Dynamo.Configuration;
 using Dynamo.Engine.CodeGeneration;
 using Dynamo.Engine.NodeToCode;
 using Dynamo.Graph.Nodes.CustomNodes;
-using Dynamo.MCP.Data.Enums;
 using Dynamo.MCP.Data.InputModels;
 using Dynamo.MCP.Data.OutputModels;
 using Dynamo.MCP.Data.OutputResponses;

@@ -158,6 +158,12 @@ namespace Dynamo.MCP.Data.OutputModels
 
         [JsonPropertyName("autoClosedPreviousGroupId")]
         public string? AutoClosedPreviousGroupId { get; set; }
+
+        /// <summary>
+        /// What the closed group's AI turn changed; null when the host reports no change for it.
+        /// </summary>
+        [JsonPropertyName("aiTurn")]
+        public AiTurnSummaryInfo? AiTurn { get; set; }
     }
 
     /// <summary>

@@ -123,8 +123,8 @@ namespace Dynamo.MCP.Server.Common
         internal static object ReadPlayerSlot(PlayerHost host)
             => playerSlotField?.GetValue(host);
         private static readonly PlayerActionGate playerActionGate = new PlayerActionGate(
-            isIdle: () => IsDynamoIdle(),
-            describePlayer: () =>
+            isDynamoIdle: () => IsDynamoIdle(),
+            slotContent: () =>
             {
                 var host = PlayerHost;
                 return host == null ? null : ReadPlayerSlot(host);
@@ -640,13 +640,13 @@ namespace Dynamo.MCP.Server.Common
             IsDynamoStateValid(DynamoModel.DynamoModelState.NotStarted, false, out _);
         }
 
-        internal static bool IsDynamoStateValid(DynamoModel.DynamoModelState minState, bool mustHaveWorkspace, out string errMessage)
+        internal static bool IsDynamoStateValid(DynamoModel.DynamoModelState state, bool dynamoView, out string errMessage)
         {
             return EvaluateDynamoState(
                 GetDynamoModel()?.State,
                 hasWorkspace: GetCurrentWorkspace() != null,
-                minState,
-                mustHaveWorkspace,
+                state,
+                dynamoView,
                 out errMessage);
         }
 

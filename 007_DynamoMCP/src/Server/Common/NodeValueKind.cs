@@ -130,13 +130,13 @@ public static class NodeValueKindResolver
             && probe.HasSelectedIndexProperty
             && probe.HasItemsProperty)
         {
-            // IsDsDropDownBase takes precedence over LooksLikeHostDropdown, so HostDirectIndex is
+            // IsDsDropDownBase takes precedence over LooksLikeHostDropdown, so DirectSelectedIndex is
             // chosen only when the node is not a DSDropDownBase.
             DropDownWriteStrategy strategy = probe.IsDsDropDownBase
                 ? (probe.OverridesParseSelectedIndex
-                    ? DropDownWriteStrategy.DSDropDownOverrides
-                    : DropDownWriteStrategy.DSDropDownBase)
-                : DropDownWriteStrategy.HostDirectIndex;
+                    ? DropDownWriteStrategy.ValueKeyBareIndex
+                    : DropDownWriteStrategy.ValueKeyComposite)
+                : DropDownWriteStrategy.DirectSelectedIndex;
             return new NodeValueResolution
             {
                 Kind = NodeValueKind.Dropdown,

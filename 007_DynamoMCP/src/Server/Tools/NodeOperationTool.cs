@@ -10,7 +10,6 @@ using CoreNodeModels.Input;
 using Dynamo.MCP.Data.InputModels;
 using Dynamo.MCP.Data.OutputModels;
 using Dynamo.MCP.Data.OutputResponses;
-using Dynamo.MCP.Schemas;
 using Dynamo.MCP.Tools;
 using DynamoServices;
 using DynamoPlayer;
