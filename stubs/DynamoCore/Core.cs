@@ -1,5 +1,4 @@
-// Stand-in for the host program's core services (paths, custom nodes, engine, selection, settings),
-// written from this project's calls.
+// Stand-in for the host program's core services (Dynamo.Core, .Configuration, .Engine, .Selection), written from this project's calls.
 using System.Collections.ObjectModel;
 using Dynamo.Graph.Nodes;
 using Dynamo.Graph.Nodes.CustomNodes;

@@ -1,5 +1,4 @@
-// Stand-in for the host program's built-in nodes (CoreNodeModels, PythonNodeModels), written from this
-// project's calls and the type and property names it looks up by reflection.
+// Stand-in for the host program's built-in nodes (CoreNodeModels, PythonNodeModels), written from this project's calls and lookups.
 using System.Collections.ObjectModel;
 using System.Globalization;
 using Dynamo.Graph.Nodes;

@@ -1,5 +1,4 @@
-// Stand-in for the host program's extension API (Dynamo.Extensions): not the host, only what this
-// project calls, written from its callers.
+// Stand-in for the host program's extension API (Dynamo.Extensions), written from this project's calls.
 using Dynamo.Models;
 
 namespace Dynamo.Extensions

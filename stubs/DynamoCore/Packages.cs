@@ -1,5 +1,4 @@
-// Stand-in for the host program's packages, node search and Python engines (Dynamo.PackageManager,
-// Dynamo.Search, Dynamo.PythonServices), written from this project's calls.
+// Stand-in for the host program's packages, node search and Python engines, written from this project's calls.
 using System.Collections.ObjectModel;
 using Dynamo.Models;
 using Dynamo.Search.SearchElements;

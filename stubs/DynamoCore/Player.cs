@@ -1,5 +1,4 @@
-// Stand-in for the host program's graph player (DynamoPlayer, DynamoPlayer.Schemas), written from this
-// project's calls.
+// Stand-in for the host program's graph player (DynamoPlayer, DynamoPlayer.Schemas), written from this project's calls.
 using Dynamo.Graph.Nodes;
 using Dynamo.Models;
 using Dynamo.ViewModels;

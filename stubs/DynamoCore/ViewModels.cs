@@ -1,5 +1,4 @@
-// Stand-in for the host program's view model and view-extension API (Dynamo.ViewModels,
-// Dynamo.Wpf.Extensions). The host's window is not rebuilt: HostWindow only carries its DataContext.
+// Stand-in for the host program's view model and view-extension API, written from this project's calls (no window: HostWindow only carries its DataContext).
 using Dynamo.Extensions;
 using Dynamo.Graph;
 using Dynamo.Graph.Workspaces;
