@@ -51,7 +51,7 @@ namespace Dynamo.Logging
     }
 
     /// <summary>The host's log: it keeps every line in memory and appends it to its file.</summary>
-    public class DynamoLogger
+    public class DynamoLogger : ILogSource
     {
         private readonly object gate = new();
         private readonly System.Text.StringBuilder text = new();
@@ -62,6 +62,8 @@ namespace Dynamo.Logging
         }
 
         public event Action<NotificationMessage> NotificationLogged;
+        /// <summary>Raised for every line logged, for the host's console.</summary>
+        public event Action<ILogMessage> MessageLogged;
 
         public string LogPath { get; }
         public string LogText { get { lock (gate) return text.ToString(); } }
@@ -78,6 +80,7 @@ namespace Dynamo.Logging
                 try { File.AppendAllText(LogPath, line + Environment.NewLine); }
                 catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
             }
+            MessageLogged?.Invoke(level == LogLevel.Error ? LogMessage.Error(message) : LogMessage.Info(message));
         }
 
         public void LogError(string error) => Log(error, LogLevel.Error);

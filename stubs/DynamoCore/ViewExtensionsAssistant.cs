@@ -1,5 +1,5 @@
 // Stand-in for the host program's members that the Assistant extension calls and that take no WPF type
-// (view-extension base, IDSDK status, start page flag, logger), written from its calls.
+// (view-extension base, IDSDK status, start page flag, warnings), written from its calls.
 using System.ComponentModel;
 using Dynamo.Logging;
 
@@ -46,25 +46,9 @@ namespace Dynamo.ViewModels
     }
 }
 
-namespace Dynamo.Models
-{
-    public partial class DynamoModel
-    {
-        public DynamoLogger Logger { get; } = new DynamoLogger();
-    }
-}
-
 namespace Dynamo.Logging
 {
     public enum WarningLevel { Mild }
-
-    /// <summary>The host's log: every line logged is raised for the host to print.</summary>
-    public class DynamoLogger : ILogSource
-    {
-        public event Action<ILogMessage> MessageLogged;
-
-        public void Log(string message) => MessageLogged?.Invoke(LogMessage.Info(message));
-    }
 
     public static class LogMessageWarnings
     {

@@ -20,7 +20,6 @@ namespace Dynamo.ViewModels
         public HomeWorkspaceModel HomeSpace => Model.CurrentWorkspace as HomeWorkspaceModel;
         public WorkspaceViewModel CurrentSpaceViewModel => new(Model.CurrentWorkspace);
         public DefaultWatch3DViewModel BackgroundPreviewViewModel { get; } = new();
-        public bool ShowStartPage { get; set; }
         /// <summary>The side bar's tabs (each with a Tag); the stand-in shows none.</summary>
         public List<object> SideBarTabItems { get; } = new();
 
@@ -70,23 +69,5 @@ namespace Dynamo.Wpf.Extensions
         public ViewStartupParams(Version dynamoVersion) { DynamoVersion = dynamoVersion; }
 
         public Version DynamoVersion { get; }
-    }
-
-    /// <summary>The host's main window as extensions see it: its data context is the view model.</summary>
-    public class HostWindow
-    {
-        public object DataContext { get; set; }
-    }
-
-    public partial class ViewLoadedParams
-    {
-        public ViewLoadedParams(Dynamo.ViewModels.DynamoViewModel viewModel)
-        {
-            DynamoWindow = new HostWindow { DataContext = viewModel };
-            CommandExecutive = new ExtensionCommandExecutive(viewModel.Model);
-        }
-
-        public HostWindow DynamoWindow { get; }
-        public ICommandExecutive CommandExecutive { get; }
     }
 }

@@ -1,46 +1,18 @@
-// Stand-in for the host program's view model and view-extension API as WPF extensions see them
-// (Dynamo.ViewModels, Dynamo.Wpf.Extensions): stubs/DynamoCore/ViewModels.cs with the window a WPF
-// Window, plus the menu and side-bar members that take WPF types. Written from this project's calls.
+// Stand-in for the host program's view-loaded parameters as WPF extensions see them: stubs/DynamoCore/
+// ViewLoadedParams.cs with the window a WPF Window, plus the menu and side-bar members that take WPF
+// types. Written from this project's calls.
 using System.Windows;
 using System.Windows.Controls;
 using Dynamo.Extensions;
-using Dynamo.Models;
-
-namespace Dynamo.ViewModels
-{
-    public partial class DynamoViewModel
-    {
-        public DynamoViewModel(DynamoModel model) { Model = model; }
-
-        public DynamoModel Model { get; }
-    }
-}
 
 namespace Dynamo.Wpf.Extensions
 {
-    /// <summary>An extension of the host's UI.</summary>
-    public interface IViewExtension : IDisposable
-    {
-        string UniqueId { get; }
-        string Name { get; }
-        void Startup(ViewStartupParams viewStartupParams);
-        void Loaded(ViewLoadedParams viewLoadedParams);
-        void Shutdown();
-    }
-
-    public class ViewStartupParams
-    {
-        public ViewStartupParams(Version dynamoVersion) { DynamoVersion = dynamoVersion; }
-
-        public Version DynamoVersion { get; }
-    }
-
     public partial class ViewLoadedParams
     {
         private readonly List<MenuItem> extensionMenuItems = new();
         private readonly Dictionary<IViewExtension, UIElement> sideBarTabs = new();
 
-        public ViewLoadedParams(ViewModels.DynamoViewModel viewModel)
+        public ViewLoadedParams(Dynamo.ViewModels.DynamoViewModel viewModel)
         {
             DynamoWindow = new Window { DataContext = viewModel };
             CommandExecutive = new ExtensionCommandExecutive(viewModel.Model);
