@@ -2,7 +2,7 @@
 //   (no option)   view extension path: Startup, then Loaded with the view model
 //   --cli         CLI extension path: Startup, then Ready with CLIMode set
 //   --version V   the host version passed to Startup (default 4.0.0)
-// It prints every line the extension logs, stays up until standard input closes or Ctrl+C,
+// It prints every line the extension and the host's logger log, stays up until standard input closes or Ctrl+C,
 // then calls Shutdown.
 using Dynamo.Extensions;
 using Dynamo.Logging;
@@ -18,6 +18,8 @@ var hostVersion = versionIndex >= 0 && versionIndex + 1 < args.Length ? Version.
 void Print(ILogMessage message) => Console.WriteLine($"[{message.Level}] {message.Message}");
 
 var model = new DynamoModel { CLIMode = cli };
+// The host's console shows its own log too, where the server writes its start lines.
+model.Logger.MessageLogged += message => Console.WriteLine($"[host log] {message.Message}");
 Action shutdown = () => { };
 try
 {
