@@ -1,0 +1,79 @@
+using System.IO.Pipes;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using Dynamo.Logging;
+using Dynamo.MCP;
+using Dynamo.Models;
+using Dynamo.ViewModels;
+using Dynamo.Wpf.Extensions;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests.Server;
+
+[CollectionDefinition("server")]
+public class ServerCollection : ICollectionFixture<ServerFixture> { }
+
+/// <summary>The server started once, as the host starts it: view extension, loader, mcp_server/MCPServer.dll.</summary>
+public sealed class ServerFixture : IDisposable
+{
+    private readonly McpViewExtension extension = new();
+    private readonly NamedPipeClientStream pipe = new(".", "autodesk-dynamo-mcp-server", PipeDirection.InOut);
+    private readonly StreamReader reader;
+    private readonly StreamWriter writer;
+    private int nextId;
+
+    public ServerFixture()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Environment.SetEnvironmentVariable("DYNAMO_MCP_PORT", Port.ToString());
+
+        Model = new DynamoModel();
+        Model.Logger.MessageLogged += m => HostLog.Add(m.Message);
+        extension.MessageLogged += m => ExtensionLog.Add(m);
+        extension.Startup(new ViewStartupParams(new Version(4, 0, 0)));
+        extension.Loaded(new ViewLoadedParams(new DynamoViewModel(Model)));
+
+        pipe.Connect(5000);
+        reader = new StreamReader(pipe, Encoding.UTF8);
+        writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
+    }
+
+    public int Port { get; }
+    public DynamoModel Model { get; }
+    public List<ILogMessage> ExtensionLog { get; } = new();
+    public List<string> HostLog { get; } = new();
+
+    /// <summary>Sends one line over the request pipe and returns the line that answers it.</summary>
+    public JsonElement SendLine(string line)
+    {
+        lock (pipe)
+        {
+            writer.WriteLine(line);
+            return JsonDocument.Parse(reader.ReadLine()!).RootElement.Clone();
+        }
+    }
+
+    public JsonElement Request(string method, object @params = null)
+        => SendLine(JsonSerializer.Serialize(new { jsonrpc = "2.0", id = Interlocked.Increment(ref nextId), method, @params }));
+
+    /// <summary>Calls a tool and returns its text result parsed as JSON (or as a string when it is not JSON).</summary>
+    public JsonElement CallTool(string name, object arguments = null)
+    {
+        var reply = Request("tools/call", new { name, arguments = arguments ?? new { } });
+        var text = reply.GetProperty("result").GetProperty("content")[0].GetProperty("text").GetString()!;
+        try { return JsonDocument.Parse(text).RootElement.Clone(); }
+        catch (JsonException) { return JsonSerializer.SerializeToElement(text); }
+    }
+
+    public void Dispose()
+    {
+        pipe.Dispose();
+        extension.Shutdown();
+    }
+}
