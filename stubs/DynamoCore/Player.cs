@@ -21,13 +21,22 @@ namespace DynamoPlayer
         public DynamoModel DynamoModel { get; }
         public DynamoViewModel DynamoViewModel { get; set; }
 
-        /// <summary>Runs the action on the caller's thread, serialised with every other action.</summary>
+        /// <summary>
+        /// Runs the action on the caller's thread, serialised with every other action. An action that
+        /// requires the UI starts it first when it is not up: the stand-in has no window, so starting the
+        /// UI is creating the view model, which marks the model StartedUI.
+        /// </summary>
         public Task<T> RunAction<T>(Func<T> action, bool requiresUI = false)
         {
             lock (gate)
             {
                 _action = action;
-                try { return Task.FromResult(action()); }
+                try
+                {
+                    if (requiresUI && DynamoModel.State != DynamoModel.DynamoModelState.StartedUI)
+                        DynamoViewModel = new DynamoViewModel(DynamoModel);
+                    return Task.FromResult(action());
+                }
                 catch (Exception ex) { return Task.FromException<T>(ex); }
                 finally { _action = null; }
             }
