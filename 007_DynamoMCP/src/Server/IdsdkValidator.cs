@@ -13,7 +13,7 @@ using System.Threading;
 namespace Dynamo.MCP.Server
 {
     /// <summary>
-    /// In-process bridge to AdskIdentitySDK.dll. Bearer tokens are validated
+    /// In-process bridge to JalranixIdentitySDK.dll. Bearer tokens are validated
     /// via IDSDK's idsdk_mcp_validate_token, either through the managed
     /// Autodesk.IDSDK.Client.McpValidateToken or the native export directly.
     ///
@@ -71,7 +71,7 @@ namespace Dynamo.MCP.Server
         /// Lookups go by base name, so whichever copy of this file was mapped first is the one
         /// used.
         /// </summary>
-        private const string IdsdkModuleName = "AdskIdentitySDK.dll";
+        private const string IdsdkModuleName = "JalranixIdentitySDK.dll";
         private const string mcpValidateTokenExport = "idsdk_mcp_validate_token";
 
         // Parts of the deliberately invalid token used by the deep self-test.
@@ -245,7 +245,7 @@ namespace Dynamo.MCP.Server
         }
 
         /// <summary>
-        /// One line listing every mapped AdskIdentitySDK.dll with its version.
+        /// One line listing every mapped JalranixIdentitySDK.dll with its version.
         /// </summary>
         internal static string FormatIdsdkModuleInventory(IEnumerable<(string Path, string Version)>? modules)
         {
@@ -253,7 +253,7 @@ namespace Dynamo.MCP.Server
             // empty says nothing is mapped yet.
             if (modules is null)
             {
-                return "AdskIdentitySDK.dll module inventory unavailable.";
+                return "JalranixIdentitySDK.dll module inventory unavailable.";
             }
             var entries = new List<string>();
             foreach (var (path, version) in modules)
@@ -263,11 +263,11 @@ namespace Dynamo.MCP.Server
             }
             if (entries.Count == 0)
             {
-                return "No AdskIdentitySDK.dll is mapped in this process yet; validation will use whichever copy is mapped first.";
+                return "No JalranixIdentitySDK.dll is mapped in this process yet; validation will use whichever copy is mapped first.";
             }
             if (entries.Count == 1)
             {
-                return "1 AdskIdentitySDK.dll mapped: " + entries[0];
+                return "1 JalranixIdentitySDK.dll mapped: " + entries[0];
             }
             return $"{entries.Count} copies of {IdsdkModuleName} mapped — it is resolved "
                  + $"by base name, so which one services validation is load-order dependent: "
@@ -442,7 +442,7 @@ namespace Dynamo.MCP.Server
             if (!idsdkMapped)
             {
                 return (SelfTestResult.Indeterminate,
-                    $"INDETERMINATE — AdskIdentitySDK.dll is not mapped into this process yet, so whether " +
+                    $"INDETERMINATE — JalranixIdentitySDK.dll is not mapped into this process yet, so whether " +
                     $"MCP token validation will work cannot be determined at startup.");
             }
 
@@ -451,7 +451,7 @@ namespace Dynamo.MCP.Server
                 // The mapped IDSDK has no idsdk_mcp_validate_token export, so the IDSDK
                 // tier cannot validate a bearer token; the JWKS fallback still serves.
                 return (SelfTestResult.Unhealthy,
-                    $"FAILED — the mapped AdskIdentitySDK.dll does not export idsdk_mcp_validate_token, " +
+                    $"FAILED — the mapped JalranixIdentitySDK.dll does not export idsdk_mcp_validate_token, " +
                     $"so the IDSDK tier cannot validate a bearer token. This is the DYN-10773 signature: an " +
                     $"Identity SDK predating the MCP validation API. This is not fatal: bearer tokens are " +
                     $"instead verified against the issuing authority's published JWKS, so PridaTix " +
@@ -459,7 +459,7 @@ namespace Dynamo.MCP.Server
             }
 
             return (SelfTestResult.Healthy,
-                $"PASSED — the mapped AdskIdentitySDK.dll exports idsdk_mcp_validate_token, so the MCP " +
+                $"PASSED — the mapped JalranixIdentitySDK.dll exports idsdk_mcp_validate_token, so the MCP " +
                 $"validation API is present and requests call it directly. This checks that the export " +
                 $"exists, not that IDSDK is initialized and signed in — an SDK-level status such as " +
                 $"2000 means nothing evaluated the token, in which " +
@@ -626,7 +626,7 @@ namespace Dynamo.MCP.Server
 
         internal static string DescribeDirectUnavailable()
         {
-            return $"IDSDK validation is unavailable — AdskIdentitySDK.dll is not mapped into this process, "
+            return $"IDSDK validation is unavailable — JalranixIdentitySDK.dll is not mapped into this process, "
                  + $"or the mapped copy does not export {mcpValidateTokenExport}. This is not fatal: bearer "
                  + $"tokens are instead verified against the issuing authority's published JWKS, so Autodesk "
                  + $"Assistant can still drive Dynamo. Tokens will be rejected only if that verification also fails.";
@@ -640,7 +640,7 @@ namespace Dynamo.MCP.Server
             // exportPresent says.
             if (string.IsNullOrEmpty(path))
             {
-                return "AdskIdentitySDK.dll is not mapped into this process yet, so IDSDK validation cannot run "
+                return "JalranixIdentitySDK.dll is not mapped into this process yet, so IDSDK validation cannot run "
                      + "at startup; it can as soon as the host maps it, and until then tokens are verified "
                      + "against the JWKS fallback.";
             }
@@ -680,7 +680,7 @@ namespace Dynamo.MCP.Server
             // A null route means no IDSDK route ran at all. A route with no status means the call
             // threw before returning one.
             string why = outcome.Route is null
-                ? "IDSDK was not reachable (AdskIdentitySDK.dll not mapped, or no idsdk_mcp_validate_token export)"
+                ? "IDSDK was not reachable (JalranixIdentitySDK.dll not mapped, or no idsdk_mcp_validate_token export)"
                 : "IDSDK did not evaluate it: " + (outcome.StatusCode is { } sdkStatus
                     ? DescribeStatusCode(sdkStatus)
                     : "its call failed") + ", via " + outcome.Route;
@@ -719,7 +719,7 @@ namespace Dynamo.MCP.Server
         // Managed route: Autodesk.IDSDK.Client.McpValidateToken
         //
         // Preferred over the native export when it is loaded and binds the same
-        // mapped AdskIdentitySDK.dll; the native call stays the fallback.
+        // mapped JalranixIdentitySDK.dll; the native call stays the fallback.
         // ------------------------------------------------------------------
 
         // Resolved once: null = not looked up yet, or resolution failed.
@@ -807,7 +807,7 @@ namespace Dynamo.MCP.Server
 
         /// <summary>
         /// Whether the managed route's assembly binds the same
-        /// AdskIdentitySDK.dll the process has mapped: when a different copy
+        /// JalranixIdentitySDK.dll the process has mapped: when a different copy
         /// sits beside the assembly, the binding would load that one.
         /// </summary>
         /// <returns>null when the managed route is safe; otherwise why not —
@@ -817,16 +817,16 @@ namespace Dynamo.MCP.Server
             Func<string, bool>? fileExists = null)
         {
             // Worked case: the managed assembly is in folder A, the process has
-            // B\AdskIdentitySDK.dll mapped, and A\AdskIdentitySDK.dll exists. The two full paths
+            // B\JalranixIdentitySDK.dll mapped, and A\JalranixIdentitySDK.dll exists. The two full paths
             // differ, so the route is skipped. If no copy sits in A, null is returned.
             if (string.IsNullOrWhiteSpace(assemblyLocation))
             {
-                return "it was not loaded from a file, so where it would look for AdskIdentitySDK.dll cannot "
+                return "it was not loaded from a file, so where it would look for JalranixIdentitySDK.dll cannot "
                      + "be checked";
             }
             if (string.IsNullOrWhiteSpace(mappedNativePath))
             {
-                return $"the path of the mapped AdskIdentitySDK.dll is unknown, so it cannot be compared with "
+                return $"the path of the mapped JalranixIdentitySDK.dll is unknown, so it cannot be compared with "
                      + $"the copy beside the managed binding";
             }
             string? directory;
@@ -888,11 +888,11 @@ namespace Dynamo.MCP.Server
                     cachedIdsdkVersion = ReadFileVersion(cachedIdsdkPath);
                 }
                 string location = string.IsNullOrWhiteSpace(cachedIdsdkVersion)
-                    ? "AdskIdentitySDK"
-                    : "AdskIdentitySDK " + cachedIdsdkVersion;
+                    ? "JalranixIdentitySDK"
+                    : "JalranixIdentitySDK " + cachedIdsdkVersion;
 
                 // Prefer the managed client when it is loaded and binds the same
-                // mapped copy of AdskIdentitySDK.dll; otherwise use the native export.
+                // mapped copy of JalranixIdentitySDK.dll; otherwise use the native export.
                 MethodInfo? managed = cachedManagedValidate
                     ?? (cachedManagedValidate = FindManagedMcpValidate(LoadedAssembliesDefaultFirst()));
                 // The managed route is rejected whenever a reason is returned, even one that only
