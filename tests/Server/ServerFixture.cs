@@ -73,7 +73,17 @@ public sealed class ServerFixture : IDisposable
 
     public void Dispose()
     {
-        pipe.Dispose();
-        extension.Shutdown();
+        try
+        {
+            // The in-process handover stops HTTP for good, so it is checked here, once every test of the collection has run.
+            Assert.True(Request("dynamo-mcp/inProcessActive").GetProperty("result").GetProperty("httpStopped").GetBoolean());
+            using var http = new HttpClient();
+            Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync($"http://localhost:{Port}/mcp")).GetAwaiter().GetResult();
+        }
+        finally
+        {
+            pipe.Dispose();
+            extension.Shutdown();
+        }
     }
 }

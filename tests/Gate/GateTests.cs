@@ -1,0 +1,114 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Reflection;
+using System.Runtime.Loader;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Tests.Server;
+
+namespace Tests.Gate;
+
+/// <summary>The bearer gate on POST /mcp, as the server joins it; key fetches go through the JWKS validator's own seam.</summary>
+[Collection("server")]
+public class GateTests(ServerFixture server)
+{
+    private readonly RSA key = RSA.Create(2048);
+
+    private static string B64(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+    private string Token(string iss, string aud, long exp, RSA signer = null)
+    {
+        var input = B64(JsonSerializer.SerializeToUtf8Bytes(new { alg = "RS256", typ = "JWT", kid = "test" }))
+            + "." + B64(JsonSerializer.SerializeToUtf8Bytes(new { iss, aud, exp }));
+        return input + "." + B64((signer ?? key).SignData(Encoding.ASCII.GetBytes(input), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+    }
+
+    private string Audience => $"http://localhost:{server.Port}/mcp";
+    private static long InAnHour => DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds();
+
+    private async Task<HttpResponseMessage> Post(string token, string method = "ping", object @params = null)
+    {
+        using var http = new HttpClient();
+        var request = new HttpRequestMessage(HttpMethod.Post, Audience)
+        {
+            Content = new StringContent(JsonSerializer.Serialize(new { jsonrpc = "2.0", id = 1, method, @params }), Encoding.UTF8, "application/json"),
+        };
+        request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token);
+        return await http.SendAsync(request);
+    }
+
+    private async Task AssertRefused(string token, string why)
+    {
+        var response = await Post(token);
+        Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+        Assert.Equal("Bearer", response.Headers.WwwAuthenticate.Single().Scheme);
+        Assert.Contains(server.HostLog.ToArray(), l => l.Contains("401 Unauthorized for POST /mcp") && l.Contains(why));
+    }
+
+    /// <summary>Points the server's own JWKS fetch (in its load context) at <paramref name="get"/> while <paramref name="body"/> runs.</summary>
+    private static async Task WithJwksFetch(Func<Uri, string> get, Func<Task> body)
+    {
+        var validator = AssemblyLoadContext.All.SelectMany(c => c.Assemblies)
+            .Single(a => a.GetName().Name == "MCPServer").GetType("Dynamo.MCP.Server.JwksTokenValidator")!;
+        var seam = validator.GetProperty("HttpGet", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var clear = validator.GetMethod("ClearCache", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var original = seam.GetValue(null);
+        seam.SetValue(null, get);
+        clear.Invoke(null, null);
+        try { await body(); }
+        finally
+        {
+            seam.SetValue(null, original);
+            clear.Invoke(null, null);
+        }
+    }
+
+    [Fact]
+    public async Task GateRefusesBadTokensAndLogsWhy()
+    {
+        var fetched = new List<Uri>();
+        await WithJwksFetch(uri => { fetched.Add(uri); throw new HttpRequestException("no network"); }, async () =>
+        {
+            await AssertRefused("not.a-token", "Tier 2: token is not a three-segment JWT");
+            await AssertRefused(Token("https://developer.api.autodesk.com", Audience, 1_000_000_000), "Tier 2: token expired");
+            await AssertRefused(Token("https://issuer.example.com", Audience, InAnHour), "host 'issuer.example.com' is not one of the trusted MCP auth hosts");
+            await AssertRefused(Token("https://developer.api.autodesk.com", "http://localhost:1/mcp", InAnHour), "contains neither this server's resource_id");
+            Assert.Empty(fetched);
+
+            // A trusted, well-formed token: the identity library gives no verdict here, and the keys cannot be fetched.
+            await AssertRefused(Token("https://developer-stg.api.autodesk.com", Audience, InAnHour), "could not fetch signing keys");
+            Assert.NotEmpty(fetched);
+        });
+        Assert.Contains(server.HostLog.ToArray(), l => l.Contains("IDSDK rendered no verdict (IDSDK validation is unavailable"));
+    }
+
+    [Fact]
+    public async Task TokenSignedByServedKeyReachesToolCall()
+    {
+        var p = key.ExportParameters(false);
+        var jwks = JsonSerializer.Serialize(new { keys = new[] { new { kty = "RSA", use = "sig", alg = "RS256", kid = "test", n = B64(p.Modulus), e = B64(p.Exponent) } } });
+        const string issuer = "https://developer-dev.api.autodesk.com";
+        var fetched = new List<Uri>();
+        await WithJwksFetch(uri => { fetched.Add(uri); return jwks; }, async () =>
+        {
+            var response = await Post(Token(issuer, Audience, InAnHour), "tools/call", new { name = "get_workspace_info", arguments = new { } });
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            using var reply = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+            Assert.False(reply.RootElement.GetProperty("result").GetProperty("content")[0].GetProperty("text").GetString()!.Length == 0);
+            Assert.Equal(issuer + "/v1/keys", fetched.First().ToString());
+            Assert.Contains(server.HostLog.ToArray(), l => l.Contains("Token validated by the JWKS fallback, not IDSDK"));
+
+            // Same kid, another key: the signature does not verify.
+            await AssertRefused(Token(issuer, Audience, InAnHour, RSA.Create(2048)), "signature does not verify");
+        });
+    }
+
+    [Fact]
+    public void SelfTestOnThisMachineIsIndeterminate()
+    {
+        // The module lookup is the host OS's (kernel32); here it is absent, so nothing can be probed.
+        Assert.Contains(server.HostLog.ToArray(), l => l.Contains("MCP IDSDK self-test: INDETERMINATE"));
+        Assert.Contains(server.HostLog.ToArray(), l => l.Contains("MCP IDSDK validation: direct IDSDK route could not be described"));
+    }
+}
