@@ -1,8 +1,8 @@
 using System.Collections.Concurrent;
-using System.IO.Pipes;
 using System.Text;
 using Autodesk.ADPDesktopSDK;
 using Dynamo.PridaTix;
+using Tests.Server;
 using Mode = Dynamo.PridaTix.AdpSdkManager.McpTransportMode;
 
 namespace Tests.Assistant;
@@ -18,24 +18,6 @@ public class AssistantRegistrationTests
 
     private static bool DynamoMcpRegistered => ADPDesktopSDKAPI.RegisteredMcpServers.ContainsKey("dynamo-mcp");
 
-    // Plays the server's discovery pipe: every client gets the payload, as the server writes it.
-    private static async Task ServeDiscoveryAsync(string json, CancellationToken ct)
-    {
-        var payload = Encoding.UTF8.GetBytes(json);
-        while (!ct.IsCancellationRequested)
-        {
-            using var server = new NamedPipeServerStream($"DynamoMcp.{Environment.ProcessId}", PipeDirection.Out, -1,
-                PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-            try
-            {
-                await server.WaitForConnectionAsync(ct);
-                await server.WriteAsync(payload, ct);
-            }
-            catch (OperationCanceledException) { return; }
-            catch (IOException) { }
-        }
-    }
-
     [Fact]
     public async Task WithNoServerRunning_RegistrationReportsItAndRegistersNothing()
     {
@@ -45,42 +27,7 @@ public class AssistantRegistrationTests
         Assert.False(DynamoMcpRegistered);
     }
 
-    [Fact]
-    public async Task DiscoveredServer_IsRegisteredByUrl_WhenHttpIsAsked_OrTheInProcessRouteFails_AndUnregistered()
-    {
-        var logs = new ConcurrentQueue<string>();
-        Manager.LogAction = logs.Enqueue;
-        using var cts = new CancellationTokenSource();
-        var serving = Task.Run(() => ServeDiscoveryAsync("{\"port\":8123,\"rpcPipe\":\"dynamo-mcp-test-absent\"}", cts.Token));
-        try
-        {
-            Environment.SetEnvironmentVariable(AdpSdkManager.McpTransportEnvironmentVariable, "http");
-            Assert.Equal("http://localhost:8123/mcp", await Manager.RegisterDynamoMcpWithRetryAsync(3, 100));
-            Assert.Contains("\"url\":\"http://localhost:8123/mcp\"", ADPDesktopSDKAPI.RegisteredMcpServers["dynamo-mcp"]);
-            Assert.Null(Manager.UnregisterMcpServers());
-            Assert.False(DynamoMcpRegistered);
-            Assert.DoesNotContain(logs, l => l.Contains("in-process"));
-
-            // Auto: the in-process entry is registered and probed; no request pipe answers, so the
-            // entry is taken back and the URL registered instead.
-            Environment.SetEnvironmentVariable(AdpSdkManager.McpTransportEnvironmentVariable, null);
-            Assert.Equal("http://localhost:8123/mcp", await Manager.RegisterDynamoMcpWithRetryAsync(3, 100));
-            Assert.True(logs.Any(l => l.Contains("self-check failed (ExecuteMessageFromUI returned")), string.Join("\n", logs));
-            Assert.DoesNotContain("callback", ADPDesktopSDKAPI.RegisteredMcpServers["dynamo-mcp"]);
-            RegistrationUtils.UnregisterDynamoMcp();
-            Assert.False(DynamoMcpRegistered);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable(AdpSdkManager.McpTransportEnvironmentVariable, null);
-            Manager.LogAction = null;
-            Manager.UnregisterMcpServers();
-            cts.Cancel();
-            await serving;
-        }
-    }
-
-    private static int FromUI(string method, string panelId, JsonValue args, out JsonValue result) =>
+    internal static int FromUI(string method, string panelId, JsonValue args, out JsonValue result) =>
         ADPDesktopSDKAPI.ExecuteMessageFromUI(new JsonValue { ["method"] = method, ["panelId"] = panelId, ["args"] = args }, out result);
 
     [Fact]
@@ -177,5 +124,110 @@ public class AssistantRegistrationTests
         Assert.Contains("IOException", AdpSdkManager.NotifyHttpMayStop("rpc", (_, _) => throw new IOException("gone")));
         Assert.Contains("did not answer", AdpSdkManager.NotifyHttpMayStop("rpc",
             (_, _) => { Thread.Sleep(500); return "{}"; }, TimeSpan.FromMilliseconds(50)));
+    }
+}
+
+// Registration with the server the extension started. DYNAMO_MCP_KEEP_HTTP keeps its HTTP listener on for the
+// collection's other tests; the handover that stops it runs on a server of its own (below).
+[Collection("server")]
+public class AssistantServerRegistrationTests(ServerFixture server)
+{
+    private static readonly AdpSdkManager Manager = AdpSdkManager.Instance;
+
+    internal static string Registered =>
+        ADPDesktopSDKAPI.RegisteredMcpServers.TryGetValue("dynamo-mcp", out var entry) ? entry : null;
+
+    /// <summary>Registers as the view extension does, with the two variables set; returns the manager's log.</summary>
+    internal static async Task<List<string>> RegisterAsync(string transport, string keepHttp = null, int attempts = 3)
+    {
+        var logs = new ConcurrentQueue<string>();
+        Manager.LogAction = logs.Enqueue;
+        Environment.SetEnvironmentVariable(AdpSdkManager.McpTransportEnvironmentVariable, transport);
+        Environment.SetEnvironmentVariable("DYNAMO_MCP_KEEP_HTTP", keepHttp);
+        try { await RegistrationUtils.RegisterDynamoMcpAsync(attempts); }
+        catch (InvalidOperationException ex) { logs.Enqueue(ex.Message); }
+        finally
+        {
+            Environment.SetEnvironmentVariable(AdpSdkManager.McpTransportEnvironmentVariable, null);
+            Environment.SetEnvironmentVariable("DYNAMO_MCP_KEEP_HTTP", null);
+            Manager.LogAction = null;
+        }
+        return logs.ToList();
+    }
+
+    [Fact]
+    public async Task RunningServer_IsRegisteredInProcess_TheAssistantsCallsReachIt_UntilUnregistered()
+    {
+        try
+        {
+            var log = await RegisterAsync(null, keepHttp: "1");
+            Assert.Contains("dynamo-mcp registered: in-process via autodesk-dynamo-mcp-server, self-check passed", log);
+            Assert.Contains(log, l => l.Contains("DynamoMCP kept HTTP on (KeptByUser)"));
+            Assert.Contains("\"callback\"", Registered);
+
+            // An MCP call from the Assistant goes through the bridge to the server's request pipe.
+            var initialize = new JsonValue { ["jsonrpc"] = "2.0", ["id"] = 7, ["method"] = "initialize", ["params"] = new JsonValue
+            {
+                ["protocolVersion"] = "2025-06-18", ["capabilities"] = new JsonValue(),
+                ["clientInfo"] = new JsonValue { ["name"] = "assistant", ["version"] = "1" },
+            } };
+            var call = new JsonValue { ["mcpServers"] = new JsonValue { ["dynamo-mcp"] = initialize } };
+            Assert.Equal(Constant.T_OK, AssistantRegistrationTests.FromUI("mcpExecute", null, call, out var reply));
+            Assert.NotNull(reply["dynamo-mcp"]["result"]["serverInfo"].GetObjectForKey<string>("name"));
+        }
+        finally { RegistrationUtils.UnregisterDynamoMcp(); }
+        Assert.Null(Registered);
+    }
+
+    [Fact]
+    public async Task RunningServer_IsRegisteredByUrl_WhenHttpIsAsked_OrWhenTheInProcessProbeFails()
+    {
+        var url = $"http://localhost:{server.Port}/mcp";
+        var discover = AdpSdkManager.DiscoverEndpoint;
+        try
+        {
+            var log = await RegisterAsync("http");
+            Assert.Contains("dynamo-mcp registered: " + url, log);
+            Assert.Contains($"\"url\":\"{url}\"", Registered);
+            Assert.DoesNotContain(log, l => l.Contains("in-process"));
+
+            // Auto, with a request pipe that nothing serves: the probe fails, its entry is taken back, the URL registered.
+            AdpSdkManager.DiscoverEndpoint = _ => Task.FromResult(new AdpSdkManager.DynamoMcpEndpoint(url, "dynamo-mcp-test-absent"));
+            log = await RegisterAsync(null);
+            Assert.Contains(log, l => l.Contains("self-check failed (ExecuteMessageFromUI returned"));
+            Assert.Contains("dynamo-mcp registered: " + url, log);
+            Assert.DoesNotContain("callback", Registered);
+        }
+        finally
+        {
+            AdpSdkManager.DiscoverEndpoint = discover;
+            RegistrationUtils.UnregisterDynamoMcp();
+        }
+    }
+}
+
+// A server of its own: the in-process handover stops HTTP for the rest of the server's life.
+[CollectionDefinition("server-handover")]
+public class ServerHandoverCollection : ICollectionFixture<ServerFixture> { }
+
+[Collection("server-handover")]
+public class AssistantHandoverTests(ServerFixture server)
+{
+    [Fact]
+    public async Task InProcessRegistration_TurnsTheServersHttpOff_SoNoUrlIsLeftToRegister()
+    {
+        try
+        {
+            var log = await AssistantServerRegistrationTests.RegisterAsync(null);
+            Assert.Contains("dynamo-mcp registered: in-process via autodesk-dynamo-mcp-server, self-check passed", log);
+            Assert.Contains("dynamo-mcp: in-process transport confirmed; DynamoMCP's HTTP listener is off.", log);
+            using var http = new HttpClient();
+            await Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync($"http://localhost:{server.Port}/mcp"));
+
+            log = await AssistantServerRegistrationTests.RegisterAsync("http", attempts: 2);
+            Assert.Contains(log, l => l.Contains("DynamoMCP's HTTP listener is off (it was turned off earlier"));
+            Assert.Contains(log, l => l.Contains("DynamoMCP was not found"));
+        }
+        finally { RegistrationUtils.UnregisterDynamoMcp(); }
     }
 }

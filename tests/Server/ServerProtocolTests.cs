@@ -34,7 +34,7 @@ public class ServerProtocolTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task HttpGateRefusesWithoutTokenAndInProcessHandoverStopsHttp()
+    public async Task HttpGateRefusesWithoutToken()
     {
         using var http = new HttpClient { BaseAddress = new Uri($"http://localhost:{server.Port}") };
         Assert.Equal(HttpStatusCode.OK, (await http.SendAsync(new HttpRequestMessage(HttpMethod.Options, "/mcp"))).StatusCode);
@@ -42,9 +42,6 @@ public class ServerProtocolTests(ServerFixture server)
         var body = new StringContent("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"ping\"}", Encoding.UTF8, "application/json");
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.PostAsync("/mcp", body)).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("/")).StatusCode);
-
-        // Once a client is on the pipe, HTTP is handed over and stops.
-        Assert.True(server.Request("dynamo-mcp/inProcessActive").GetProperty("result").GetProperty("httpStopped").GetBoolean());
-        await Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync("/mcp"));
+        // The in-process handover that stops HTTP runs on a server of its own (Tests.Assistant.AssistantHandoverTests).
     }
 }
