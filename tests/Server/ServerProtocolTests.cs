@@ -42,6 +42,6 @@ public class ServerProtocolTests(ServerFixture server)
         var body = new StringContent("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"ping\"}", Encoding.UTF8, "application/json");
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.PostAsync("/mcp", body)).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("/")).StatusCode);
-        // The in-process handover, which stops HTTP, is checked last: in the fixture's Dispose.
+        // The in-process handover that stops HTTP runs on a server of its own (Tests.Assistant.AssistantHandoverTests).
     }
 }
