@@ -21,6 +21,9 @@ namespace Dynamo.Core
     {
         public Guid FunctionId { get; } = functionId;
         public bool IsProxy { get; } = isProxy;
+        /// <summary>The names of the custom node's inputs and outputs, read from its file.</summary>
+        internal IReadOnlyList<string> InputNames { get; init; } = [];
+        internal IReadOnlyList<string> OutputNames { get; init; } = [];
     }
 
     /// <summary>The custom nodes the session knows, by function id.</summary>
@@ -42,11 +45,14 @@ namespace Dynamo.Core
         {
             if (def == null && !TryGetCustomNodeData(id, name, isTestMode, out def, out info))
                 return null;
-            return new Function(def, name ?? info?.Name);
+            return new Function(def, name ?? info?.Name) { Category = info?.Category ?? string.Empty };
         }
     }
 
-    /// <summary>The host's folders; all but the core folder sit under one root folder.</summary>
+    /// <summary>
+    /// The host's folders. What the host ships (samples, templates, custom node definitions, and node help
+    /// docs in en-US/fallback_docs) sits beside the assembly; what it writes sits under one root folder.
+    /// </summary>
     public class PathManager
     {
         public PathManager(string rootDirectory)
@@ -54,11 +60,13 @@ namespace Dynamo.Core
             DynamoCoreDirectory = Path.GetDirectoryName(typeof(PathManager).Assembly.Location) ?? AppContext.BaseDirectory;
             UserDataDirectory = Path.Combine(rootDirectory, "UserData");
             LogDirectory = Path.Combine(rootDirectory, "Logs");
-            SamplesDirectory = Path.Combine(rootDirectory, "samples");
-            TemplatesDirectory = Path.Combine(rootDirectory, "templates");
+            SamplesDirectory = Path.Combine(DynamoCoreDirectory, "samples");
+            TemplatesDirectory = Path.Combine(DynamoCoreDirectory, "templates");
+            DefinitionsDirectory = Path.Combine(DynamoCoreDirectory, "definitions");
             BuiltinPackagesDirectory = Path.Combine(rootDirectory, "Built-In Packages");
             Directory.CreateDirectory(UserDataDirectory);
             Directory.CreateDirectory(LogDirectory);
+            Directory.CreateDirectory(BuiltinPackagesDirectory);
         }
 
         public static string BuiltinPackagesDirectory { get; private set; }
@@ -67,6 +75,7 @@ namespace Dynamo.Core
         public string LogDirectory { get; }
         public string SamplesDirectory { get; }
         public string TemplatesDirectory { get; }
+        internal string DefinitionsDirectory { get; }
     }
 
     /// <summary>Undo and redo of workspace changes. Placeholder: it records nothing yet.</summary>
@@ -152,6 +161,8 @@ namespace Dynamo.Engine
     {
         public string QualifiedName { get; } = qualifiedName;
         public bool IsOverloaded { get; } = isOverloaded;
+        internal IReadOnlyList<string> Parameters { get; init; } = [];
+        internal string ReturnName { get; init; } = string.Empty;
     }
 }
 

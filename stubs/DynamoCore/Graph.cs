@@ -149,6 +149,10 @@ namespace Dynamo.Graph.Nodes.CustomNodes
             Definition = definition;
             Name = name;
             CreationName = definition?.FunctionId.ToString();
+            foreach (var input in definition?.InputNames ?? [])
+                AddPort(PortType.Input, input);
+            foreach (var output in definition?.OutputNames ?? [])
+                AddPort(PortType.Output, output);
         }
 
         public CustomNodeDefinition Definition { get; }

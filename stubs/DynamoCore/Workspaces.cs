@@ -11,7 +11,7 @@ using Dynamo.Models;
 namespace Dynamo.Graph.Workspaces
 {
     /// <summary>A graph: nodes (whose ports hold the connectors), notes and groups.</summary>
-    public abstract class WorkspaceModel
+    public abstract partial class WorkspaceModel
     {
         internal readonly List<NodeModel> nodes = new();
         internal readonly List<NoteModel> notes = new();
@@ -32,6 +32,9 @@ namespace Dynamo.Graph.Workspaces
         public IEnumerable<AnnotationModel> Annotations => annotations;
         public IEnumerable<ConnectorModel> Connectors =>
             nodes.SelectMany(n => n.OutPorts).SelectMany(p => p.Connectors).Distinct();
+
+        /// <summary>Places a node on the workspace (as file opening and node creation do).</summary>
+        public void AddNode(NodeModel node) => nodes.Add(node);
 
         public UndoRedoRecorder UndoRecorder { get; } = new();
         public bool CanUndo => UndoRecorder.CanUndo;
@@ -55,12 +58,6 @@ namespace Dynamo.Graph.Workspaces
         /// <summary>Placeholder: JSON saving is not written yet.</summary>
         public bool Save(string filePath, bool isBackup, EngineController engine)
             => throw new NotSupportedException("Saving a workspace is not supported by this stand-in yet.");
-
-        /// <summary>Placeholder: JSON saving is not written yet.</summary>
-        public string ToJson(EngineController engine)
-            => throw new NotSupportedException("Workspace JSON is not supported by this stand-in yet.");
-
-        public string GetStringRepOfWorkspace() => ToJson(null);
 
         // AI edit tracking: which nodes and wires an assistant turn changed.
         private readonly List<AITurnSummary> turns = new();

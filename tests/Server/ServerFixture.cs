@@ -42,6 +42,7 @@ public sealed class ServerFixture : IDisposable
         pipe.Connect(5000);
         reader = new StreamReader(pipe, Encoding.UTF8);
         writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
+        Request("tools/list"); // as a client does first: the server resolves tool calls from that list
     }
 
     public int Port { get; }
