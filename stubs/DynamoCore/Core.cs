@@ -1,5 +1,8 @@
 // Stand-in for the host program's core services (Dynamo.Core, .Configuration, .Engine, .Selection), written from this project's calls.
+using System.Collections;
 using System.Collections.ObjectModel;
+using System.Reflection;
+using Dynamo.Graph;
 using Dynamo.Graph.Nodes;
 using Dynamo.Graph.Nodes.CustomNodes;
 using Dynamo.Graph.Workspaces;
@@ -69,21 +72,172 @@ namespace Dynamo.Core
         public string TemplatesDirectory { get; }
     }
 
-    /// <summary>Undo and redo of workspace changes. Placeholder: it records nothing yet.</summary>
+    /// <summary>
+    /// Undo and redo of workspace changes. Each step keeps the state of the workspace's models before and
+    /// after it; undoing puts back only the models the step changed.
+    /// </summary>
     public class UndoRedoRecorder
     {
-        public bool CanUndo { get; internal set; }
-        public bool CanRedo { get; internal set; }
+        private readonly WorkspaceModel workspace;
+        private readonly Stack<Step> undoStack = new();
+        private readonly Stack<Step> redoStack = new();
+        private WorkspaceState groupStart;
+        private int depth;
+
+        public UndoRedoRecorder(WorkspaceModel workspace) { this.workspace = workspace; }
+
+        public bool CanUndo => undoStack.Count > 0;
+        public bool CanRedo => redoStack.Count > 0;
 
         /// <summary>Opens an action group: every change until Dispose undoes as one.</summary>
-        public IDisposable BeginActionGroup() => new Group();
-
-        public void PopFromUndoGroup() { }
-
-        private sealed class Group : IDisposable
+        public IDisposable BeginActionGroup()
         {
-            public void Dispose() { }
+            if (depth++ == 0)
+            {
+                groupStart = new WorkspaceState(workspace);
+                if (undoStack.TryPeek(out var last))
+                    last.After ??= groupStart;
+            }
+            return new Group(this);
         }
+
+        /// <summary>Records the workspace before a change made outside any group, as a step of its own.</summary>
+        internal void RecordModification()
+        {
+            if (depth > 0) return;
+            if (undoStack.TryPeek(out var last))
+                last.After ??= new WorkspaceState(workspace);
+            Push(new Step(new WorkspaceState(workspace)));
+        }
+
+        /// <summary>Drops the last recorded step.</summary>
+        public void PopFromUndoGroup() => undoStack.TryPop(out _);
+
+        internal void Undo()
+        {
+            if (!undoStack.TryPop(out var step)) return;
+            step.After ??= new WorkspaceState(workspace);
+            step.Before.RestoreChanged(step.After);
+            redoStack.Push(step);
+        }
+
+        internal void Redo()
+        {
+            if (!redoStack.TryPop(out var step)) return;
+            step.After.RestoreChanged(step.Before);
+            undoStack.Push(step);
+        }
+
+        private void EndActionGroup()
+        {
+            if (--depth > 0) return;
+            var end = new WorkspaceState(workspace);
+            if (!end.SameAs(groupStart))
+                Push(new Step(groupStart) { After = end });
+            groupStart = null;
+        }
+
+        private void Push(Step step)
+        {
+            undoStack.Push(step);
+            redoStack.Clear();
+        }
+
+        private sealed class Step(WorkspaceState before)
+        {
+            public WorkspaceState Before { get; } = before;
+            public WorkspaceState After { get; set; }
+        }
+
+        private sealed class Group(UndoRedoRecorder recorder) : IDisposable
+        {
+            public void Dispose()
+            {
+                recorder?.EndActionGroup();
+                recorder = null;
+            }
+        }
+    }
+
+    /// <summary>
+    /// The state of a workspace's models at one moment: the workspace's lists and every field of each
+    /// node, port, note and group (list fields by their items). Selection and event handlers are left out.
+    /// </summary>
+    internal sealed class WorkspaceState
+    {
+        private static readonly Dictionary<Type, FieldInfo[]> fieldsByType = new();
+        private readonly Dictionary<object, object[]> states = new(ReferenceEqualityComparer.Instance);
+
+        public WorkspaceState(WorkspaceModel workspace)
+        {
+            states[workspace] = new object[] { Copy(workspace.nodes), Copy(workspace.notes), Copy(workspace.annotations) };
+            var models = workspace.nodes.SelectMany(n => n.InPorts.Concat(n.OutPorts).Prepend<ModelBase>(n))
+                .Concat(workspace.notes).Concat(workspace.annotations);
+            foreach (var model in models)
+                states[model] = Fields(model.GetType()).Select(f => Copy(f.GetValue(model))).ToArray();
+        }
+
+        /// <summary>True when no model differs from its state in <paramref name="other"/>.</summary>
+        public bool SameAs(WorkspaceState other)
+            => states.Count == other.states.Count && states.All(s => other.states.TryGetValue(s.Key, out var o) && Same(s.Value, o));
+
+        /// <summary>Puts back this state on every model whose state differs in <paramref name="other"/>.</summary>
+        public void RestoreChanged(WorkspaceState other)
+        {
+            foreach (var (model, values) in states)
+            {
+                if (other.states.TryGetValue(model, out var otherValues) && Same(values, otherValues))
+                    continue;
+                if (model is WorkspaceModel workspace)
+                {
+                    Restore(workspace.nodes, values[0]);
+                    Restore(workspace.notes, values[1]);
+                    Restore(workspace.annotations, values[2]);
+                    continue;
+                }
+                var fields = Fields(model.GetType());
+                for (int i = 0; i < fields.Length; i++)
+                {
+                    if (values[i] is ListCopy list)
+                    {
+                        fields[i].SetValue(model, list.List);
+                        Restore(list.List, list);
+                    }
+                    else
+                        fields[i].SetValue(model, values[i]);
+                }
+            }
+        }
+
+        private static FieldInfo[] Fields(Type type)
+        {
+            lock (fieldsByType)
+            {
+                if (fieldsByType.TryGetValue(type, out var fields)) return fields;
+                var all = new List<FieldInfo>();
+                for (var t = type; t != null && t != typeof(object); t = t.BaseType)
+                    all.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                        .Where(f => !typeof(Delegate).IsAssignableFrom(f.FieldType) && !f.Name.Contains(nameof(ModelBase.IsSelected))));
+                return fieldsByType[type] = all.ToArray();
+            }
+        }
+
+        private static object Copy(object value)
+            => value is IList list and not Array ? new ListCopy(list, list.Cast<object>().ToArray()) : value;
+
+        private static void Restore(IList target, object copy)
+        {
+            target.Clear();
+            foreach (var item in ((ListCopy)copy).Items)
+                target.Add(item);
+        }
+
+        private static bool Same(object[] a, object[] b) => a.Length == b.Length && a.Zip(b).All(p => Same(p.First, p.Second));
+
+        private static bool Same(object a, object b)
+            => a is ListCopy x && b is ListCopy y ? x.List == y.List && x.Items.SequenceEqual(y.Items) : Equals(a, b);
+
+        private sealed record ListCopy(IList List, object[] Items);
     }
 }
 
@@ -99,10 +253,10 @@ namespace Dynamo.Configuration
 
         public static List<GroupStyleItem> DefaultGroupStyleItems { get; } = new()
         {
-            new(Properties.Resources.GroupStyleDefaultActions, "#FFB9F9E1", new Guid("507bae2f-22e8-4541-b171-8b4f4ade7c1a"), true),
-            new(Properties.Resources.GroupStyleDefaultInputs, "#FFFFB8D8", new Guid("f08830a1-84be-46d4-86f6-79aaf3f4dd63"), true),
-            new(Properties.Resources.GroupStyleDefaultOutputs, "#FFFFC999", new Guid("e9de5426-d4ee-40ca-94c3-eebd0aae8d6a"), true),
-            new(Properties.Resources.GroupStyleDefaultReview, "#FFA4E1FF", new Guid("f7b50f33-494b-4c1c-ae04-533730207093"), true),
+            new(Properties.Resources.GroupStyleDefaultActions, "FFB9F9E1", new Guid("507bae2f-22e8-4541-b171-8b4f4ade7c1a"), true),
+            new(Properties.Resources.GroupStyleDefaultInputs, "FFFFB8D8", new Guid("f08830a1-84be-46d4-86f6-79aaf3f4dd63"), true),
+            new(Properties.Resources.GroupStyleDefaultOutputs, "FFFFC999", new Guid("e9de5426-d4ee-40ca-94c3-eebd0aae8d6a"), true),
+            new(Properties.Resources.GroupStyleDefaultReview, "FFA4E1FF", new Guid("f7b50f33-494b-4c1c-ae04-533730207093"), true),
         };
     }
 

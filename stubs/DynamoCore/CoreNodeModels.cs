@@ -1,7 +1,10 @@
 // Stand-in for the host program's built-in nodes (CoreNodeModels, PythonNodeModels), written from this project's calls and lookups.
 using System.Collections.ObjectModel;
 using System.Globalization;
+using System.Net;
+using Dynamo.Engine;
 using Dynamo.Graph.Nodes;
+using Dynamo.Graph.Nodes.ZeroTouch;
 
 namespace CoreNodeModels
 {
@@ -55,8 +58,29 @@ namespace CoreNodeModels
 
         protected virtual string GetSelectedStringFromItem(DynamoDropDownItem item) => item?.Name ?? string.Empty;
 
+        /// <summary>Reads a selection written as "index" or "index:name" (name XML-escaped, preferred when found).</summary>
         protected virtual int ParseSelectedIndex(string index, IList<DynamoDropDownItem> items)
-            => int.TryParse(index, NumberStyles.Integer, CultureInfo.InvariantCulture, out var i) ? i : -1;
+        {
+            var parts = index.Split(':', 2);
+            var byName = parts.Length == 2 ? items.ToList().FindIndex(i => i.Name == WebUtility.HtmlDecode(parts[1])) : -1;
+            if (byName >= 0) return byName;
+            return int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var i) && i < items.Count ? i : -1;
+        }
+
+        /// <summary>Selects the item a written value names.</summary>
+        internal void SelectFromValue(string value) => SelectedIndex = ParseSelectedIndex(value, Items);
+    }
+
+    /// <summary>A dropdown of the days of the week.</summary>
+    public class DayOfWeek : DSDropDownBase
+    {
+        public DayOfWeek() : base("day") { }
+
+        protected override void PopulateItemsCore(string currentSelection)
+        {
+            foreach (var day in Enum.GetValues<System.DayOfWeek>())
+                Items.Add(new DynamoDropDownItem(day.ToString(), day));
+        }
     }
 }
 
@@ -72,7 +96,11 @@ namespace CoreNodeModels.Input
 
     public class DoubleInput : BasicInput<string>
     {
-        public DoubleInput() { Value = "0"; }
+        public DoubleInput()
+        {
+            Name = "Number";
+            Value = "0";
+        }
     }
 
     public class StringInput : BasicInput<string>
@@ -101,6 +129,7 @@ namespace CoreNodeModels.Input
     {
         public DoubleSlider()
         {
+            Name = "Number Slider";
             Max = 100;
             Step = 0.1;
         }
@@ -117,6 +146,18 @@ namespace CoreNodeModels.Input
 namespace DSCore
 {
     public record Color(byte Alpha, byte Red, byte Green, byte Blue);
+
+    /// <summary>The addition operator: x + y.</summary>
+    public class Addition : DSFunctionBase
+    {
+        public Addition() : base(new FunctionDescriptor("+"))
+        {
+            Name = "+";
+            AddPort(PortType.Input, "x");
+            AddPort(PortType.Input, "y");
+            AddPort(PortType.Output, "number");
+        }
+    }
 }
 
 namespace PythonNodeModels
@@ -130,7 +171,9 @@ namespace PythonNodeModels
             AddPort(PortType.Output, "OUT");
         }
 
-        public string EngineName { get; set; } = string.Empty;
+        public string EngineName { get; set; } = Dynamo.PythonServices.PythonEngineManager.DefaultEngineName;
+
+        protected internal override string GetInputName(int index) => $"IN[{index}]";
     }
 
     public class PythonNode : PythonNodeBase

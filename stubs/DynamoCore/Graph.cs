@@ -125,6 +125,8 @@ namespace Dynamo.Graph.Nodes
         public object DefaultValue { get; set; }
         public bool UsingDefaultValue { get; set; }
         public bool UseLevels { get; set; }
+        /// <summary>The list level the input works at, when it uses levels.</summary>
+        public int Level { get; set; } = 1;
 
         public string GetInputPortType() => PortType == PortType.Input ? valueType : null;
         public string GetOutPortType() => PortType == PortType.Output ? valueType : null;
@@ -136,7 +138,11 @@ namespace Dynamo.Graph.Nodes
     }
 
     /// <summary>A node whose inputs the user adds and removes.</summary>
-    public abstract class VariableInputNode : NodeModel { }
+    public abstract class VariableInputNode : NodeModel
+    {
+        /// <summary>The name of the input added at this index.</summary>
+        protected internal virtual string GetInputName(int index) => "item" + index;
+    }
 }
 
 namespace Dynamo.Graph.Nodes.CustomNodes

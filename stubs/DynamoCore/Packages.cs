@@ -103,11 +103,14 @@ namespace Dynamo.PythonServices
         public string Name { get; } = name;
     }
 
-    /// <summary>The Python engines installed in the host; the stand-in has none.</summary>
+    /// <summary>The Python engines a host session lists, by name; the stand-in's engines run no Python.</summary>
     public class PythonEngineManager
     {
+        /// <summary>The engine new Python nodes use.</summary>
+        public const string DefaultEngineName = "CPython3";
+
         public static PythonEngineManager Instance { get; } = new();
 
-        public ObservableCollection<PythonEngine> AvailableEngines { get; } = new();
+        public ObservableCollection<PythonEngine> AvailableEngines { get; } = new() { new(DefaultEngineName), new("PythonNet3") };
     }
 }

@@ -17,6 +17,8 @@ namespace Dynamo.Graph.Workspaces
         internal readonly List<NoteModel> notes = new();
         internal readonly List<AnnotationModel> annotations = new();
 
+        protected WorkspaceModel() { UndoRecorder = new UndoRedoRecorder(this); }
+
         public Guid Guid { get; } = Guid.NewGuid();
         public string Name { get; set; } = "Home";
         public string Description { get; set; } = string.Empty;
@@ -33,7 +35,7 @@ namespace Dynamo.Graph.Workspaces
         public IEnumerable<ConnectorModel> Connectors =>
             nodes.SelectMany(n => n.OutPorts).SelectMany(p => p.Connectors).Distinct();
 
-        public UndoRedoRecorder UndoRecorder { get; } = new();
+        public UndoRedoRecorder UndoRecorder { get; }
         public bool CanUndo => UndoRecorder.CanUndo;
         public bool CanRedo => UndoRecorder.CanRedo;
 
@@ -47,10 +49,13 @@ namespace Dynamo.Graph.Workspaces
         /// <summary>The package a node comes from; the stand-in's nodes come from none.</summary>
         public PackageInfo GetNodePackage(NodeModel node) => null;
 
-        /// <summary>Undo recording. Placeholder: the stand-in records no undo yet.</summary>
-        public static void RecordModelForModification(ModelBase model, UndoRedoRecorder recorder) { }
+        /// <summary>Records the workspace for undo before a model is changed outside a command.</summary>
+        public static void RecordModelForModification(ModelBase model, UndoRedoRecorder recorder) => recorder.RecordModification();
 
-        public void RecordModelsForModification(IEnumerable<ModelBase> models) { }
+        public void RecordModelsForModification(IEnumerable<ModelBase> models) => UndoRecorder.RecordModification();
+
+        /// <summary>Opens an undo action group: the changes until Dispose undo as one step.</summary>
+        internal IDisposable BeginUndoActionGroup() => UndoRecorder.BeginActionGroup();
 
         /// <summary>Placeholder: JSON saving is not written yet.</summary>
         public bool Save(string filePath, bool isBackup, EngineController engine)
