@@ -1,0 +1,226 @@
+using System.Reflection;
+using System.Text.Json;
+
+namespace Tests.Server;
+
+/// <summary>Graph editing tools over the request pipe: nodes, values, properties, wires, undo.</summary>
+[Collection("server")]
+public class GraphEditingTests
+{
+    private readonly ServerFixture server;
+
+    public GraphEditingTests(ServerFixture server)
+    {
+        this.server = server;
+        server.Request("tools/list"); // a client lists the tools before it calls them
+    }
+
+    /// <summary>Creates nodes (creation name, initial value) and returns their ids; every item must succeed.</summary>
+    internal static List<string> Create(ServerFixture server, params (string Name, string Value)[] nodes)
+    {
+        var reply = server.CallTool("create_nodes", new
+        {
+            allowPythonNodes = true,
+            nodes = nodes.Select((n, i) => new { creationName = n.Name, x = 400.0 * i, y = 0.0, initialValue = n.Value }),
+        });
+        Assert.True(reply.GetProperty("success").GetBoolean(), reply.ToString());
+        return Ids(reply);
+    }
+
+    internal static List<string> Ids(JsonElement reply)
+        => reply.GetProperty("result").EnumerateArray().Select(n => n.GetProperty("nodeIdentifier").GetProperty("nodeId").GetString()).ToList();
+
+    private string Value(string id)
+        => server.CallTool("get_node_value", new { nodeIds = new[] { id } }).GetProperty("result")[0].GetProperty("currentValue").GetString();
+
+    private static string Errors(JsonElement reply) => reply.GetProperty("errors").ToString();
+
+    private Dynamo.Graph.Nodes.NodeModel Node(string id) => server.Model.CurrentWorkspace.Nodes.Single(n => n.GUID == Guid.Parse(id));
+
+    [Fact]
+    public void CreateNodesMakesEachKnownItemAndReportsTheOthers()
+    {
+        var reply = server.CallTool("create_nodes", new
+        {
+            nodes = new object[]
+            {
+                new { creationName = "DoubleInput", x = 0, y = 0, initialValue = "2" },
+                new { creationName = "StringInput", x = 0, y = 200, initialValue = "text" },
+                new { creationName = "CodeBlockNodeModel", x = 0, y = 400, initialValue = "a = b + 1;" },
+                new { creationName = "PythonNode", x = 0, y = 600 },
+                new { creationName = "Addition", x = 400, y = 0 },
+                new { creationName = "NoSuchNode", x = 0, y = 800 },
+            },
+        });
+
+        Assert.False(reply.GetProperty("success").GetBoolean());
+        var created = reply.GetProperty("result").EnumerateArray().ToList();
+        Assert.Equal(["DoubleInput", "StringInput", "CodeBlockNodeModel", "Addition"],
+            created.Select(n => n.GetProperty("nodeIdentifier").GetProperty("nodeType").GetString()));
+        Assert.Equal("b", created[2].GetProperty("inputPorts")[0].GetProperty("portName").GetString());
+        Assert.Contains("Python nodes require explicit user intent", Errors(reply));
+        Assert.Contains("Node name 'NoSuchNode' not found at specification 6", Errors(reply));
+        Assert.All(Ids(reply), id => Assert.NotNull(Node(id)));
+    }
+
+    [Fact]
+    public void WiresAreMadeListedRefusedAndRemoved()
+    {
+        var ids = Create(server, ("DoubleInput", "1"), ("DoubleInput", "2"), ("Addition", null));
+        var reply = server.CallTool("connect_nodes", new
+        {
+            connectors = new object[]
+            {
+                new { sourceNodeId = ids[0], sourcePortIndex = 0, targetNodeId = ids[2], targetPortIndex = 0 },
+                new { sourceNodeId = ids[1], sourcePortIndex = 0, targetNodeId = ids[2], targetPortIndex = 1 },
+                new { sourceNodeId = ids[1], sourcePortIndex = 3, targetNodeId = ids[2], targetPortIndex = 5 },
+            },
+        });
+        Assert.Equal(2, reply.GetProperty("result").GetArrayLength());
+        Assert.Contains("Source node output port index 3 is invalid. Node has 1 output ports", Errors(reply));
+
+        var wires = server.CallTool("get_node_connections", new { nodeId = ids[2] }).GetProperty("result");
+        Assert.Equal([ids[0], ids[1]], wires.EnumerateArray().Select(w => w.GetProperty("fromNode").GetProperty("nodeIdentifier").GetProperty("nodeId").GetString()));
+
+        Assert.True(server.CallTool("disconnect_nodes", new { sourceNodeId = ids[1], targetNodeId = ids[2] }).GetProperty("success").GetBoolean());
+        Assert.Equal(1, server.CallTool("get_node_connections", new { nodeId = ids[2] }).GetProperty("result").GetArrayLength());
+        Assert.False(server.CallTool("disconnect_nodes", new { sourceNodeId = ids[1], targetNodeId = ids[2] }).GetProperty("success").GetBoolean());
+    }
+
+    [Fact]
+    public void ValuesAreSetReadBackAndRefused()
+    {
+        var ids = Create(server, ("DoubleInput", null), ("DoubleSlider", null), ("DayOfWeek", null),
+            ("CodeBlockNodeModel", "x = 1;"), ("PythonNode", null));
+        var reply = server.CallTool("set_node_value", new
+        {
+            updateData = new object[]
+            {
+                new { nodeId = ids[0], value = "7.5" },
+                new { nodeId = ids[1], value = "150" },
+                new { nodeId = ids[2], value = "friday" },
+                new { nodeId = ids[3], value = "y = a * 2;" },
+                new { nodeId = ids[4], value = "OUT = IN[0]" },
+                new { nodeId = ids[0], value = "abc" },
+                new { nodeId = ids[1], value = " " },
+            },
+        });
+
+        Assert.Equal(5, reply.GetProperty("result").GetArrayLength());
+        Assert.Contains("Value 'abc' is not valid for node of type Number", Errors(reply));
+        Assert.Contains("Invalid nodeId or value provided", Errors(reply));
+        Assert.Equal("7.5", Value(ids[0]));
+        Assert.Equal("150", Value(ids[1]));
+        Assert.Equal("Friday", Value(ids[2]));
+        Assert.EndsWith("y = a * 2;", Value(ids[3]));
+        Assert.EndsWith("OUT = IN[0]", Value(ids[4]));
+        // The slider widened its range to the value, and the code block's ports follow its code.
+        Assert.Contains("\"max\":\"150\"", server.CallTool("get_node_value", new { nodeIds = new[] { ids[1] } }).ToString());
+        Assert.Equal(["a"], Node(ids[3]).InPorts.Select(p => p.Name));
+        Assert.Equal(["y"], Node(ids[3]).OutPorts.Select(p => p.Name));
+    }
+
+    [Fact]
+    public void PropertiesLacingAndListLevelAreSetAndRead()
+    {
+        var ids = Create(server, ("Addition", null));
+        server.CallTool("set_node_property", new { nodes = new object[] { new { nodeId = ids[0], isFrozen = true, isVisible = false } } });
+        var props = server.CallTool("get_node_property", new { nodeIds = ids }).GetProperty("result")[0].GetProperty("currentNodeProperty");
+        Assert.True(props.GetProperty("isFrozen").GetBoolean());
+        Assert.False(props.GetProperty("isVisible").GetBoolean());
+
+        Assert.True(server.CallTool("set_node_lacing", new { nodeId = ids[0], lacingMode = "CrossProduct" }).GetProperty("success").GetBoolean());
+        Assert.Equal("CrossProduct", server.CallTool("get_node_lacing", new { nodeId = ids[0] }).GetProperty("result").GetProperty("currentLacingStrategy").GetString());
+        Assert.False(server.CallTool("set_node_lacing", new { nodeId = ids[0], lacingMode = "Sideways" }).GetProperty("success").GetBoolean());
+
+        Assert.True(server.CallTool("set_node_port_list_at_level", new { nodeId = ids[0], portIndex = 1, level = 2 }).GetProperty("success").GetBoolean());
+        Assert.True(Node(ids[0]).InPorts[1].UseLevels);
+        Assert.Equal(2, Node(ids[0]).InPorts[1].Level);
+        Assert.Equal("Node Port index outside range",
+            server.CallTool("set_node_port_list_at_level", new { nodeId = ids[0], portIndex = 5, level = 2 }).GetProperty("message").GetString());
+    }
+
+    [Fact]
+    public void MoveRenameSelectAndDeleteShowInWorkspaceInfo()
+    {
+        var ids = Create(server, ("DoubleInput", "1"), ("DoubleInput", "2"));
+        server.CallTool("move_nodes", new { nodes = new object[] { new { nodeId = ids[0], x = 123.0, y = 45.0 } } });
+        server.CallTool("rename_node", new { nodeId = ids[0], newName = "Width" });
+        server.CallTool("select_nodes", new { nodeIds = ids });
+        server.CallTool("delete_node", new { nodes = new[] { ids[1] } });
+
+        var nodes = server.CallTool("get_workspace_info", new { options = new { nodes = new { include = true } } })
+            .GetProperty("result").GetProperty("nodes").EnumerateArray().ToList();
+        var moved = nodes.Single(n => n.GetProperty("nodeIdentifier").GetProperty("nodeId").GetString() == ids[0]);
+        Assert.Equal("Width", moved.GetProperty("nodeIdentifier").GetProperty("nodeName").GetString());
+        Assert.Equal(123, moved.GetProperty("position").GetProperty("x").GetDouble());
+        Assert.DoesNotContain(nodes, n => n.GetProperty("nodeIdentifier").GetProperty("nodeId").GetString() == ids[1]);
+        Assert.True(Node(ids[0]).IsSelected);
+    }
+
+    [Fact]
+    public void PythonEngineIsSwitchedAndScriptReverted()
+    {
+        var ids = Create(server, ("PythonNode", "OUT = 1"));
+        var reply = server.CallTool("set_python_engine", new { nodeIds = ids, engineName = "PythonNet3" });
+        Assert.Equal("PythonNet3", reply.GetProperty("result").GetProperty("nodes")[0].GetProperty("currentEngineName").GetString());
+        Assert.Contains("Unknown Python engine 'Nope'", server.CallTool("set_python_engine", new { nodeIds = ids, engineName = "Nope" }).ToString());
+
+        var current = Value(ids[0]);
+        Assert.False(server.CallTool("revert_python_script", new { nodeId = ids[0], expectedCurrent = "other", restoreTo = "OUT = 0" }).GetProperty("success").GetBoolean());
+        server.CallTool("revert_python_script", new { nodeId = ids[0], expectedCurrent = current, restoreTo = "OUT = 0" });
+        Assert.Equal("OUT = 0", Value(ids[0]));
+    }
+
+    [Fact]
+    public void UndoRevertsTheLastEditAndRedoRepeatsIt()
+    {
+        var ids = Create(server, ("DoubleInput", "1"), ("Addition", null));
+        server.CallTool("connect_nodes", new { connectors = new[] { new { sourceNodeId = ids[0], sourcePortIndex = 0, targetNodeId = ids[1], targetPortIndex = 0 } } });
+        server.CallTool("set_node_value", new { updateData = new[] { new { nodeId = ids[0], value = "5" } } });
+
+        server.CallTool("undo", new { });
+        Assert.Equal("1", Value(ids[0]));
+        server.CallTool("redo", new { });
+        Assert.Equal("5", Value(ids[0]));
+
+        // Undoing a deletion brings the node back with its wire.
+        server.CallTool("delete_node", new { nodes = new[] { ids[0] } });
+        server.CallTool("undo", new { });
+        Assert.Single(Node(ids[1]).InPorts[0].Connectors, c => c.Start.Owner == Node(ids[0]));
+        Assert.Contains("steps must be 50 or fewer", server.CallTool("undo", new { steps = 51 }).ToString());
+    }
+
+    [Fact]
+    public void EditsInAnUndoGroupUndoAsOneStepAndTheGroupHasOneOwner()
+    {
+        var ids = Create(server, ("DoubleInput", "1"));
+        var group = server.CallTool("begin_undo_group", new { label = "two edits" });
+        Assert.True(group.GetProperty("result").GetProperty("groupingSupported").GetBoolean());
+        server.CallTool("set_node_value", new { updateData = new[] { new { nodeId = ids[0], value = "2" } } });
+        server.CallTool("rename_node", new { nodeId = ids[0], newName = "Depth" });
+        Assert.Contains("Call end_undo_group first", server.CallTool("undo", new { }).ToString());
+        Assert.Equal(2, server.CallTool("end_undo_group", new { }).GetProperty("result").GetProperty("commandCount").GetInt32());
+
+        server.CallTool("undo", new { });
+        Assert.Equal("1", Value(ids[0]));
+        Assert.Equal("Number", Node(ids[0]).Name);
+        Assert.Contains("No undo group is open", server.CallTool("end_undo_group", new { }).ToString());
+
+        // While another client (here one with its own id) holds the group, this client can neither open one nor end it.
+        var undo = AppDomain.CurrentDomain.GetAssemblies().Single(a => a.GetName().Name == "MCPServer")
+            .GetType("Dynamo.MCP.Tools.UndoRedoToolInternal")!;
+        string Internal(string method, params object[] args)
+            => undo.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, args)!.ToString()!;
+        Assert.Contains("\"success\":true", Internal("BeginUndoGroupInternal", "other", "client-b", null));
+        try
+        {
+            Assert.Contains("another MCP client has one open", server.CallTool("begin_undo_group", new { }).ToString());
+            Assert.Contains("opened by another MCP client", server.CallTool("end_undo_group", new { }).ToString());
+        }
+        finally
+        {
+            Assert.Contains("\"success\":true", Internal("EndUndoGroupInternal", "client-b", null));
+        }
+    }
+}
