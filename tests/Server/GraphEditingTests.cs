@@ -85,6 +85,12 @@ public class GraphEditingTests
         Assert.True(server.CallTool("disconnect_nodes", new { sourceNodeId = ids[1], targetNodeId = ids[2] }).GetProperty("success").GetBoolean());
         Assert.Equal(1, server.CallTool("get_node_connections", new { nodeId = ids[2] }).GetProperty("result").GetArrayLength());
         Assert.False(server.CallTool("disconnect_nodes", new { sourceNodeId = ids[1], targetNodeId = ids[2] }).GetProperty("success").GetBoolean());
+
+        // A wire to a Python node's third input first adds the inputs it lacks.
+        var python = Create(server, ("PythonNode", null))[0];
+        server.CallTool("connect_nodes", new { connectors = new[] { new { sourceNodeId = ids[0], sourcePortIndex = 0, targetNodeId = python, targetPortIndex = 2 } } });
+        Assert.Equal(["IN[0]", "IN[1]", "IN[2]"], Node(python).InPorts.Select(p => p.Name));
+        Assert.Single(Node(python).InPorts[2].Connectors);
     }
 
     [Fact]
