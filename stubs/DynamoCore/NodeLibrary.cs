@@ -37,7 +37,7 @@ namespace Dynamo.Search
             Add("Boolean", "Core.Input", "Selects true or false.", () => new CoreNodeModels.Input.BoolSelector());
             Add("Number Slider", "Core.Input", "A slider that gives a number between its minimum and maximum.",
                 () => new CoreNodeModels.Input.DoubleSlider());
-            Add("Day Of Week", "Core.Input", "Selects a day of the week.", () => new CoreNodeModels.DayOfWeekDropDown());
+            Add("Day Of Week", "Core.Input", "Selects a day of the week.", () => new CoreNodeModels.DayOfWeek());
             Add("Code Block", "Core.Input", "Runs DesignScript code written in the node.", () => new CodeBlockNodeModel());
             Add("Watch", "Core.View", "Shows the value that reaches its input.", () => new CoreNodeModels.Watch());
             Add("Python Script", "Core.Scripting", "Runs a Python script on its inputs.", () => new PythonNodeModels.PythonNode());
@@ -107,21 +107,6 @@ namespace Dynamo.Graph.Nodes.ZeroTouch
             foreach (var parameter in descriptor.Parameters)
                 AddPort(PortType.Input, parameter);
             AddPort(PortType.Output, descriptor.ReturnName);
-        }
-    }
-}
-
-namespace CoreNodeModels
-{
-    /// <summary>A dropdown of the days of the week.</summary>
-    public class DayOfWeekDropDown : DSDropDownBase
-    {
-        public DayOfWeekDropDown() : base("day") { }
-
-        protected override void PopulateItemsCore(string currentSelection)
-        {
-            foreach (var day in Enum.GetValues<DayOfWeek>())
-                Items.Add(new DynamoDropDownItem(day.ToString(), day));
         }
     }
 }
