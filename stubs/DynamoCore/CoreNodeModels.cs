@@ -2,9 +2,7 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Net;
-using Dynamo.Engine;
 using Dynamo.Graph.Nodes;
-using Dynamo.Graph.Nodes.ZeroTouch;
 
 namespace CoreNodeModels
 {
