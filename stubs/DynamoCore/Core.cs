@@ -128,8 +128,8 @@ namespace Dynamo.Properties
 
 namespace Dynamo.Engine
 {
-    /// <summary>The engine of a home workspace. The stand-in runs no graph yet; it keeps the profiling switch.</summary>
-    public class EngineController
+    /// <summary>The engine of a home workspace (its evaluation is in Engine.cs); it keeps the profiling switch.</summary>
+    public partial class EngineController
     {
         public bool IsProfilingEnabled { get; private set; }
         public ExecutionTimeData ExecutionTimeData { get; } = new();
@@ -157,8 +157,8 @@ namespace Dynamo.Engine
 
 namespace Dynamo.Scheduler
 {
-    /// <summary>The host's task queue. The stand-in queues nothing, so it is never busy.</summary>
-    public class DynamoScheduler
+    /// <summary>The host's task queue: graph runs, one at a time (see Engine.cs).</summary>
+    public partial class DynamoScheduler
     {
         public bool HasPendingTasks { get; internal set; }
         public bool HasTaskInProgress { get; internal set; }

@@ -74,7 +74,7 @@ namespace Dynamo.Graph.Nodes
         public bool DisplayLabels { get; set; }
         public bool IsFrozen { get; set; }
         public virtual bool IsInputNode => InPorts.Count == 0;
-        public bool IsModified { get; private set; }
+        public bool IsModified { get; internal set; }
         public bool IsSetAsInput { get; set; }
         public bool IsSetAsOutput { get; set; }
         public bool IsVisible { get; set; } = true;

@@ -1,5 +1,10 @@
 // Stand-in for the host program's graph player (DynamoPlayer, DynamoPlayer.Schemas), written from this project's calls.
+using System.Collections;
+using System.Globalization;
+using CoreNodeModels.Input;
+using Dynamo.Engine;
 using Dynamo.Graph.Nodes;
+using Dynamo.Graph.Workspaces;
 using Dynamo.Models;
 using Dynamo.ViewModels;
 using DynamoPlayer.Schemas;
@@ -54,18 +59,103 @@ namespace DynamoPlayer
         internal DynamoPlayerLogger<DynamoControllerImplementation> Logger { get; } = logger;
     }
 
-    /// <summary>The player's requests: describe a graph, run a graph.</summary>
+    /// <summary>The player's requests: describe a graph, run a graph. Each opens its target into the home workspace.</summary>
     public class DynamoController(DynamoControllerImplementation implementation)
     {
         internal DynamoControllerImplementation Implementation { get; } = implementation;
 
-        /// <summary>Placeholder: describing a graph is not written yet.</summary>
         public Task<GraphInfo> GetGraphInfo(GraphInfoRequest request)
-            => Task.FromException<GraphInfo>(new NotSupportedException("Graph info is not supported by this stand-in yet."));
+            => Implementation.Host.RunAction(() => Describe(Load(request.Target), request.Data, null));
 
-        /// <summary>Placeholder: running a graph is not written yet.</summary>
         public Task<GraphResult> PostGraphRun(RunGraph request)
-            => Task.FromException<GraphResult>(new NotSupportedException("Graph runs are not supported by this stand-in yet."));
+            => Implementation.Host.RunAction(() =>
+            {
+                var workspace = Load(request.Target);
+                if (!request.IgnoreInputs)
+                    foreach (var input in request.Inputs ?? new())
+                        SetInput(workspace, input);
+                if (workspace.RunSettings.ForceBlockRun)
+                    throw new InvalidOperationException("The graph is blocked from running.");
+                var run = workspace.Run();
+                if (run.Error != null) throw run.Error;
+                return new GraphResult { Info = Describe(workspace, request.ResultData, run) };
+            });
+
+        private HomeWorkspaceModel Load(GraphTarget target)
+        {
+            var model = Implementation.Host.DynamoModel;
+            switch (target)
+            {
+                case PathGraphTarget file:
+                    var path = System.IO.Path.GetFullPath(file.Path);
+                    if (!File.Exists(path)) throw new FileNotFoundException($"Graph file not found: {file.Path}");
+                    if (file.ForceReopen || model.CurrentWorkspace.FileName != path)
+                        model.ExecuteCommand(new DynamoModel.OpenFileCommand(path, true));
+                    break;
+                case JsonGraphTarget json:
+                    model.OpenFileFromJson(json.Contents, true);
+                    break;
+            }
+            return model.CurrentWorkspace as HomeWorkspaceModel
+                ?? throw new InvalidOperationException("The player runs home workspaces (.dyn) only.");
+        }
+
+        private static void SetInput(HomeWorkspaceModel workspace, NodeValue input)
+        {
+            var node = workspace.Nodes.FirstOrDefault(n => n.GUID == input.NodeId)
+                ?? throw new ArgumentException($"Input node {input.NodeId} is not in the graph.");
+            switch (node)
+            {
+                case DoubleInput number:
+                    double.Parse(input.Value, CultureInfo.InvariantCulture);
+                    number.Value = input.Value;
+                    break;
+                case BasicInput<string> text: text.Value = input.Value; break;
+                case BasicInput<bool> flag: flag.Value = bool.Parse(input.Value); break;
+                case BasicInput<double> slider: slider.Value = double.Parse(input.Value, CultureInfo.InvariantCulture); break;
+                default: throw new ArgumentException($"Node {input.NodeId} is not an input node.");
+            }
+            node.MarkNodeAsModified();
+        }
+
+        private static GraphInfo Describe(HomeWorkspaceModel workspace, GraphInfoOptions options, EvaluationCompletedEventArgs run)
+        {
+            var nodes = workspace.Nodes.ToList();
+            var issues = nodes.Where(n => n.State is ElementState.Warning or ElementState.PersistentWarning or ElementState.Error)
+                .Select(n => new GraphIssue
+                {
+                    NodeId = n.GUID,
+                    NodeName = n.Name,
+                    Severity = n.State == ElementState.Error ? "Error" : "Warning",
+                    Message = string.Join(" | ", n.NodeInfos.Select(i => i.Message)),
+                }).ToList();
+            return new GraphInfo
+            {
+                Name = options?.Metadata == true ? workspace.Name : null,
+                Status = options?.Status != true ? null
+                    : run?.WasCancelled == true ? "Cancelled"
+                    : issues.Any(i => i.Severity == "Error") ? "Error"
+                    : issues.Count > 0 ? "Warning" : "Ok",
+                Issues = options?.Issues == true ? issues : null,
+                Inputs = options?.Inputs == true
+                    ? nodes.Where(n => n.IsSetAsInput).Select(n => new GraphInputInfo
+                    {
+                        Id = n.GUID,
+                        Name = n.Name,
+                        Value = n.GetType().GetProperty("Value")?.GetValue(n),
+                        ValueSchema = new ValueSchema { TypeId = n is DoubleInput or BasicInput<double> ? "number" : n is BasicInput<bool> ? "boolean" : "string" },
+                    }).ToList()
+                    : new(),
+                Outputs = options?.Outputs == true
+                    ? nodes.Where(n => n.IsSetAsOutput).Select(n => new GraphOutputInfo
+                    {
+                        Id = n.GUID,
+                        Name = n.Name,
+                        Value = WatchNodeHandler.ValueOf(n),
+                    }).ToList()
+                    : null,
+            };
+        }
     }
 
     /// <summary>Which graph a request is about.</summary>
@@ -118,12 +208,35 @@ namespace DynamoPlayer
     public class GraphInputInfo
     {
         public Guid Id { get; set; }
+        public string Name { get; set; }
+        public object Value { get; set; }
         public ValueSchema ValueSchema { get; set; }
     }
 
+    public class GraphOutputInfo
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public object Value { get; set; }
+    }
+
+    /// <summary>A node that ended its last run with a warning or an error.</summary>
+    public class GraphIssue
+    {
+        public Guid NodeId { get; set; }
+        public string NodeName { get; set; }
+        public string Severity { get; set; }
+        public string Message { get; set; }
+    }
+
+    /// <summary>What a graph takes and gives; parts not asked for stay null (Inputs empty).</summary>
     public class GraphInfo
     {
+        public string Name { get; set; }
+        public string Status { get; set; }
+        public List<GraphIssue> Issues { get; set; }
         public List<GraphInputInfo> Inputs { get; set; } = new();
+        public List<GraphOutputInfo> Outputs { get; set; }
     }
 
     public class GraphResult
@@ -139,12 +252,29 @@ namespace DynamoPlayer
         public bool ComputeFullSize { get; set; }
     }
 
-    /// <summary>Reads a node's computed value. The stand-in has no engine yet, so no node has one.</summary>
+    /// <summary>Reads a node's computed value: one port's value, or the list of its ports' values.</summary>
     public static class WatchNodeHandler
     {
-        public static (object Value, int Size) GetNodeValueObject(NodeModel node, WatchTraversalOptions options) => (null, 0);
+        internal static object ValueOf(NodeModel node)
+        {
+            var values = EngineController.GetValues(node);
+            return values == null ? null : values.Length == 1 ? values[0] : values.ToList();
+        }
 
-        public static object GetAdaptiveStructure(NodeModel node) => null;
+        /// <summary>A list is read one window at a time (StartIndex, MaxCount); the size is its length, 1 for a single value.</summary>
+        public static (object Value, int Size) GetNodeValueObject(NodeModel node, WatchTraversalOptions options)
+        {
+            var value = ValueOf(node);
+            if (EngineController.GetValues(node) == null) return (null, 0);
+            if (value is not IList list) return (options.StartIndex == 0 ? value : null, 1);
+            return (list.Cast<object>().Skip(options.StartIndex).Take(options.MaxCount).ToList(), list.Count);
+        }
+
+        /// <summary>The shape of the value: a single value as it is, a list as its count and its first items.</summary>
+        public static object GetAdaptiveStructure(NodeModel node)
+            => ValueOf(node) is IList list
+                ? new Dictionary<string, object> { ["count"] = list.Count, ["first"] = list.Cast<object>().Take(10).ToList() }
+                : ValueOf(node);
     }
 }
 

@@ -32,9 +32,9 @@ namespace Dynamo.ViewModels
             Model.CurrentWorkspace = new HomeWorkspaceModel(Model.EngineController);
         }
 
-        /// <summary>Placeholder: saving is not written yet.</summary>
+        /// <summary>Writes the current workspace with its view block, as File > Save As does.</summary>
         public void SaveAs(string path, SaveContext saveContext, bool isBackup = false)
-            => throw new NotSupportedException("Saving a workspace is not supported by this stand-in yet.");
+            => GraphFile.Write(Model.CurrentWorkspace, path, withView: true, rebind: !isBackup);
     }
 
     public class WorkspaceViewModel(WorkspaceModel model)

@@ -37,7 +37,7 @@ namespace Dynamo.Graph.Workspaces
         public bool CanUndo => UndoRecorder.CanUndo;
         public bool CanRedo => UndoRecorder.CanRedo;
 
-        /// <summary>Asks the engine to run the graph. Placeholder: the stand-in has no engine run yet.</summary>
+        /// <summary>Asks the engine to run the graph; only a home workspace runs (see HomeWorkspaceModel).</summary>
         public virtual void RequestRun() { }
 
         /// <summary>Holds back graph runs until disposed; then requests one run if asked to.</summary>
@@ -52,9 +52,9 @@ namespace Dynamo.Graph.Workspaces
 
         public void RecordModelsForModification(IEnumerable<ModelBase> models) { }
 
-        /// <summary>Placeholder: JSON saving is not written yet.</summary>
+        /// <summary>Writes the graph file without its view block; a backup keeps the workspace's own file.</summary>
         public bool Save(string filePath, bool isBackup, EngineController engine)
-            => throw new NotSupportedException("Saving a workspace is not supported by this stand-in yet.");
+            => GraphFile.Write(this, filePath, withView: false, rebind: !isBackup);
 
         /// <summary>Placeholder: JSON saving is not written yet.</summary>
         public string ToJson(EngineController engine)
@@ -143,9 +143,13 @@ namespace Dynamo.Graph.Workspaces
     }
 
     /// <summary>The main graph of a session: it runs, and keeps extension data.</summary>
-    public class HomeWorkspaceModel : WorkspaceModel
+    public partial class HomeWorkspaceModel : WorkspaceModel
     {
-        public HomeWorkspaceModel(EngineController engineController) { EngineController = engineController; }
+        public HomeWorkspaceModel(EngineController engineController)
+        {
+            EngineController = engineController;
+            RunSettings.PropertyChanged += OnRunSettingsChanged;
+        }
 
         public EngineController EngineController { get; }
         public RunSettings RunSettings { get; } = new();
@@ -202,25 +206,29 @@ namespace Dynamo.Graph.Workspaces
         public string Name { get; } = name;
     }
 
-    /// <summary>Automatic layout: nodes in columns by their depth along the wires.</summary>
+    /// <summary>Automatic layout: nodes in columns by their depth along the wires, from the corner of the nodes laid out.
+    /// When nodes are selected, only they are laid out.</summary>
     internal static class LayoutExtensions
     {
         internal static List<NodeModel> DoGraphAutoLayout(WorkspaceModel workspace)
         {
-            var nodes = workspace.Nodes.ToList();
+            var selected = Selection.DynamoSelection.Instance.Selection.OfType<NodeModel>().Where(workspace.Nodes.Contains).ToList();
+            var nodes = selected.Count > 0 ? selected : workspace.Nodes.ToList();
+            if (nodes.Count == 0) return nodes;
+            double left = nodes.Min(n => n.X), top = nodes.Min(n => n.Y);
             var depth = new Dictionary<NodeModel, int>();
             int Depth(NodeModel node, int guard)
             {
                 if (depth.TryGetValue(node, out var d)) return d;
-                var upstream = node.InPorts.SelectMany(p => p.Connectors).Select(c => c.Start.Owner).ToList();
+                var upstream = node.InPorts.SelectMany(p => p.Connectors).Select(c => c.Start.Owner).Where(nodes.Contains).ToList();
                 d = guard > nodes.Count || upstream.Count == 0 ? 0 : upstream.Max(u => Depth(u, guard + 1)) + 1;
                 return depth[node] = d;
             }
 
-            double x = 0;
+            double x = left;
             foreach (var column in nodes.GroupBy(n => Depth(n, 0)).OrderBy(g => g.Key))
             {
-                double y = 0;
+                double y = top;
                 foreach (var node in column)
                 {
                     node.X = x;
