@@ -1,5 +1,4 @@
 // Stand-in for the host program's graph engine and scheduler: evaluates the stand-in's node kinds in dependency order (no language behind it).
-using System.Collections;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
