@@ -7,6 +7,7 @@ using Dynamo.Engine;
 using Dynamo.Graph.Annotations;
 using Dynamo.Graph.Connectors;
 using Dynamo.Graph.Nodes;
+using Dynamo.Graph.Nodes.CustomNodes;
 using Dynamo.Graph.Nodes.ZeroTouch;
 using Dynamo.Graph.Notes;
 using Dynamo.Graph.Workspaces;
@@ -47,26 +48,29 @@ namespace Dynamo.Graph.Workspaces
                     ["Id"] = Id(c.GUID),
                 }).ToArray()),
             };
-            if (!withView) return root;
-
-            var home = workspace as HomeWorkspaceModel;
-            var annotations = workspace.Annotations.Select(g => (JsonNode)new JsonObject
+            root["Notes"] = new JsonArray(workspace.Notes.Select(n => (JsonNode)new JsonObject
+            {
+                ["Id"] = Id(n.GUID),
+                ["Text"] = n.Text,
+                ["PinnedNode"] = n.PinnedNode == null ? null : Id(n.PinnedNode.GUID),
+            }).ToArray());
+            root["Annotations"] = new JsonArray(workspace.Annotations.Select(g => (JsonNode)new JsonObject
             {
                 ["Id"] = Id(g.GUID),
                 ["Title"] = g.AnnotationText,
                 ["DescriptionText"] = g.AnnotationDescriptionText,
                 ["Nodes"] = new JsonArray(g.Nodes.Select(m => (JsonNode)Id(m.GUID)).ToArray()),
-                ["Left"] = g.X,
-                ["Top"] = g.Y,
                 ["Background"] = g.Background,
-            }).Concat(workspace.Notes.Select(n => (JsonNode)new JsonObject
+            }).ToArray());
+            if (!withView) return root;
+
+            var home = workspace as HomeWorkspaceModel;
+            var annotations = workspace.Annotations.Select(g => (ModelBase)g).Concat(workspace.Notes).Select(m => (JsonNode)new JsonObject
             {
-                ["Id"] = Id(n.GUID),
-                ["Title"] = n.Text,
-                ["Nodes"] = new JsonArray(),
-                ["Left"] = n.X,
-                ["Top"] = n.Y,
-            }));
+                ["Id"] = Id(m.GUID),
+                ["Left"] = m.X,
+                ["Top"] = m.Y,
+            });
             root["View"] = new JsonObject
             {
                 ["Dynamo"] = new JsonObject
@@ -199,8 +203,11 @@ namespace Dynamo.Graph.Workspaces
             foreach (var item in root["Nodes"]?.AsArray() ?? new JsonArray())
             {
                 var typeName = ((string)item["ConcreteType"] ?? string.Empty).Split(',')[0].Trim();
-                var node = typeName == typeof(DSFunction).FullName
-                    ? new DSFunction(new FunctionDescriptor((string)item["FunctionSignature"] ?? string.Empty))
+                var signature = (string)item["FunctionSignature"] ?? string.Empty;
+                var node = typeName == typeof(Function).FullName && Guid.TryParse(signature, out var functionId)
+                    ? model.CustomNodeManager.CreateCustomNodeInstance(functionId, null, false, null, null)
+                    : typeName == typeof(DSFunction).FullName
+                    ? model.CreateNodeFromNameOrType(Guid.Empty, signature) ?? new DSFunction(new FunctionDescriptor(signature))
                     : model.CreateNodeFromNameOrType(Guid.Empty, typeName);
                 if (node == null)
                 {
@@ -208,6 +215,7 @@ namespace Dynamo.Graph.Workspaces
                     continue;
                 }
                 node.GUID = Map(item["Id"]);
+                if (node is DSFunctionBase && signature.Length > 0) node.CreationName = signature;
                 ReadValue(node, item);
                 ReadPorts(node, PortType.Input, item["Inputs"]?.AsArray(), ports, Map);
                 ReadPorts(node, PortType.Output, item["Outputs"]?.AsArray(), ports, Map);
@@ -237,26 +245,35 @@ namespace Dynamo.Graph.Workspaces
                 node.IsSetAsOutput = nodeView["IsSetAsOutput"]?.GetValue<bool>() ?? false;
             }
 
-            // Notes are the annotations that hold nothing; groups come after, so they can hold notes and earlier groups.
-            var annotations = view?["Annotations"]?.AsArray() ?? new JsonArray();
-            foreach (var entry in annotations.Where(a => a["Nodes"]?.AsArray().Count is null or 0))
+            // Notes and groups take their place from the view's boxes; a group can hold nodes, notes and earlier groups.
+            var boxes = (view?["Annotations"]?.AsArray() ?? new JsonArray()).ToDictionary(b => Map(b["Id"]));
+            void Place(ModelBase item)
             {
-                var note = new NoteModel(entry["Left"]?.GetValue<double>() ?? 0, entry["Top"]?.GetValue<double>() ?? 0,
-                    (string)entry["Title"] ?? string.Empty, Map(entry["Id"]));
+                if (!boxes.TryGetValue(item.GUID, out var box)) return;
+                item.X = box["Left"]?.GetValue<double>() ?? 0;
+                item.Y = box["Top"]?.GetValue<double>() ?? 0;
+            }
+            foreach (var entry in root["Notes"]?.AsArray() ?? new JsonArray())
+            {
+                var pinned = entry["PinnedNode"] == null ? Guid.Empty : Map(entry["PinnedNode"]);
+                var note = new NoteModel(0, 0, (string)entry["Text"] ?? string.Empty, Map(entry["Id"]))
+                {
+                    PinnedNode = added.OfType<NodeModel>().FirstOrDefault(n => n.GUID == pinned),
+                };
+                Place(note);
                 workspace.notes.Add(note);
                 added.Add(note);
             }
-            foreach (var entry in annotations.Where(a => a["Nodes"]?.AsArray().Count > 0))
+            foreach (var entry in root["Annotations"]?.AsArray() ?? new JsonArray())
             {
-                var members = entry["Nodes"].AsArray().Select(Map).ToHashSet();
+                var members = (entry["Nodes"]?.AsArray() ?? new JsonArray()).Select(Map).ToHashSet();
                 var group = new AnnotationModel(added.Where(m => members.Contains(m.GUID)), Map(entry["Id"]))
                 {
                     AnnotationText = (string)entry["Title"] ?? string.Empty,
                     AnnotationDescriptionText = (string)entry["DescriptionText"] ?? string.Empty,
                     Background = (string)entry["Background"] ?? "#FFC1D676",
-                    X = entry["Left"]?.GetValue<double>() ?? 0,
-                    Y = entry["Top"]?.GetValue<double>() ?? 0,
                 };
+                Place(group);
                 workspace.annotations.Add(group);
                 added.Add(group);
             }

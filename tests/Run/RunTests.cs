@@ -32,10 +32,11 @@ public class RunTests
            "Inputs":[{"Id":"{{G(41)}}","Name":"x"},{"Id":"{{G(42)}}","Name":"y"}],"Outputs":[{"Id":"{{G(43)}}","Name":"var"}]}{{extraNode}}],
          "Connectors":[{"Start":"{{G(11)}}","End":"{{G(31)}}","Id":"{{G(51)}}"},{"Start":"{{G(21)}}","End":"{{G(32)}}","Id":"{{G(52)}}"},
            {"Start":"{{G(33)}}","End":"{{G(41)}}","Id":"{{G(53)}}"}],
+         "Notes":[{"Id":"{{G(61)}}","Text":"a note"}],"Annotations":[{"Id":"{{G(62)}}","Title":"inputs","Nodes":["{{G(1)}}","{{G(2)}}"]}],
          "View":{"Dynamo":{"RunType":"{{runType}}","RunPeriod":"1000"},"NodeViews":[
            {"Id":"{{G(1)}}","Name":"A","X":0,"Y":0,"IsSetAsInput":true},{"Id":"{{G(2)}}","Name":"B","X":0,"Y":150},
            {"Id":"{{G(3)}}","Name":"Sum","X":250,"Y":50,"IsSetAsOutput":true},{"Id":"{{G(4)}}","Name":"Minus","X":500,"Y":50}],
-          "Annotations":[{"Id":"{{G(61)}}","Title":"a note","Nodes":[],"Left":10,"Top":-80}]} }
+          "Annotations":[{"Id":"{{G(61)}}","Left":10,"Top":-80}]} }
         """;
 
     static readonly string Dir = Path.Combine(Path.GetTempPath(), "RunTests");
@@ -208,7 +209,8 @@ public class RunTests
         Assert.Equal(Enumerable.Range(1, 4).Select(G), ws.Nodes.Select(n => n.GUID.ToString()));
         Assert.Equal(3, ws.Connectors.Count());
         Assert.Equal((250.0, 50.0, "Sum"), ws.Nodes.Where(n => n.GUID == Guid.Parse(G(3))).Select(n => (n.X, n.Y, n.Name)).Single());
-        Assert.Equal("a note", Assert.Single(ws.Notes).Text);
+        Assert.Equal(("a note", -80.0), ws.Notes.Select(n => (n.Text, n.Y)).Single());
+        Assert.Equal(("inputs", 2), ws.Annotations.Select(g => (g.AnnotationText, g.Nodes.Count())).Single());
         Assert.Equal(5, server.CallTool("run_graph_from_path", new { graphPath = path })
             .GetProperty("result").GetProperty("Info").GetProperty("Outputs")[0].GetProperty("Value").GetDouble());
 
