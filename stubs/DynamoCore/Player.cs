@@ -288,11 +288,21 @@ namespace DynamoPlayer.Schemas
         public ValueSchemaContext Context { get; set; }
     }
 
-    /// <summary>The registry of geometry value schemas. Placeholder: it holds no schema yet.</summary>
+    /// <summary>The registry of value schemas: the stand-in's engine computes only the core primitives, so it holds those.</summary>
     public static class GeometryTypeSchemas
     {
-        private static readonly Dictionary<string, Dictionary<string, object>> schemas = new();
-        private static readonly Dictionary<string, string> typeIdsByDotNetType = new();
+        private static readonly Dictionary<string, Dictionary<string, object>> schemas = new()
+        {
+            ["dynamo.number"] = new() { ["type"] = "number" },
+            ["dynamo.string"] = new() { ["type"] = "string" },
+            ["dynamo.boolean"] = new() { ["type"] = "boolean" },
+        };
+        private static readonly Dictionary<string, string> typeIdsByDotNetType = new()
+        {
+            ["System.Double"] = "dynamo.number",
+            ["System.String"] = "dynamo.string",
+            ["System.Boolean"] = "dynamo.boolean",
+        };
 
         public static Dictionary<string, object> GetJsonSchemaForTypeId(string typeId)
             => typeId != null && schemas.TryGetValue(typeId, out var schema) ? schema : null;

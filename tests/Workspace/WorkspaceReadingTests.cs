@@ -170,7 +170,7 @@ public class WorkspaceReadingTests(ServerFixture server)
         Assert.Contains("x + y", Read("dynamo://node-help/DSCore.Math.Add"));
         Assert.Contains("dynamo://designscript-guidance/lists", Read("dynamo://designscript-guidance"));
         Assert.StartsWith("# Lists", Read("dynamo://designscript-guidance/lists"));
-        Assert.True(JsonDocument.Parse(Read("schemas://dynamo-types")).RootElement.TryGetProperty("types", out _));
+        Assert.Equal("number", JsonDocument.Parse(Read("schemas://dynamo-types")).RootElement.GetProperty("types").GetProperty("dynamo.number").GetProperty("type").GetString());
         foreach (var uri in new[] { "dynamo://samples/Basics/NoSuchSample", "dynamo://samples/../x", "dynamo://node-help/No.Such.Node", "dynamo://designscript-guidance/no-such-topic" })
             Assert.Equal("Resource not found", Error(uri));
     }
