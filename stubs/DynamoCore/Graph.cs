@@ -74,7 +74,7 @@ namespace Dynamo.Graph.Nodes
         public bool DisplayLabels { get; set; }
         public bool IsFrozen { get; set; }
         public virtual bool IsInputNode => InPorts.Count == 0;
-        public bool IsModified { get; private set; }
+        public bool IsModified { get; internal set; }
         public bool IsSetAsInput { get; set; }
         public bool IsSetAsOutput { get; set; }
         public bool IsVisible { get; set; } = true;
@@ -125,6 +125,8 @@ namespace Dynamo.Graph.Nodes
         public object DefaultValue { get; set; }
         public bool UsingDefaultValue { get; set; }
         public bool UseLevels { get; set; }
+        /// <summary>The list level the input works at, when it uses levels.</summary>
+        public int Level { get; set; } = 1;
 
         public string GetInputPortType() => PortType == PortType.Input ? valueType : null;
         public string GetOutPortType() => PortType == PortType.Output ? valueType : null;
@@ -136,7 +138,11 @@ namespace Dynamo.Graph.Nodes
     }
 
     /// <summary>A node whose inputs the user adds and removes.</summary>
-    public abstract class VariableInputNode : NodeModel { }
+    public abstract class VariableInputNode : NodeModel
+    {
+        /// <summary>The name of the input added at this index.</summary>
+        protected internal virtual string GetInputName(int index) => "item" + index;
+    }
 }
 
 namespace Dynamo.Graph.Nodes.CustomNodes
@@ -149,6 +155,10 @@ namespace Dynamo.Graph.Nodes.CustomNodes
             Definition = definition;
             Name = name;
             CreationName = definition?.FunctionId.ToString();
+            foreach (var input in definition?.InputNames ?? [])
+                AddPort(PortType.Input, input);
+            foreach (var output in definition?.OutputNames ?? [])
+                AddPort(PortType.Output, output);
         }
 
         public CustomNodeDefinition Definition { get; }
