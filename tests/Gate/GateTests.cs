@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Reflection;
-using System.Runtime.Loader;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -49,8 +48,7 @@ public class GateTests(ServerFixture server)
     /// <summary>Points the server's own JWKS fetch (in its load context) at <paramref name="get"/> while <paramref name="body"/> runs.</summary>
     private static async Task WithJwksFetch(Func<Uri, string> get, Func<Task> body)
     {
-        var validator = AssemblyLoadContext.All.SelectMany(c => c.Assemblies)
-            .Single(a => a.GetName().Name == "MCPServer").GetType("Dynamo.MCP.Server.JwksTokenValidator")!;
+        var validator = ServerFixture.ServerAssembly.GetType("Dynamo.MCP.Server.JwksTokenValidator")!;
         var seam = validator.GetProperty("HttpGet", BindingFlags.NonPublic | BindingFlags.Static)!;
         var clear = validator.GetMethod("ClearCache", BindingFlags.NonPublic | BindingFlags.Static)!;
         var original = seam.GetValue(null);

@@ -214,8 +214,7 @@ public class GraphEditingTests
         Assert.Contains("No undo group is open", server.CallTool("end_undo_group", new { }).ToString());
 
         // While another client (here one with its own id) holds the group, this client can neither open one nor end it.
-        var undo = AppDomain.CurrentDomain.GetAssemblies().Single(a => a.GetName().Name == "MCPServer")
-            .GetType("Dynamo.MCP.Tools.UndoRedoToolInternal")!;
+        var undo = ServerFixture.ServerAssembly.GetType("Dynamo.MCP.Tools.UndoRedoToolInternal")!;
         string Internal(string method, params object[] args)
             => undo.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, args)!.ToString()!;
         Assert.Contains("\"success\":true", Internal("BeginUndoGroupInternal", "other", "client-b", null));

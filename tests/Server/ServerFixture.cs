@@ -1,6 +1,7 @@
 using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using Dynamo.Logging;
@@ -44,6 +45,10 @@ public sealed class ServerFixture : IDisposable
         writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
         Request("tools/list"); // as a client does first: the server resolves tool calls from that list
     }
+
+    /// <summary>The server assembly the extension's loader loaded (the player tests load another copy of it).</summary>
+    public static Assembly ServerAssembly
+        => (Assembly)typeof(McpServerLoader).GetField("mcpServerAssembly", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
 
     public int Port { get; }
     public DynamoModel Model { get; }

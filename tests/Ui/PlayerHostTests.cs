@@ -38,11 +38,11 @@ public class PlayerHostTests(PlayerFixture player)
     [Fact]
     public void NodeHelpDocWritesTheMarkdownAndRefusesABadFolder()
     {
-        var args = new { nodeName = "DSCore.Math.Add", description = "Adds two numbers.", includeScreenshot = "none", includeExampleGraph = false };
+        var args = new { nodeName = "CoreNodeModels.Input.DoubleInput", description = "Gives a number.", includeScreenshot = "none", includeExampleGraph = false };
         var written = player.CallTool("export_node_help_doc", args);
         Assert.True(written.GetProperty("success").GetBoolean(), written.ToString());
         var doc = Assert.Single(Directory.GetFiles(player.Root, "*.md", SearchOption.AllDirectories));
-        Assert.Contains("Adds two numbers.", File.ReadAllText(doc));
+        Assert.Contains("Gives a number.", File.ReadAllText(doc));
 
         var refused = player.CallTool("export_node_help_doc", new { args.nodeName, args.description, outputDir = "docs", args.includeScreenshot });
         Assert.Equal("outputDir 'docs' is not usable: it is not a valid absolute path. Pass an absolute folder path (Desktop/Documents aliases, %VAR% and ~ are accepted), or omit outputDir to use the default location.",

@@ -4,16 +4,9 @@ namespace Tests.Ui;
 
 /// <summary>The UI-bound tools where the host started the server with its view model, and no WPF runs.</summary>
 [Collection("server")]
-public class UiToolTests
+public class UiToolTests(ServerFixture server)
 {
     private const string NoView = "Image capture needs the Dynamo UI; this session has no Dynamo view (headless/CLI).";
-    private readonly ServerFixture server;
-
-    public UiToolTests(ServerFixture server)
-    {
-        this.server = server;
-        server.Request("tools/list");
-    }
 
     private string Message(string tool, object args) => server.CallTool(tool, args).GetProperty("message").GetString();
 
