@@ -51,7 +51,6 @@ namespace Dynamo.Graph.Workspaces
                 home.RunSettings.RunType = forceManualExecutionMode ? RunType.Manual
                     : Enum.TryParse((string)settings?["RunType"], true, out RunType saved) ? saved : RunType.Automatic;
             }
-            (model.CurrentWorkspace as HomeWorkspaceModel)?.StopPeriodicRuns();
             DynamoSelection.Instance.ClearSelection();
             workspace.FileName = filePath ?? string.Empty;
             // A graph opened from text has no file yet, so it counts as unsaved.
