@@ -1,5 +1,3 @@
-using System.IO.Pipes;
-using System.Text;
 using System.Text.Json;
 using Dynamo.Graph.Workspaces;
 using Tests.Server;
@@ -165,7 +163,8 @@ public class RunTests
         first.NodeExecutionBegin += _ => { entered.Set(); release.Wait(5000); };
         var run = Task.Run(() => server.CallTool("run_workspace"));
         Assert.True(entered.Wait(5000));
-        var cancel = CallOnSecondPipe("cancel_run");
+        JsonElement cancel;
+        using (var second = new PipeClient()) cancel = second.CallTool("cancel_run");
         release.Set();
         Assert.True(cancel.GetProperty("cancelled").GetBoolean(), cancel.ToString());
 
@@ -178,16 +177,6 @@ public class RunTests
 
         Assert.False(server.CallTool("run_workspace").GetProperty("potentiallyStale").GetBoolean());
         Assert.False(Output(3).GetProperty("potentiallyStale").GetBoolean());
-    }
-
-    JsonElement CallOnSecondPipe(string tool)
-    {
-        using var pipe = new NamedPipeClientStream(".", "autodesk-dynamo-mcp-server", PipeDirection.InOut);
-        pipe.Connect(5000);
-        var writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
-        writer.WriteLine(JsonSerializer.Serialize(new { jsonrpc = "2.0", id = 1, method = "tools/call", @params = new { name = tool, arguments = new { } } }));
-        var reply = JsonDocument.Parse(new StreamReader(pipe).ReadLine()!).RootElement;
-        return JsonDocument.Parse(reply.GetProperty("result").GetProperty("content")[0].GetProperty("text").GetString()!).RootElement.Clone();
     }
 
     [Fact]

@@ -21,18 +21,11 @@ public class ServerCollection : ICollectionFixture<ServerFixture> { }
 public sealed class ServerFixture : IDisposable
 {
     private readonly McpViewExtension extension = new();
-    private readonly NamedPipeClientStream pipe = new(".", "autodesk-dynamo-mcp-server", PipeDirection.InOut);
-    private readonly StreamReader reader;
-    private readonly StreamWriter writer;
-    private int nextId;
+    private readonly PipeClient client;
 
     public ServerFixture()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Environment.SetEnvironmentVariable("DYNAMO_MCP_PORT", Port.ToString());
+        Port = PipeClient.PinFreePort();
 
         Model = new DynamoModel();
         Model.Logger.MessageLogged += m => HostLog.Add(m.Message);
@@ -40,10 +33,7 @@ public sealed class ServerFixture : IDisposable
         extension.Startup(new ViewStartupParams(new Version(4, 0, 0)));
         extension.Loaded(new ViewLoadedParams(new DynamoViewModel(Model)));
 
-        pipe.Connect(5000);
-        reader = new StreamReader(pipe, Encoding.UTF8);
-        writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
-        Request("tools/list"); // as a client does first: the server resolves tool calls from that list
+        client = new PipeClient();
     }
 
     /// <summary>The server assembly the extension's loader loaded (the player tests load another copy of it).</summary>
@@ -54,6 +44,45 @@ public sealed class ServerFixture : IDisposable
     public DynamoModel Model { get; }
     public List<ILogMessage> ExtensionLog { get; } = new();
     public List<string> HostLog { get; } = new();
+
+    public JsonElement SendLine(string line) => client.SendLine(line);
+    public JsonElement Request(string method, object @params = null) => client.Request(method, @params);
+    public JsonElement CallTool(string name, object arguments = null) => client.CallTool(name, arguments);
+    public JsonElement Initialize() => client.Initialize();
+
+    public void Dispose()
+    {
+        client.Dispose();
+        extension.Shutdown();
+    }
+}
+
+/// <summary>A client of the server's request pipe; it lists the tools first, as a client does (the server resolves tool calls from that list).</summary>
+public sealed class PipeClient : IDisposable
+{
+    private readonly NamedPipeClientStream pipe = new(".", "autodesk-dynamo-mcp-server", PipeDirection.InOut);
+    private readonly StreamReader reader;
+    private readonly StreamWriter writer;
+    private int nextId;
+
+    public PipeClient()
+    {
+        pipe.Connect(5000);
+        reader = new StreamReader(pipe, Encoding.UTF8);
+        writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
+        Request("tools/list");
+    }
+
+    /// <summary>Picks a free loopback port and pins the server's HTTP listener to it (DYNAMO_MCP_PORT).</summary>
+    public static int PinFreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Environment.SetEnvironmentVariable("DYNAMO_MCP_PORT", port.ToString());
+        return port;
+    }
 
     /// <summary>Sends one line over the request pipe and returns the line that answers it.</summary>
     public JsonElement SendLine(string line)
@@ -68,6 +97,9 @@ public sealed class ServerFixture : IDisposable
     public JsonElement Request(string method, object @params = null)
         => SendLine(JsonSerializer.Serialize(new { jsonrpc = "2.0", id = Interlocked.Increment(ref nextId), method, @params }));
 
+    public JsonElement Initialize()
+        => Request("initialize", new { protocolVersion = "2025-06-18", capabilities = new { }, clientInfo = new { name = "test", version = "1" } });
+
     /// <summary>Calls a tool and returns its text result parsed as JSON (or as a string when it is not JSON).</summary>
     public JsonElement CallTool(string name, object arguments = null)
     {
@@ -77,9 +109,5 @@ public sealed class ServerFixture : IDisposable
         catch (JsonException) { return JsonSerializer.SerializeToElement(text); }
     }
 
-    public void Dispose()
-    {
-        pipe.Dispose();
-        extension.Shutdown();
-    }
+    public void Dispose() => pipe.Dispose();
 }

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 
@@ -14,7 +13,7 @@ public class ServerProtocolTests(ServerFixture server)
         Assert.Contains(server.ExtensionLog, m => m.Message.Contains("Initialized Successfully"));
         Assert.Contains(server.HostLog, l => l.Contains($"started on http://localhost:{server.Port}"));
 
-        var init = server.Request("initialize", new { protocolVersion = "2025-06-18", capabilities = new { }, clientInfo = new { name = "test", version = "1" } });
+        var init = server.Initialize();
         Assert.False(string.IsNullOrEmpty(init.GetProperty("result").GetProperty("serverInfo").GetProperty("name").GetString()));
         Assert.True(init.GetProperty("result").TryGetProperty("instructions", out _));
 

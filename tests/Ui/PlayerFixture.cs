@@ -1,12 +1,9 @@
-using System.IO.Pipes;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
 using System.Text.Json;
 using Dynamo.MCP;
 using Dynamo.Models;
 using DynamoPlayer;
+using Tests.Server;
 
 namespace Tests.Ui;
 
@@ -24,17 +21,11 @@ public sealed class PlayerFixture : IDisposable
     private readonly Type serverHost;
     private readonly PlayerHostDynamo player;
     private readonly DynamoController controller;
-    private NamedPipeClientStream pipe;
-    private StreamReader reader;
-    private StreamWriter writer;
-    private int nextId;
+    private PipeClient client;
 
     public PlayerFixture()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        Environment.SetEnvironmentVariable("DYNAMO_MCP_PORT", ((IPEndPoint)probe.LocalEndpoint).Port.ToString());
-        probe.Stop();
+        PipeClient.PinFreePort();
 
         DynamoModel.HostAnalyticsInfo = new HostAnalyticsInfo { HostName = HostName };
         Model = new DynamoModel(Root);
@@ -56,32 +47,18 @@ public sealed class PlayerFixture : IDisposable
     {
         var result = ((bool, string))serverHost.GetMethod("Initialize", BindingFlags.Public | BindingFlags.Static,
             [typeof(PlayerHostDynamo), typeof(DynamoController), typeof(Version)])!.Invoke(null, [player, controller, new Version(4, 0, 0)])!;
-        pipe = new NamedPipeClientStream(".", "autodesk-dynamo-mcp-server", PipeDirection.InOut);
-        pipe.Connect(5000);
-        reader = new StreamReader(pipe, Encoding.UTF8);
-        writer = new StreamWriter(pipe, new UTF8Encoding(false)) { AutoFlush = true };
-        Request("tools/list");
+        client = new PipeClient();
         return result;
     }
 
     public string Shutdown()
     {
-        pipe.Dispose();
+        client.Dispose();
         return (string)serverHost.GetMethod("Shutdown")!.Invoke(null, null)!;
     }
 
-    public JsonElement Request(string method, object @params = null)
-    {
-        writer.WriteLine(JsonSerializer.Serialize(new { jsonrpc = "2.0", id = ++nextId, method, @params }));
-        return JsonDocument.Parse(reader.ReadLine()!).RootElement.Clone();
-    }
-
-    /// <summary>Calls a tool and returns its text result parsed as JSON.</summary>
-    public JsonElement CallTool(string name, object arguments = null)
-    {
-        var reply = Request("tools/call", new { name, arguments = arguments ?? new { } });
-        return JsonDocument.Parse(reply.GetProperty("result").GetProperty("content")[0].GetProperty("text").GetString()!).RootElement.Clone();
-    }
+    public JsonElement CallTool(string name, object arguments = null) => client.CallTool(name, arguments);
+    public JsonElement Initialize() => client.Initialize();
 
     public void Dispose()
     {

@@ -10,8 +10,7 @@ public class PlayerHostTests(PlayerFixture player)
     public void PlayerEntryStartsTheServerAndShutdownStopsIt()
     {
         Assert.True(player.StartResult.Success, player.StartResult.Message);
-        var info = player.Request("initialize", new { protocolVersion = "2025-06-18", capabilities = new { }, clientInfo = new { name = "t", version = "1" } })
-            .GetProperty("result").GetProperty("serverInfo");
+        var info = player.Initialize().GetProperty("result").GetProperty("serverInfo");
         Assert.Equal("autodesk-dynamo-mcp-server", info.GetProperty("name").GetString());
         Assert.Contains(PlayerFixture.HostName, info.GetProperty("initialContext").GetString());
 
