@@ -6,17 +6,8 @@ namespace Tests.Run;
 
 /// <summary>Running graphs and graph files through the server: run modes, cancel, output values, open/insert/save, player, layout, profile.</summary>
 [Collection("server")]
-public class RunTests
+public class RunTests(ServerFixture server)
 {
-    private readonly ServerFixture server;
-
-    public RunTests(ServerFixture server)
-    {
-        this.server = server;
-        // A client lists the tools before it calls them; the server finds a tool only after that.
-        server.Request("tools/list");
-    }
-
     static string G(int n) => $"00000000-0000-0000-0000-{n:x12}";
 
     /// <summary>2 + 3 (an input and an output), and a subtraction missing its second input.</summary>
@@ -159,7 +150,7 @@ public class RunTests
         // Hold the run inside the first node while a second client cancels it.
         using var entered = new ManualResetEventSlim();
         using var release = new ManualResetEventSlim();
-        var first = server.Model.CurrentWorkspace.Nodes.First(n => n.GUID == Guid.Parse(G(1)));
+        var first = server.Node(G(1));
         first.NodeExecutionBegin += _ => { entered.Set(); release.Wait(5000); };
         var run = Task.Run(() => server.CallTool("run_workspace"));
         Assert.True(entered.Wait(5000));
@@ -197,7 +188,8 @@ public class RunTests
         var ws = server.Model.CurrentWorkspace;
         Assert.Equal(Enumerable.Range(1, 4).Select(G), ws.Nodes.Select(n => n.GUID.ToString()));
         Assert.Equal(3, ws.Connectors.Count());
-        Assert.Equal((250.0, 50.0, "Sum"), ws.Nodes.Where(n => n.GUID == Guid.Parse(G(3))).Select(n => (n.X, n.Y, n.Name)).Single());
+        var sum = server.Node(G(3));
+        Assert.Equal((250.0, 50.0, "Sum"), (sum.X, sum.Y, sum.Name));
         Assert.Equal(("a note", -80.0), ws.Notes.Select(n => (n.Text, n.Y)).Single());
         Assert.Equal(("inputs", 2), ws.Annotations.Select(g => (g.AnnotationText, g.Nodes.Count())).Single());
         Assert.Equal(5, server.CallTool("run_graph_from_path", new { graphPath = path })
@@ -278,7 +270,7 @@ public class RunTests
         Assert.True(all.GetProperty("result").GetProperty("nodesMoved").GetInt32() >= 3);
 
         // A scoped layout leaves the other nodes where they are.
-        var sum = server.Model.CurrentWorkspace.Nodes.First(n => n.GUID == Guid.Parse(G(3)));
+        var sum = server.Node(G(3));
         var (x, y) = (sum.X, sum.Y);
         var scoped = server.CallTool("auto_layout_workspace", new { resetPositions = true, nodeIds = new[] { G(1), G(2) } });
         Assert.Equal(0, scoped.GetProperty("result").GetProperty("overlapCount").GetInt32());

@@ -5,37 +5,12 @@ namespace Tests.Server;
 
 /// <summary>Graph editing tools over the request pipe: nodes, values, properties, wires, undo.</summary>
 [Collection("server")]
-public class GraphEditingTests
+public class GraphEditingTests(ServerFixture server)
 {
-    private readonly ServerFixture server;
-
-    public GraphEditingTests(ServerFixture server)
-    {
-        this.server = server;
-        server.Request("tools/list"); // a client lists the tools before it calls them
-    }
-
-    /// <summary>Creates nodes (creation name, initial value) and returns their ids; every item must succeed.</summary>
-    internal static List<string> Create(ServerFixture server, params (string Name, string Value)[] nodes)
-    {
-        var reply = server.CallTool("create_nodes", new
-        {
-            allowPythonNodes = true,
-            nodes = nodes.Select((n, i) => new { creationName = n.Name, x = 400.0 * i, y = 0.0, initialValue = n.Value }),
-        });
-        Assert.True(reply.GetProperty("success").GetBoolean(), reply.ToString());
-        return Ids(reply);
-    }
-
-    internal static List<string> Ids(JsonElement reply)
-        => reply.GetProperty("result").EnumerateArray().Select(n => n.GetProperty("nodeIdentifier").GetProperty("nodeId").GetString()).ToList();
-
     private string Value(string id)
         => server.CallTool("get_node_value", new { nodeIds = new[] { id } }).GetProperty("result")[0].GetProperty("currentValue").GetString();
 
     private static string Errors(JsonElement reply) => reply.GetProperty("errors").ToString();
-
-    private Dynamo.Graph.Nodes.NodeModel Node(string id) => server.Model.CurrentWorkspace.Nodes.Single(n => n.GUID == Guid.Parse(id));
 
     [Fact]
     public void CreateNodesMakesEachKnownItemAndReportsTheOthers()
@@ -60,13 +35,13 @@ public class GraphEditingTests
         Assert.Equal("b", created[2].GetProperty("inputPorts")[0].GetProperty("portName").GetString());
         Assert.Contains("Python nodes require explicit user intent", Errors(reply));
         Assert.Contains("Node name 'NoSuchNode' not found at specification 6", Errors(reply));
-        Assert.All(Ids(reply), id => Assert.NotNull(Node(id)));
+        Assert.All(ServerFixture.NodeIds(reply), id => Assert.NotNull(server.Node(id)));
     }
 
     [Fact]
     public void WiresAreMadeListedRefusedAndRemoved()
     {
-        var ids = Create(server, ("DoubleInput", "1"), ("DoubleInput", "2"), ("DSCore.Math.Add", null));
+        var ids = server.CreateNodes(("DoubleInput", "1"), ("DoubleInput", "2"), ("DSCore.Math.Add", null));
         var reply = server.CallTool("connect_nodes", new
         {
             connectors = new object[]
@@ -87,16 +62,16 @@ public class GraphEditingTests
         Assert.False(server.CallTool("disconnect_nodes", new { sourceNodeId = ids[1], targetNodeId = ids[2] }).GetProperty("success").GetBoolean());
 
         // A wire to a Python node's third input first adds the inputs it lacks.
-        var python = Create(server, ("PythonNode", null))[0];
+        var python = server.CreateNodes(("PythonNode", null))[0];
         server.CallTool("connect_nodes", new { connectors = new[] { new { sourceNodeId = ids[0], sourcePortIndex = 0, targetNodeId = python, targetPortIndex = 2 } } });
-        Assert.Equal(["IN[0]", "IN[1]", "IN[2]"], Node(python).InPorts.Select(p => p.Name));
-        Assert.Single(Node(python).InPorts[2].Connectors);
+        Assert.Equal(["IN[0]", "IN[1]", "IN[2]"], server.Node(python).InPorts.Select(p => p.Name));
+        Assert.Single(server.Node(python).InPorts[2].Connectors);
     }
 
     [Fact]
     public void ValuesAreSetReadBackAndRefused()
     {
-        var ids = Create(server, ("DoubleInput", null), ("DoubleSlider", null), ("DayOfWeek", null),
+        var ids = server.CreateNodes(("DoubleInput", null), ("DoubleSlider", null), ("DayOfWeek", null),
             ("CodeBlockNodeModel", "x = 1;"), ("PythonNode", null));
         var reply = server.CallTool("set_node_value", new
         {
@@ -122,14 +97,14 @@ public class GraphEditingTests
         Assert.EndsWith("OUT = IN[0]", Value(ids[4]));
         // The slider widened its range to the value, and the code block's ports follow its code.
         Assert.Contains("\"max\":\"150\"", server.CallTool("get_node_value", new { nodeIds = new[] { ids[1] } }).ToString());
-        Assert.Equal(["a"], Node(ids[3]).InPorts.Select(p => p.Name));
-        Assert.Equal(["y"], Node(ids[3]).OutPorts.Select(p => p.Name));
+        Assert.Equal(["a"], server.Node(ids[3]).InPorts.Select(p => p.Name));
+        Assert.Equal(["y"], server.Node(ids[3]).OutPorts.Select(p => p.Name));
     }
 
     [Fact]
     public void PropertiesLacingAndListLevelAreSetAndRead()
     {
-        var ids = Create(server, ("DSCore.Math.Add", null));
+        var ids = server.CreateNodes(("DSCore.Math.Add", null));
         server.CallTool("set_node_property", new { nodes = new object[] { new { nodeId = ids[0], isFrozen = true, isVisible = false } } });
         var props = server.CallTool("get_node_property", new { nodeIds = ids }).GetProperty("result")[0].GetProperty("currentNodeProperty");
         Assert.True(props.GetProperty("isFrozen").GetBoolean());
@@ -140,8 +115,8 @@ public class GraphEditingTests
         Assert.False(server.CallTool("set_node_lacing", new { nodeId = ids[0], lacingMode = "Sideways" }).GetProperty("success").GetBoolean());
 
         Assert.True(server.CallTool("set_node_port_list_at_level", new { nodeId = ids[0], portIndex = 1, level = 2 }).GetProperty("success").GetBoolean());
-        Assert.True(Node(ids[0]).InPorts[1].UseLevels);
-        Assert.Equal(2, Node(ids[0]).InPorts[1].Level);
+        Assert.True(server.Node(ids[0]).InPorts[1].UseLevels);
+        Assert.Equal(2, server.Node(ids[0]).InPorts[1].Level);
         Assert.Equal("Node Port index outside range",
             server.CallTool("set_node_port_list_at_level", new { nodeId = ids[0], portIndex = 5, level = 2 }).GetProperty("message").GetString());
     }
@@ -149,7 +124,7 @@ public class GraphEditingTests
     [Fact]
     public void MoveRenameSelectAndDeleteShowInWorkspaceInfo()
     {
-        var ids = Create(server, ("DoubleInput", "1"), ("DoubleInput", "2"));
+        var ids = server.CreateNodes(("DoubleInput", "1"), ("DoubleInput", "2"));
         server.CallTool("move_nodes", new { nodes = new object[] { new { nodeId = ids[0], x = 123.0, y = 45.0 } } });
         server.CallTool("rename_node", new { nodeId = ids[0], newName = "Width" });
         server.CallTool("select_nodes", new { nodeIds = ids });
@@ -161,13 +136,13 @@ public class GraphEditingTests
         Assert.Equal("Width", moved.GetProperty("nodeIdentifier").GetProperty("nodeName").GetString());
         Assert.Equal(123, moved.GetProperty("position").GetProperty("x").GetDouble());
         Assert.DoesNotContain(nodes, n => n.GetProperty("nodeIdentifier").GetProperty("nodeId").GetString() == ids[1]);
-        Assert.True(Node(ids[0]).IsSelected);
+        Assert.True(server.Node(ids[0]).IsSelected);
     }
 
     [Fact]
     public void PythonEngineIsSwitchedAndScriptReverted()
     {
-        var ids = Create(server, ("PythonNode", "OUT = 1"));
+        var ids = server.CreateNodes(("PythonNode", "OUT = 1"));
         var reply = server.CallTool("set_python_engine", new { nodeIds = ids, engineName = "PythonNet3" });
         Assert.Equal("PythonNet3", reply.GetProperty("result").GetProperty("nodes")[0].GetProperty("currentEngineName").GetString());
         Assert.Contains("Unknown Python engine 'Nope'", server.CallTool("set_python_engine", new { nodeIds = ids, engineName = "Nope" }).ToString());
@@ -181,7 +156,7 @@ public class GraphEditingTests
     [Fact]
     public void UndoRevertsTheLastEditAndRedoRepeatsIt()
     {
-        var ids = Create(server, ("DoubleInput", "1"), ("DSCore.Math.Add", null));
+        var ids = server.CreateNodes(("DoubleInput", "1"), ("DSCore.Math.Add", null));
         server.CallTool("connect_nodes", new { connectors = new[] { new { sourceNodeId = ids[0], sourcePortIndex = 0, targetNodeId = ids[1], targetPortIndex = 0 } } });
         server.CallTool("set_node_value", new { updateData = new[] { new { nodeId = ids[0], value = "5" } } });
 
@@ -193,14 +168,14 @@ public class GraphEditingTests
         // Undoing a deletion brings the node back with its wire.
         server.CallTool("delete_node", new { nodes = new[] { ids[0] } });
         server.CallTool("undo", new { });
-        Assert.Single(Node(ids[1]).InPorts[0].Connectors, c => c.Start.Owner == Node(ids[0]));
+        Assert.Single(server.Node(ids[1]).InPorts[0].Connectors, c => c.Start.Owner == server.Node(ids[0]));
         Assert.Contains("steps must be 50 or fewer", server.CallTool("undo", new { steps = 51 }).ToString());
     }
 
     [Fact]
     public void EditsInAnUndoGroupUndoAsOneStepAndTheGroupHasOneOwner()
     {
-        var ids = Create(server, ("DoubleInput", "1"));
+        var ids = server.CreateNodes(("DoubleInput", "1"));
         var group = server.CallTool("begin_undo_group", new { label = "two edits" });
         Assert.True(group.GetProperty("result").GetProperty("groupingSupported").GetBoolean());
         server.CallTool("set_node_value", new { updateData = new[] { new { nodeId = ids[0], value = "2" } } });
@@ -210,7 +185,7 @@ public class GraphEditingTests
 
         server.CallTool("undo", new { });
         Assert.Equal("1", Value(ids[0]));
-        Assert.Equal("Number", Node(ids[0]).Name);
+        Assert.Equal("Number", server.Node(ids[0]).Name);
         Assert.Contains("No undo group is open", server.CallTool("end_undo_group", new { }).ToString());
 
         // While another client (here one with its own id) holds the group, this client can neither open one nor end it.

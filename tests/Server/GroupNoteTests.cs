@@ -5,18 +5,9 @@ namespace Tests.Server;
 
 /// <summary>Group and note tools over the request pipe.</summary>
 [Collection("server")]
-public class GroupNoteTests
+public class GroupNoteTests(ServerFixture server)
 {
-    private readonly ServerFixture server;
-
-    public GroupNoteTests(ServerFixture server)
-    {
-        this.server = server;
-        server.Request("tools/list");
-    }
-
-    private List<string> Create(int count)
-        => GraphEditingTests.Create(server, Enumerable.Repeat(("DoubleInput", (string)null), count).ToArray());
+    private List<string> Create(int count) => server.CreateNodes(Enumerable.Repeat(("DoubleInput", (string)null), count).ToArray());
 
     private string Group(string title, params string[] nodeIds)
     {
@@ -99,7 +90,7 @@ public class GroupNoteTests
             server.CallTool("ungroup_by_title", new { groupTitles = new[] { "second group", "nope" } }).GetProperty("message").GetString());
         Assert.Null(Annotation(byId));
         Assert.Null(Annotation(byTitle));
-        Assert.NotNull(server.Model.CurrentWorkspace.Nodes.Single(n => n.GUID == Guid.Parse(ids[0])));
+        Assert.NotNull(server.Node(ids[0]));
 
         Assert.Equal("No groups were found to ungroup", server.CallTool("ungroup_by_guid", new { groupIds = new[] { byId } }).GetProperty("message").GetString());
         Assert.Contains("Groups not found: nope", server.CallTool("ungroup_by_title", new { groupTitles = new[] { "nope" } }).GetProperty("message").GetString());

@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
+using Dynamo.Graph.Nodes;
 using Dynamo.Logging;
 using Dynamo.MCP;
 using Dynamo.Models;
@@ -49,6 +50,23 @@ public sealed class ServerFixture : IDisposable
     public JsonElement Request(string method, object @params = null) => client.Request(method, @params);
     public JsonElement CallTool(string name, object arguments = null) => client.CallTool(name, arguments);
     public JsonElement Initialize() => client.Initialize();
+
+    /// <summary>Creates nodes with create_nodes (creation name, initial value) and returns their ids; every item must succeed.</summary>
+    public List<string> CreateNodes(params (string Name, string Value)[] nodes)
+    {
+        var reply = CallTool("create_nodes", new
+        {
+            allowPythonNodes = true,
+            nodes = nodes.Select((n, i) => new { creationName = n.Name, x = 400.0 * i, y = 0.0, initialValue = n.Value }),
+        });
+        Assert.True(reply.GetProperty("success").GetBoolean(), reply.ToString());
+        return NodeIds(reply);
+    }
+
+    public static List<string> NodeIds(JsonElement reply)
+        => reply.GetProperty("result").EnumerateArray().Select(n => n.GetProperty("nodeIdentifier").GetProperty("nodeId").GetString()).ToList();
+
+    public NodeModel Node(string id) => Model.CurrentWorkspace.Nodes.Single(n => n.GUID == Guid.Parse(id));
 
     public void Dispose()
     {
