@@ -28,11 +28,11 @@ public class RunTests(ServerFixture server)
           "Annotations":[{"Id":"{{G(61)}}","Left":10,"Top":-80}]} }
         """;
 
-    static readonly string Dir = Path.Combine(Path.GetTempPath(), "RunTests");
+    // A folder of this run's own: other checkouts may run these tests at the same time.
+    static readonly string Dir = Directory.CreateTempSubdirectory("run-tests-").FullName;
 
     string WriteGraph(string json, string name = "add.dyn")
     {
-        Directory.CreateDirectory(Dir);
         var path = Path.Combine(Dir, name);
         File.WriteAllText(path, json);
         return path;
@@ -79,7 +79,6 @@ public class RunTests(ServerFixture server)
         Assert.Equal(5, again.GetProperty("result").GetProperty("Info").GetProperty("Outputs")[0].GetProperty("Value").GetDouble());
     }
 
-    // Needs set_node_value (the recordable commands' executor), which another branch adds.
     [Fact]
     public void OutputFollowsAnInputChangeInAutomaticButWaitsForARunInManual()
     {
@@ -140,7 +139,7 @@ public class RunTests(ServerFixture server)
     }
 
     [Fact]
-    public void CancelRunStopsARunInProgressAndMarksValuesStaleUntilACleanRun()
+    public async Task CancelRunStopsARunInProgressAndMarksValuesStaleUntilACleanRun()
     {
         Open(AddGraph());
         var idle = server.CallTool("cancel_run");
@@ -151,15 +150,19 @@ public class RunTests(ServerFixture server)
         using var entered = new ManualResetEventSlim();
         using var release = new ManualResetEventSlim();
         var first = server.Node(G(1));
-        first.NodeExecutionBegin += _ => { entered.Set(); release.Wait(5000); };
-        var run = Task.Run(() => server.CallTool("run_workspace"));
-        Assert.True(entered.Wait(5000));
-        JsonElement cancel;
-        using (var second = new PipeClient()) cancel = second.CallTool("cancel_run");
-        release.Set();
+        Action<Dynamo.Graph.Nodes.NodeModel> hold = _ => { entered.Set(); release.Wait(5000); };
+        first.NodeExecutionBegin += hold;
+        JsonElement cancel, cancelled;
+        try
+        {
+            var run = Task.Run(() => server.CallTool("run_workspace"));
+            Assert.True(entered.Wait(5000));
+            using (var second = new PipeClient()) cancel = second.CallTool("cancel_run");
+            release.Set();
+            cancelled = await run;
+        }
+        finally { first.NodeExecutionBegin -= hold; }
         Assert.True(cancel.GetProperty("cancelled").GetBoolean(), cancel.ToString());
-
-        var cancelled = run.Result;
         Assert.False(cancelled.GetProperty("success").GetBoolean());
         Assert.True(cancelled.GetProperty("potentiallyStale").GetBoolean());
         Assert.Equal("Manual", ((HomeWorkspaceModel)server.Model.CurrentWorkspace).RunSettings.RunType.ToString());
@@ -208,8 +211,12 @@ public class RunTests(ServerFixture server)
     {
         Open(AddGraph());
         server.Model.CurrentWorkspace.HasUnsavedChanges = true;
-        Assert.False(server.CallTool("new_workspace").GetProperty("success").GetBoolean());
-        Assert.NotEmpty(server.Model.CurrentWorkspace.Nodes);
+        try
+        {
+            Assert.False(server.CallTool("new_workspace").GetProperty("success").GetBoolean());
+            Assert.NotEmpty(server.Model.CurrentWorkspace.Nodes);
+        }
+        finally { server.Model.CurrentWorkspace.HasUnsavedChanges = false; }
     }
 
     [Fact]
