@@ -177,11 +177,13 @@ public class GraphEditingTests(ServerFixture server)
     {
         var ids = server.CreateNodes(("DoubleInput", "1"));
         var group = server.CallTool("begin_undo_group", new { label = "two edits" });
-        Assert.True(group.GetProperty("result").GetProperty("groupingSupported").GetBoolean());
         server.CallTool("set_node_value", new { updateData = new[] { new { nodeId = ids[0], value = "2" } } });
         server.CallTool("rename_node", new { nodeId = ids[0], newName = "Depth" });
-        Assert.Contains("Call end_undo_group first", server.CallTool("undo", new { }).ToString());
-        Assert.Equal(2, server.CallTool("end_undo_group", new { }).GetProperty("result").GetProperty("commandCount").GetInt32());
+        var undoInGroup = server.CallTool("undo", new { });
+        var ended = server.CallTool("end_undo_group", new { }); // closed before any assert, so a failure leaves no group open
+        Assert.True(group.GetProperty("result").GetProperty("groupingSupported").GetBoolean());
+        Assert.Contains("Call end_undo_group first", undoInGroup.ToString());
+        Assert.Equal(2, ended.GetProperty("result").GetProperty("commandCount").GetInt32());
 
         server.CallTool("undo", new { });
         Assert.Equal("1", Value(ids[0]));

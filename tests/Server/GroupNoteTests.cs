@@ -35,12 +35,12 @@ public class GroupNoteTests(ServerFixture server)
 
         server.CallTool("begin_undo_group", new { label = "batch" });
         var batch = server.CallTool("create_groups", new { groups = new object[] { new { nodeIds = new[] { ids[1] }, title = "again" }, new { nodeIds = new[] { ids[2] }, title = "other" } } });
+        server.CallTool("end_undo_group", new { }); // closed before any assert, so a failure leaves no group open for other tests
         var failed = batch.GetProperty("result").GetProperty("failed")[0];
         Assert.Contains("already part of an existing group", failed.GetProperty("reason").GetString());
         Assert.Equal(group, failed.GetProperty("existingGroupIds")[0].GetString());
         Assert.Equal("other", batch.GetProperty("result").GetProperty("groups")[0].GetProperty("groupName").GetString());
 
-        server.CallTool("end_undo_group", new { });
         server.CallTool("undo", new { });
         Assert.Null(Annotation(batch.GetProperty("result").GetProperty("groups")[0].GetProperty("id").GetString()));
         Assert.NotNull(Annotation(group));

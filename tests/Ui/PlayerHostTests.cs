@@ -14,10 +14,14 @@ public class PlayerHostTests(PlayerFixture player)
         Assert.Equal("autodesk-dynamo-mcp-server", info.GetProperty("name").GetString());
         Assert.Contains(PlayerFixture.HostName, info.GetProperty("initialContext").GetString());
 
-        Assert.Contains("stopped", player.Shutdown());
+        var stopped = player.Shutdown();
+        Exception refused;
         using (var pipe = new NamedPipeClientStream(".", "autodesk-dynamo-mcp-server", PipeDirection.InOut))
-            Assert.ThrowsAny<Exception>(() => pipe.Connect(300));
-        Assert.True(player.Start().Success);
+            refused = Record.Exception(() => pipe.Connect(300));
+        var restarted = player.Start(); // started again before any assert, for the collection's other tests
+        Assert.Contains("stopped", stopped);
+        Assert.NotNull(refused);
+        Assert.True(restarted.Success);
     }
 
     [Fact]
