@@ -18,8 +18,6 @@ namespace Dynamo.Graph.Workspaces
 {
     internal static class GraphFile
     {
-        private static string Id(Guid id) => id.ToString("N");
-
         /// <summary>Writes the graph (with or without its View block); rebinding makes the file the workspace's own.</summary>
         internal static bool Write(WorkspaceModel workspace, string path, bool withView, bool rebind)
         {
