@@ -51,9 +51,3 @@ namespace Dynamo.Extensions
             => model.ExecuteCommand(command);
     }
 }
-
-namespace Dynamo.Events
-{
-    /// <summary>Marks the host's event namespace, which extensions import.</summary>
-    internal static class EventsNamespace { }
-}

@@ -63,9 +63,3 @@ namespace Dynamo.Logging
         }
     }
 }
-
-namespace Dynamo.Utilities
-{
-    /// <summary>Marks the host's utilities namespace, which extensions import.</summary>
-    internal static class UtilitiesNamespace { }
-}
