@@ -3,6 +3,8 @@ namespace Dynamo.Logging
 {
     public enum LogLevel { Console, File, Warning, Error }
 
+    public enum WarningLevel { Mild }
+
     public interface ILogMessage
     {
         string Message { get; }
@@ -24,13 +26,11 @@ namespace Dynamo.Logging
 
         public static LogMessage Info(string message) => new LogMessage(message, LogLevel.Console);
         public static LogMessage Error(string message) => new LogMessage(message, LogLevel.Error);
+        public static LogMessage Warning(string message, WarningLevel level) => new LogMessage(message, LogLevel.Warning);
 
         public override string ToString() => $"{Level}: {Message}";
     }
-}
 
-namespace Dynamo.Logging
-{
     public enum Actions { Start, End, Create, Delete, Add, Changed, Click, Custom, Executed, Export, MCP, Play, Run, Search, VisualizationOnOff }
 
     /// <summary>The host's usage analytics. The stand-in sends nothing anywhere.</summary>

@@ -1,7 +1,6 @@
 // Stand-in for the host program's members that the Assistant extension calls and that take no WPF type
-// (view-extension base, IDSDK status, start page flag, warnings), written from its calls.
+// (view-extension base, IDSDK status, start page flag), written from its calls.
 using System.ComponentModel;
-using Dynamo.Logging;
 
 namespace Dynamo.Wpf.Extensions
 {
@@ -42,24 +41,6 @@ namespace Dynamo.ViewModels
                 showStartPage = value;
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ShowStartPage)));
             }
-        }
-    }
-}
-
-namespace Dynamo.Logging
-{
-    public enum WarningLevel { Mild }
-
-    public static class LogMessageWarnings
-    {
-        extension(LogMessage)
-        {
-            public static ILogMessage Warning(string message, WarningLevel level) => new WarningMessage(message);
-        }
-
-        private sealed record WarningMessage(string Message) : ILogMessage
-        {
-            public LogLevel Level => LogLevel.Warning;
         }
     }
 }
