@@ -107,7 +107,7 @@ namespace Dynamo.Core
                 if (undoStack.TryPeek(out var last))
                     last.After ??= groupStart;
             }
-            return new Group(this);
+            return new Scope(EndActionGroup);
         }
 
         /// <summary>Records the workspace before a change made outside any group, as a step of its own.</summary>
@@ -157,14 +157,15 @@ namespace Dynamo.Core
             public WorkspaceState Before { get; } = before;
             public WorkspaceState After { get; set; }
         }
+    }
 
-        private sealed class Group(UndoRedoRecorder recorder) : IDisposable
+    /// <summary>Runs an action once, when first disposed.</summary>
+    internal sealed class Scope(Action onDispose) : IDisposable
+    {
+        public void Dispose()
         {
-            public void Dispose()
-            {
-                recorder?.EndActionGroup();
-                recorder = null;
-            }
+            onDispose?.Invoke();
+            onDispose = null;
         }
     }
 

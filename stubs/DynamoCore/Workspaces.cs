@@ -110,15 +110,6 @@ namespace Dynamo.Graph.Workspaces
                 turns.Add(turn = new AITurnSummary { TurnId = turnId, TurnNumber = turns.Count + 1 });
             return turn;
         }
-
-        private sealed class Scope(Action onDispose) : IDisposable
-        {
-            public void Dispose()
-            {
-                onDispose?.Invoke();
-                onDispose = null;
-            }
-        }
     }
 
     public class AITurnSummary
