@@ -102,11 +102,7 @@ namespace Dynamo.Core
         public IDisposable BeginActionGroup()
         {
             if (depth++ == 0)
-            {
-                groupStart = new WorkspaceState(workspace);
-                if (undoStack.TryPeek(out var last))
-                    last.After ??= groupStart;
-            }
+                groupStart = Snapshot();
             return new Scope(EndActionGroup);
         }
 
@@ -114,9 +110,16 @@ namespace Dynamo.Core
         internal void RecordModification()
         {
             if (depth > 0) return;
+            Push(new Step(Snapshot()));
+        }
+
+        /// <summary>The workspace's state now; it also ends the last step when that was left open.</summary>
+        private WorkspaceState Snapshot()
+        {
+            var now = new WorkspaceState(workspace);
             if (undoStack.TryPeek(out var last))
-                last.After ??= new WorkspaceState(workspace);
-            Push(new Step(new WorkspaceState(workspace)));
+                last.After ??= now;
+            return now;
         }
 
         /// <summary>Drops the last recorded step.</summary>
