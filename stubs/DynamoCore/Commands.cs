@@ -27,8 +27,7 @@ namespace Dynamo.Models
             using (workspace.UndoRecorder.BeginActionGroup())
             {
                 change(workspace);
-                foreach (var group in workspace.annotations)
-                    FitToMembers(group);
+                FitGroups(workspace);
             }
             workspace.HasUnsavedChanges = true;
         }
@@ -44,15 +43,18 @@ namespace Dynamo.Models
             connector.End.Connectors.Remove(connector);
         }
 
-        /// <summary>Places a group's box around its members (title band above them).</summary>
-        private static void FitToMembers(AnnotationModel group)
+        /// <summary>Places each group's box around its members (title band above them).</summary>
+        private static void FitGroups(WorkspaceModel workspace)
         {
-            var members = group.Nodes.ToList();
-            if (members.Count == 0) return;
-            group.X = members.Min(m => m.X) - 10;
-            group.Y = members.Min(m => m.Y) - 60;
-            group.Width = members.Max(m => m.X + m.Width) + 10 - group.X;
-            group.Height = members.Max(m => m.Y + m.Height) + 10 - group.Y;
+            foreach (var group in workspace.annotations)
+            {
+                var members = group.Nodes.ToList();
+                if (members.Count == 0) continue;
+                group.X = members.Min(m => m.X) - 10;
+                group.Y = members.Min(m => m.Y) - 60;
+                group.Width = members.Max(m => m.X + m.Width) + 10 - group.X;
+                group.Height = members.Max(m => m.Y + m.Height) + 10 - group.Y;
+            }
         }
 
         /// <summary>Adds models to a group, with the notes pinned to added nodes; a model leaves any other group.</summary>
@@ -225,8 +227,7 @@ namespace Dynamo.Models
                 var recorder = model.CurrentWorkspace.UndoRecorder;
                 if (CmdOperation == Operation.Undo) recorder.Undo();
                 else recorder.Redo();
-                foreach (var group in model.CurrentWorkspace.annotations)
-                    FitToMembers(group);
+                FitGroups(model.CurrentWorkspace);
             }
         }
 
