@@ -328,8 +328,7 @@ namespace Dynamo.Graph.Workspaces
         /// <summary>Switching to Automatic runs at once; Periodic runs on a timer of RunPeriod milliseconds.</summary>
         private void OnRunSettingsChanged(object sender, PropertyChangedEventArgs e)
         {
-            periodicTimer?.Dispose();
-            periodicTimer = null;
+            StopPeriodicRuns();
             if (RunSettings.RunType == RunType.Periodic)
                 periodicTimer = new Timer(_ => Run(), null, RunSettings.RunPeriod, RunSettings.RunPeriod);
             else if (e.PropertyName == nameof(RunSettings.RunType) && RunSettings.RunType == RunType.Automatic)
