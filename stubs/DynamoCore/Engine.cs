@@ -282,14 +282,11 @@ namespace Dynamo.Graph.Workspaces
         private volatile bool cancelRequested;
         private Timer periodicTimer;
 
-        /// <summary>Raised after every run: succeeded, or cancelled.</summary>
-        public event EventHandler<EvaluationCompletedEventArgs> EvaluationCompleted;
-
         /// <summary>Runs the graph now unless runs are blocked; returns how the run ended.</summary>
         public EvaluationCompletedEventArgs Run()
         {
             EvaluationCompletedEventArgs result = null;
-            if (RunSettings.ForceBlockRun) return new EvaluationCompletedEventArgs(false);
+            if (RunSettings.ForceBlockRun) return new EvaluationCompletedEventArgs();
             EngineController.Scheduler.Execute(() =>
             {
                 cancelRequested = false;
@@ -297,11 +294,11 @@ namespace Dynamo.Graph.Workspaces
                 try
                 {
                     var finished = EngineController.Evaluate(Nodes, () => cancelRequested);
-                    result = new EvaluationCompletedEventArgs(finished, null, !finished);
+                    result = new EvaluationCompletedEventArgs(wasCancelled: !finished);
                 }
                 catch (Exception ex)
                 {
-                    result = new EvaluationCompletedEventArgs(false, ex);
+                    result = new EvaluationCompletedEventArgs(ex);
                 }
                 finally
                 {
@@ -309,7 +306,6 @@ namespace Dynamo.Graph.Workspaces
                     cancelRequested = false;
                 }
             });
-            EvaluationCompleted?.Invoke(this, result);
             return result;
         }
 
