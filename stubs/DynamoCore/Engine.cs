@@ -87,8 +87,7 @@ namespace Dynamo.Engine
             {
                 var port = node.InPorts[i];
                 var wire = port.Connectors.FirstOrDefault();
-                inputs[i] = wire != null ? GetValues(wire.Start.Owner)?.ElementAtOrDefault(wire.Start.Index)
-                    : port.UsingDefaultValue || port.DefaultValue != null ? port.DefaultValue : null;
+                inputs[i] = wire != null ? GetValues(wire.Start.Owner)?.ElementAtOrDefault(wire.Start.Index) : port.DefaultValue;
                 if (wire == null && !port.UsingDefaultValue && port.DefaultValue == null)
                     missing.Add(port.Name);
             }
