@@ -189,7 +189,7 @@ namespace Dynamo.Models
                 }
                 var start = model.connectionStart;
                 model.connectionStart = null;
-                if (ConnectionMode == Mode.Cancel || start == null || port == null || start.PortType == port.PortType)
+                if (start == null || port == null || start.PortType == port.PortType)
                     return;
                 var (output, input) = start.PortType == PortType.Output ? (start, port) : (port, start);
                 model.Edit(workspace =>

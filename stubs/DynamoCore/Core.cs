@@ -369,7 +369,7 @@ namespace Dynamo.Selection
 
 namespace Dynamo.Utilities
 {
-    public enum ModifierKeys { None, Alt, Control, Shift }
+    public enum ModifierKeys { None, Control }
 
     public struct Point2D(double x, double y)
     {

@@ -9,7 +9,7 @@ using Dynamo.Utilities;
 
 namespace Dynamo.Graph
 {
-    public enum SaveContext { None, Save, SaveAs, Copy, Undo, Preset }
+    public enum SaveContext { SaveAs }
 
     /// <summary>The base of everything placed on a workspace: an id, a position and a size.</summary>
     public abstract class ModelBase : ISelectable, IDisposable
@@ -30,7 +30,7 @@ namespace Dynamo.Graph
 
 namespace Dynamo.Graph.Nodes
 {
-    public enum ElementState { Dead, Active, Warning, PersistentWarning, Error, AstBuildBroken, Info }
+    public enum ElementState { Dead, Active, Warning, PersistentWarning, Error, AstBuildBroken }
 
     public enum LacingStrategy { Disabled, Auto, First, Shortest, Longest, CrossProduct }
 

@@ -31,7 +31,7 @@ namespace Dynamo.Logging
         public override string ToString() => $"{Level}: {Message}";
     }
 
-    public enum Actions { Start, End, Create, Delete, Add, Changed, Click, Custom, Executed, Export, MCP, Play, Run, Search, VisualizationOnOff }
+    public enum Actions { Start, Create, Changed, Click, Export, Play, Run, Search, VisualizationOnOff }
 
     /// <summary>The host's usage analytics. The stand-in sends nothing anywhere.</summary>
     public static class Analytics

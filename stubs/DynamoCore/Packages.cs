@@ -56,7 +56,7 @@ namespace Dynamo.PackageManager
 
     public class PackageLoadState
     {
-        public enum StateTypes { None, Loaded, Unloaded, Error }
+        public enum StateTypes { Loaded, Unloaded, Error }
 
         public StateTypes State { get; internal set; } = StateTypes.Loaded;
     }
