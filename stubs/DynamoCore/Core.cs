@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.ObjectModel;
 using System.Reflection;
 using Dynamo.Graph;
-using Dynamo.Graph.Nodes;
 using Dynamo.Graph.Nodes.CustomNodes;
 using Dynamo.Graph.Workspaces;
 
@@ -295,25 +294,6 @@ namespace Dynamo.Properties
 
 namespace Dynamo.Engine
 {
-    /// <summary>The engine of a home workspace (its evaluation is in Engine.cs); it keeps the profiling switch.</summary>
-    public partial class EngineController
-    {
-        public bool IsProfilingEnabled { get; private set; }
-        public ExecutionTimeData ExecutionTimeData { get; } = new();
-
-        public void EnableProfiling(bool enable, WorkspaceModel workspace, IEnumerable<NodeModel> nodes)
-        {
-            IsProfilingEnabled = enable;
-            if (!enable)
-                ExecutionTimeData.TotalExecutionTime = null;
-        }
-    }
-
-    public class ExecutionTimeData
-    {
-        public TimeSpan? TotalExecutionTime { get; internal set; }
-    }
-
     /// <summary>A library function a node calls.</summary>
     public class FunctionDescriptor(string qualifiedName, bool isOverloaded = false)
     {
@@ -321,16 +301,6 @@ namespace Dynamo.Engine
         public bool IsOverloaded { get; } = isOverloaded;
         internal IReadOnlyList<string> Parameters { get; init; } = [];
         internal string ReturnName { get; init; } = string.Empty;
-    }
-}
-
-namespace Dynamo.Scheduler
-{
-    /// <summary>The host's task queue: graph runs, one at a time (see Engine.cs).</summary>
-    public partial class DynamoScheduler
-    {
-        public bool HasPendingTasks { get; internal set; }
-        public bool HasTaskInProgress { get; internal set; }
     }
 }
 

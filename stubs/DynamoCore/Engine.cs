@@ -8,15 +8,20 @@ using CoreNodeModels.Input;
 using Dynamo.Engine;
 using Dynamo.Graph.Nodes;
 using Dynamo.Graph.Nodes.ZeroTouch;
+using Dynamo.Graph.Workspaces;
 using Dynamo.Models;
 using Dynamo.Scheduler;
 
 namespace Dynamo.Scheduler
 {
-    public partial class DynamoScheduler
+    /// <summary>The host's task queue: graph runs, one at a time.</summary>
+    public class DynamoScheduler
     {
         private readonly object runLock = new();
         private int waiting;
+
+        public bool HasPendingTasks { get; internal set; }
+        public bool HasTaskInProgress { get; internal set; }
 
         /// <summary>Runs one task at a time; the flags tell whether one is waiting or running.</summary>
         internal void Execute(Action task)
@@ -35,9 +40,19 @@ namespace Dynamo.Scheduler
 
 namespace Dynamo.Engine
 {
-    public partial class EngineController
+    /// <summary>The engine of a home workspace: it evaluates the graph and keeps the profiling switch.</summary>
+    public class EngineController
     {
         internal DynamoScheduler Scheduler { get; set; } = new();
+        public bool IsProfilingEnabled { get; private set; }
+        public ExecutionTimeData ExecutionTimeData { get; } = new();
+
+        public void EnableProfiling(bool enable, WorkspaceModel workspace, IEnumerable<NodeModel> nodes)
+        {
+            IsProfilingEnabled = enable;
+            if (!enable)
+                ExecutionTimeData.TotalExecutionTime = null;
+        }
 
         /// <summary>The values each node computed in its last evaluation, one per output port.</summary>
         private static readonly ConditionalWeakTable<NodeModel, object[]> values = new();
@@ -152,6 +167,11 @@ namespace Dynamo.Engine
                 throw new InvalidOperationException($"'{qualifiedName}' is not a function of the stand-in engine.");
             return CodeBlockEvaluator.Binary(op[0], args[0], args[1]);
         }
+    }
+
+    public class ExecutionTimeData
+    {
+        public TimeSpan? TotalExecutionTime { get; internal set; }
     }
 }
 
