@@ -1,5 +1,4 @@
-// Stand-in for the host program's view model and view-extension API, written from this project's calls (no window: HostWindow only carries its DataContext).
-using Dynamo.Extensions;
+// Stand-in for the host program's view model and view-extension API, written from this project's calls (no window; the view-loaded parameters are in ViewLoadedParams.cs).
 using Dynamo.Graph;
 using Dynamo.Graph.Workspaces;
 using Dynamo.Models;
