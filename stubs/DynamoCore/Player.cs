@@ -273,17 +273,20 @@ namespace DynamoPlayer
         /// <summary>A list is read one window at a time (StartIndex, MaxCount); the size is its length, 1 for a single value.</summary>
         public static (object Value, int Size) GetNodeValueObject(NodeModel node, WatchTraversalOptions options)
         {
-            var value = ValueOf(node);
             if (EngineController.GetValues(node) == null) return (null, 0);
+            var value = ValueOf(node);
             if (value is not IList list) return (options.StartIndex == 0 ? value : null, 1);
             return (list.Cast<object>().Skip(options.StartIndex).Take(options.MaxCount).ToList(), list.Count);
         }
 
         /// <summary>The shape of the value: a single value as it is, a list as its count and its first items.</summary>
         public static object GetAdaptiveStructure(NodeModel node)
-            => ValueOf(node) is IList list
+        {
+            var value = ValueOf(node);
+            return value is IList list
                 ? new Dictionary<string, object> { ["count"] = list.Count, ["first"] = list.Cast<object>().Take(10).ToList() }
-                : ValueOf(node);
+                : value;
+        }
     }
 }
 
