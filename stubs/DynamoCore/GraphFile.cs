@@ -33,7 +33,7 @@ namespace Dynamo.Graph.Workspaces
         /// <summary>Replaces the home workspace with the graph; its saved run mode applies unless Manual is forced.</summary>
         internal static void Open(Models.DynamoModel model, string contents, string filePath, bool forceManualExecutionMode)
         {
-            var root = JsonNode.Parse(contents)?.AsObject() ?? throw new InvalidDataException("The graph file is empty.");
+            var root = Parse(contents);
             WorkspaceModel workspace = root["IsCustomNode"]?.GetValue<bool>() == true
                 ? new CustomNodeWorkspaceModel()
                 : new HomeWorkspaceModel(model.EngineController);
@@ -60,7 +60,7 @@ namespace Dynamo.Graph.Workspaces
         /// <summary>Adds the graph's nodes, wires, notes and groups to the current workspace with fresh ids, right of its nodes.</summary>
         internal static void Insert(Models.DynamoModel model, string contents)
         {
-            var root = JsonNode.Parse(contents)?.AsObject() ?? throw new InvalidDataException("The graph file is empty.");
+            var root = Parse(contents);
             var workspace = model.CurrentWorkspace;
             var existing = workspace.Nodes.ToList();
             var added = Read(model, workspace, root, freshIds: true);
@@ -76,6 +76,9 @@ namespace Dynamo.Graph.Workspaces
             workspace.HasUnsavedChanges = true;
             workspace.RequestRun();
         }
+
+        private static JsonObject Parse(string contents)
+            => JsonNode.Parse(contents)?.AsObject() ?? throw new InvalidDataException("The graph file is empty.");
 
         /// <summary>Reads nodes, wires and the view into the workspace; returns the nodes, notes and groups added.</summary>
         private static List<ModelBase> Read(Models.DynamoModel model, WorkspaceModel workspace, JsonObject root, bool freshIds)
