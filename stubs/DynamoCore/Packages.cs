@@ -15,27 +15,13 @@ namespace Dynamo.PackageManager
         public PackageLoader PackageLoader { get; } = new();
     }
 
-    /// <summary>The packages loaded into the session (none unless added).</summary>
+    /// <summary>The packages loaded into the session: the stand-in host loads none, so its events never fire.</summary>
     public class PackageLoader
     {
-        private readonly List<Package> localPackages = new();
-
         public event Action<Package> PackgeLoaded;
         public event Action<Package> PackageRemoved;
 
-        public IEnumerable<Package> LocalPackages => localPackages;
-
-        internal void Add(Package package)
-        {
-            localPackages.Add(package);
-            PackgeLoaded?.Invoke(package);
-        }
-
-        internal void Remove(Package package)
-        {
-            if (localPackages.Remove(package))
-                PackageRemoved?.Invoke(package);
-        }
+        public IEnumerable<Package> LocalPackages => [];
     }
 
     public class Package(string name, string rootDirectory)
