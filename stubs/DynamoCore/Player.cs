@@ -48,24 +48,26 @@ namespace DynamoPlayer
         }
     }
 
-    public class PlayerHostDynamoDefault(DynamoModel dynamoModel, DynamoPlayerLogger<PlayerHostDynamoDefault> logger)
-        : PlayerHostDynamo(dynamoModel)
+    // The player's loggers and workflows are handed on by the host; the stand-in keeps only the host, which runs the requests.
+    public class PlayerHostDynamoDefault : PlayerHostDynamo
     {
-        internal DynamoPlayerLogger<PlayerHostDynamoDefault> Logger { get; } = logger;
+        public PlayerHostDynamoDefault(DynamoModel dynamoModel, DynamoPlayerLogger<PlayerHostDynamoDefault> logger) : base(dynamoModel) { }
     }
 
-    public class DynamoModelWorkflows(PlayerHostDynamo host, DynamoPlayerLogger<DynamoModelWorkflows> logger)
+    public class DynamoModelWorkflows
     {
-        internal PlayerHostDynamo Host { get; } = host;
-        internal DynamoPlayerLogger<DynamoModelWorkflows> Logger { get; } = logger;
+        public DynamoModelWorkflows(PlayerHostDynamo host, DynamoPlayerLogger<DynamoModelWorkflows> logger) { }
     }
 
-    public class DynamoControllerImplementation(PlayerHostDynamo host, DynamoModelWorkflows workflows,
-        DynamoPlayerLogger<DynamoControllerImplementation> logger)
+    public class DynamoControllerImplementation
     {
-        internal PlayerHostDynamo Host { get; } = host;
-        internal DynamoModelWorkflows Workflows { get; } = workflows;
-        internal DynamoPlayerLogger<DynamoControllerImplementation> Logger { get; } = logger;
+        public DynamoControllerImplementation(PlayerHostDynamo host, DynamoModelWorkflows workflows,
+            DynamoPlayerLogger<DynamoControllerImplementation> logger)
+        {
+            Host = host;
+        }
+
+        internal PlayerHostDynamo Host { get; }
     }
 
     /// <summary>The player's requests: describe a graph, run a graph. Each opens its target into the home workspace.</summary>
