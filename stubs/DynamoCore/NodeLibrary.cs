@@ -61,8 +61,9 @@ namespace Dynamo.Search
                 : [];
 
             var id = Guid.Parse(Text("Uuid"));
+            var inputs = Names("Inputs");
             var info = new CustomNodeInfo(id, Text("Name"), Text("Category"));
-            model.CustomNodeManager.Add(new CustomNodeDefinition(id) { InputNames = Names("Inputs"), OutputNames = Names("Outputs") }, info);
+            model.CustomNodeManager.Add(new CustomNodeDefinition(id) { InputNames = inputs, OutputNames = Names("Outputs") }, info);
             model.SearchModel.entries.Add(new CustomNodeSearchElement(id, path)
             {
                 Name = info.Name,
@@ -70,7 +71,7 @@ namespace Dynamo.Search
                 FullName = info.Category + "." + info.Name,
                 FullCategoryName = info.Category,
                 Description = Text("Description"),
-                InputParameters = Names("Inputs").Select(n => Tuple.Create(n, "var")).ToList(),
+                InputParameters = inputs.Select(n => Tuple.Create(n, "var")).ToList(),
             });
         }
 
