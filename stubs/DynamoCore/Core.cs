@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.ObjectModel;
 using System.Reflection;
 using Dynamo.Graph;
-using Dynamo.Graph.Nodes;
 using Dynamo.Graph.Nodes.CustomNodes;
 using Dynamo.Graph.Workspaces;
 
@@ -102,21 +101,24 @@ namespace Dynamo.Core
         public IDisposable BeginActionGroup()
         {
             if (depth++ == 0)
-            {
-                groupStart = new WorkspaceState(workspace);
-                if (undoStack.TryPeek(out var last))
-                    last.After ??= groupStart;
-            }
-            return new Group(this);
+                groupStart = Snapshot();
+            return new Scope(EndActionGroup);
         }
 
         /// <summary>Records the workspace before a change made outside any group, as a step of its own.</summary>
         internal void RecordModification()
         {
             if (depth > 0) return;
+            Push(new Step(Snapshot()));
+        }
+
+        /// <summary>The workspace's state now; it also ends the last step when that was left open.</summary>
+        private WorkspaceState Snapshot()
+        {
+            var now = new WorkspaceState(workspace);
             if (undoStack.TryPeek(out var last))
-                last.After ??= new WorkspaceState(workspace);
-            Push(new Step(new WorkspaceState(workspace)));
+                last.After ??= now;
+            return now;
         }
 
         /// <summary>Drops the last recorded step.</summary>
@@ -157,14 +159,15 @@ namespace Dynamo.Core
             public WorkspaceState Before { get; } = before;
             public WorkspaceState After { get; set; }
         }
+    }
 
-        private sealed class Group(UndoRedoRecorder recorder) : IDisposable
+    /// <summary>Runs an action once, when first disposed.</summary>
+    internal sealed class Scope(Action onDispose) : IDisposable
+    {
+        public void Dispose()
         {
-            public void Dispose()
-            {
-                recorder?.EndActionGroup();
-                recorder = null;
-            }
+            onDispose?.Invoke();
+            onDispose = null;
         }
     }
 
@@ -291,25 +294,6 @@ namespace Dynamo.Properties
 
 namespace Dynamo.Engine
 {
-    /// <summary>The engine of a home workspace (its evaluation is in Engine.cs); it keeps the profiling switch.</summary>
-    public partial class EngineController
-    {
-        public bool IsProfilingEnabled { get; private set; }
-        public ExecutionTimeData ExecutionTimeData { get; } = new();
-
-        public void EnableProfiling(bool enable, WorkspaceModel workspace, IEnumerable<NodeModel> nodes)
-        {
-            IsProfilingEnabled = enable;
-            if (!enable)
-                ExecutionTimeData.TotalExecutionTime = null;
-        }
-    }
-
-    public class ExecutionTimeData
-    {
-        public TimeSpan? TotalExecutionTime { get; internal set; }
-    }
-
     /// <summary>A library function a node calls.</summary>
     public class FunctionDescriptor(string qualifiedName, bool isOverloaded = false)
     {
@@ -317,16 +301,6 @@ namespace Dynamo.Engine
         public bool IsOverloaded { get; } = isOverloaded;
         internal IReadOnlyList<string> Parameters { get; init; } = [];
         internal string ReturnName { get; init; } = string.Empty;
-    }
-}
-
-namespace Dynamo.Scheduler
-{
-    /// <summary>The host's task queue: graph runs, one at a time (see Engine.cs).</summary>
-    public partial class DynamoScheduler
-    {
-        public bool HasPendingTasks { get; internal set; }
-        public bool HasTaskInProgress { get; internal set; }
     }
 }
 
@@ -365,7 +339,7 @@ namespace Dynamo.Selection
 
 namespace Dynamo.Utilities
 {
-    public enum ModifierKeys { None, Alt, Control, Shift }
+    public enum ModifierKeys { None, Control }
 
     public struct Point2D(double x, double y)
     {

@@ -8,15 +8,20 @@ using CoreNodeModels.Input;
 using Dynamo.Engine;
 using Dynamo.Graph.Nodes;
 using Dynamo.Graph.Nodes.ZeroTouch;
+using Dynamo.Graph.Workspaces;
 using Dynamo.Models;
 using Dynamo.Scheduler;
 
 namespace Dynamo.Scheduler
 {
-    public partial class DynamoScheduler
+    /// <summary>The host's task queue: graph runs, one at a time.</summary>
+    public class DynamoScheduler
     {
         private readonly object runLock = new();
         private int waiting;
+
+        public bool HasPendingTasks { get; internal set; }
+        public bool HasTaskInProgress { get; internal set; }
 
         /// <summary>Runs one task at a time; the flags tell whether one is waiting or running.</summary>
         internal void Execute(Action task)
@@ -35,9 +40,19 @@ namespace Dynamo.Scheduler
 
 namespace Dynamo.Engine
 {
-    public partial class EngineController
+    /// <summary>The engine of a home workspace: it evaluates the graph and keeps the profiling switch.</summary>
+    public class EngineController
     {
         internal DynamoScheduler Scheduler { get; set; } = new();
+        public bool IsProfilingEnabled { get; private set; }
+        public ExecutionTimeData ExecutionTimeData { get; } = new();
+
+        public void EnableProfiling(bool enable, WorkspaceModel workspace, IEnumerable<NodeModel> nodes)
+        {
+            IsProfilingEnabled = enable;
+            if (!enable)
+                ExecutionTimeData.TotalExecutionTime = null;
+        }
 
         /// <summary>The values each node computed in its last evaluation, one per output port.</summary>
         private static readonly ConditionalWeakTable<NodeModel, object[]> values = new();
@@ -87,8 +102,7 @@ namespace Dynamo.Engine
             {
                 var port = node.InPorts[i];
                 var wire = port.Connectors.FirstOrDefault();
-                inputs[i] = wire != null ? GetValues(wire.Start.Owner)?.ElementAtOrDefault(wire.Start.Index)
-                    : port.UsingDefaultValue || port.DefaultValue != null ? port.DefaultValue : null;
+                inputs[i] = wire != null ? GetValues(wire.Start.Owner)?.ElementAtOrDefault(wire.Start.Index) : port.DefaultValue;
                 if (wire == null && !port.UsingDefaultValue && port.DefaultValue == null)
                     missing.Add(port.Name);
             }
@@ -153,6 +167,11 @@ namespace Dynamo.Engine
                 throw new InvalidOperationException($"'{qualifiedName}' is not a function of the stand-in engine.");
             return CodeBlockEvaluator.Binary(op[0], args[0], args[1]);
         }
+    }
+
+    public class ExecutionTimeData
+    {
+        public TimeSpan? TotalExecutionTime { get; internal set; }
     }
 }
 
@@ -282,14 +301,11 @@ namespace Dynamo.Graph.Workspaces
         private volatile bool cancelRequested;
         private Timer periodicTimer;
 
-        /// <summary>Raised after every run: succeeded, or cancelled.</summary>
-        public event EventHandler<EvaluationCompletedEventArgs> EvaluationCompleted;
-
         /// <summary>Runs the graph now unless runs are blocked; returns how the run ended.</summary>
         public EvaluationCompletedEventArgs Run()
         {
             EvaluationCompletedEventArgs result = null;
-            if (RunSettings.ForceBlockRun) return new EvaluationCompletedEventArgs(false);
+            if (RunSettings.ForceBlockRun) return new EvaluationCompletedEventArgs();
             EngineController.Scheduler.Execute(() =>
             {
                 cancelRequested = false;
@@ -297,11 +313,11 @@ namespace Dynamo.Graph.Workspaces
                 try
                 {
                     var finished = EngineController.Evaluate(Nodes, () => cancelRequested);
-                    result = new EvaluationCompletedEventArgs(finished, null, !finished);
+                    result = new EvaluationCompletedEventArgs(wasCancelled: !finished);
                 }
                 catch (Exception ex)
                 {
-                    result = new EvaluationCompletedEventArgs(false, ex);
+                    result = new EvaluationCompletedEventArgs(ex);
                 }
                 finally
                 {
@@ -309,7 +325,6 @@ namespace Dynamo.Graph.Workspaces
                     cancelRequested = false;
                 }
             });
-            EvaluationCompleted?.Invoke(this, result);
             return result;
         }
 
@@ -328,8 +343,7 @@ namespace Dynamo.Graph.Workspaces
         /// <summary>Switching to Automatic runs at once; Periodic runs on a timer of RunPeriod milliseconds.</summary>
         private void OnRunSettingsChanged(object sender, PropertyChangedEventArgs e)
         {
-            periodicTimer?.Dispose();
-            periodicTimer = null;
+            StopPeriodicRuns();
             if (RunSettings.RunType == RunType.Periodic)
                 periodicTimer = new Timer(_ => Run(), null, RunSettings.RunPeriod, RunSettings.RunPeriod);
             else if (e.PropertyName == nameof(RunSettings.RunType) && RunSettings.RunType == RunType.Automatic)

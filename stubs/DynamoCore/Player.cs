@@ -48,24 +48,26 @@ namespace DynamoPlayer
         }
     }
 
-    public class PlayerHostDynamoDefault(DynamoModel dynamoModel, DynamoPlayerLogger<PlayerHostDynamoDefault> logger)
-        : PlayerHostDynamo(dynamoModel)
+    // The player's loggers and workflows are handed on by the host; the stand-in keeps only the host, which runs the requests.
+    public class PlayerHostDynamoDefault : PlayerHostDynamo
     {
-        internal DynamoPlayerLogger<PlayerHostDynamoDefault> Logger { get; } = logger;
+        public PlayerHostDynamoDefault(DynamoModel dynamoModel, DynamoPlayerLogger<PlayerHostDynamoDefault> logger) : base(dynamoModel) { }
     }
 
-    public class DynamoModelWorkflows(PlayerHostDynamo host, DynamoPlayerLogger<DynamoModelWorkflows> logger)
+    public class DynamoModelWorkflows
     {
-        internal PlayerHostDynamo Host { get; } = host;
-        internal DynamoPlayerLogger<DynamoModelWorkflows> Logger { get; } = logger;
+        public DynamoModelWorkflows(PlayerHostDynamo host, DynamoPlayerLogger<DynamoModelWorkflows> logger) { }
     }
 
-    public class DynamoControllerImplementation(PlayerHostDynamo host, DynamoModelWorkflows workflows,
-        DynamoPlayerLogger<DynamoControllerImplementation> logger)
+    public class DynamoControllerImplementation
     {
-        internal PlayerHostDynamo Host { get; } = host;
-        internal DynamoModelWorkflows Workflows { get; } = workflows;
-        internal DynamoPlayerLogger<DynamoControllerImplementation> Logger { get; } = logger;
+        public DynamoControllerImplementation(PlayerHostDynamo host, DynamoModelWorkflows workflows,
+            DynamoPlayerLogger<DynamoControllerImplementation> logger)
+        {
+            Host = host;
+        }
+
+        internal PlayerHostDynamo Host { get; }
     }
 
     /// <summary>The player's requests: describe a graph, run a graph. Each opens its target into the home workspace.</summary>
@@ -273,17 +275,20 @@ namespace DynamoPlayer
         /// <summary>A list is read one window at a time (StartIndex, MaxCount); the size is its length, 1 for a single value.</summary>
         public static (object Value, int Size) GetNodeValueObject(NodeModel node, WatchTraversalOptions options)
         {
-            var value = ValueOf(node);
             if (EngineController.GetValues(node) == null) return (null, 0);
+            var value = ValueOf(node);
             if (value is not IList list) return (options.StartIndex == 0 ? value : null, 1);
             return (list.Cast<object>().Skip(options.StartIndex).Take(options.MaxCount).ToList(), list.Count);
         }
 
         /// <summary>The shape of the value: a single value as it is, a list as its count and its first items.</summary>
         public static object GetAdaptiveStructure(NodeModel node)
-            => ValueOf(node) is IList list
+        {
+            var value = ValueOf(node);
+            return value is IList list
                 ? new Dictionary<string, object> { ["count"] = list.Count, ["first"] = list.Cast<object>().Take(10).ToList() }
-                : ValueOf(node);
+                : value;
+        }
     }
 }
 
