@@ -105,7 +105,7 @@ namespace Dynamo.MCP.Tools
                 }
 
                 int itemIndex = 0;
-                // Creation commands run while graph execution is delayed, and shouldRun is false,
+                // Creation commands run while graph execution is delayed, and requestRunOnDispose is false,
                 // so adding notes alone never triggers a graph run.
                 using (DynamoToolHelper.BeginDelayedGraphExecution(requestRunOnDispose: false))
                 {
@@ -359,7 +359,7 @@ namespace Dynamo.MCP.Tools
                 }
 
                 int itemIndex = 0;
-                // Deletions are grouped under delayed execution with shouldRun false, and one run
+                // Deletions are grouped under delayed execution with requestRunOnDispose false, and one run
                 // is requested afterwards below, rather than once per deleted note.
                 using (DynamoToolHelper.BeginDelayedGraphExecution(requestRunOnDispose: false))
                 {

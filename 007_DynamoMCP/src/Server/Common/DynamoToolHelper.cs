@@ -130,7 +130,7 @@ namespace Dynamo.MCP.Server.Common
                 return host == null ? null : ReadPlayerSlot(host);
             });
         /// <summary>
-        /// Declared after playerActionGate, yet the gate's describePlayer lambda reads this field
+        /// Declared after playerActionGate, yet the gate's slotContent lambda reads this field
         /// only when it is called, not when the gate is built. If the private "_action" field is
         /// absent, ReadPlayerSlot returns null instead of throwing.
         /// </summary>
