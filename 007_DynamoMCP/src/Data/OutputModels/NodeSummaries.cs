@@ -28,7 +28,8 @@ public class NodeState
 }
 
 /// <summary>
-/// One entry of the node catalog; every field except CreationName is filled only when requested.
+/// One entry of the node catalog: CreationName always, ExampleGraphPath when an example exists, Name
+/// for a custom node; the other fields only when requested.
 /// </summary>
 public class AvailableNodeInfo
 {
