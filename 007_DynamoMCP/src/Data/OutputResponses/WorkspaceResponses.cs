@@ -24,14 +24,8 @@ public class WorkspaceResponse : BaseResponse<WorkspaceSummary>
 /// <summary>
 /// Opening or inserting a graph from a path; reports the run mode as <see cref="WorkspaceResponse"/> does.
 /// </summary>
-public class WorkspaceEditResponse : BaseResponse<WorkspaceSummary>
+public class WorkspaceEditResponse : WorkspaceResponse
 {
-    [JsonPropertyName("runMode")]
-    public string RunMode { get; set; }
-
-    [JsonPropertyName("previousRunMode")]
-    public string PreviousRunMode { get; set; }
-
     public WorkspaceEditResponse(bool success, string message, WorkspaceSummary workspace = null)
         : base(success, message, workspace) { }
 }
