@@ -5,7 +5,7 @@ namespace Dynamo.MCP.Server
 {
     /// <summary>
     /// The in-process transport: a named pipe on which local clients send line-delimited JSON-RPC,
-    /// each message answered through the handler given to <see cref="Start"/>. Clients find the
+    /// each request answered through the handler given to <see cref="Start"/>. Clients find the
     /// name through <see cref="DynamoMcpDiscoveryPipe"/>; several may be connected at once.
     /// </summary>
     internal static class DynamoMcpRequestPipe
