@@ -61,13 +61,6 @@ namespace Autodesk.DesignScript.Geometry
             return o.CircleEntity;
         }
 
-        public override string ToString()
-        {
-            var builder = GetBuilder();
-            this.AppendTo(builder);
-            return builder.ToString();
-        }
-
         internal override void AppendTo(StringBuilder builder)
         {
             builder.Add("Circle(CenterPoint = ", this.CenterPoint).Add(", Radius = ", this.Radius).Append(")");
