@@ -5,11 +5,6 @@ namespace Autodesk.DesignScript.Geometry
 {
     public partial class Arc : Curve
     {
-        internal IArcEntity ArcEntity
-        {
-            get { return HostImpl as IArcEntity; }
-        }
-
         internal Arc(IArcEntity host) : base(host)
         {
         }
