@@ -13,7 +13,7 @@ namespace LibG.Interface
     {
         private static V3 P(IPointEntity p) => V3.Of(p);
         private static Frame F(ICoordinateSystemEntity cs) => FrameModel.Of(cs);
-        private static Frame F(IPlaneEntity plane) => FrameModel.Of(plane.ToCoordinateSystem());
+        private static Frame F(IPlaneEntity plane) => FrameModel.Of(plane);
         private static T New<T>(object model) where T : class => StandIn.Create<T>(model);
 
         public IPointEntity PointOrigin() => Make.Point(V3.Zero);

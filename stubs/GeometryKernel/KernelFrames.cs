@@ -141,8 +141,9 @@ namespace LibG.Interface
             cs is StandIn s && s.Model is FrameModel m ? m.F :
             new Frame(V3.Of(cs.Origin), V3.Of(cs.XAxis), V3.Of(cs.YAxis), V3.Of(cs.ZAxis));
 
+        internal static Frame Of(IPlaneEntity plane) => Of(plane.ToCoordinateSystem());
+
         private static ITransformableEntity T(Frame f) => (ITransformableEntity)Make.Frame(f);
-        private static Frame PlaneFrame(IPlaneEntity p) => Of(p.ToCoordinateSystem());
 
         public IPointEntity Origin => Make.Point(F.O);
         public IVectorEntity XAxis => Make.Vector(F.X);
@@ -177,7 +178,7 @@ namespace LibG.Interface
         public ITransformableEntity Scale(double x, double y, double z) => T(Frame.Scaling(V3.Zero, V3.XAxis, V3.YAxis, V3.ZAxis, x, y, z).After(F));
         public ITransformableEntity Scale(IPlaneEntity plane, double x, double y, double z)
         {
-            var p = PlaneFrame(plane);
+            var p = Of(plane);
             return T(Frame.Scaling(p.O, p.X, p.Y, p.Z, x, y, z).After(F));
         }
         public ITransformableEntity Mirror(IPlaneEntity plane) => T(Frame.Mirror(V3.Of(plane.Origin), V3.Of(plane.Normal)).After(F));
