@@ -1,8 +1,5 @@
 using System.Net;
-using System.Net.Http.Headers;
-using System.Reflection;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using Tests.Server;
 
@@ -12,30 +9,10 @@ namespace Tests.Gate;
 [Collection("server")]
 public class GateTests(ServerFixture server)
 {
-    private readonly RSA key = RSA.Create(2048);
-
-    private static string B64(byte[] bytes) => Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-
-    private string Token(string iss, string aud, long exp, RSA signer = null)
-    {
-        var input = B64(JsonSerializer.SerializeToUtf8Bytes(new { alg = "RS256", typ = "JWT", kid = "test" }))
-            + "." + B64(JsonSerializer.SerializeToUtf8Bytes(new { iss, aud, exp }));
-        return input + "." + B64((signer ?? key).SignData(Encoding.ASCII.GetBytes(input), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-    }
-
-    private string Audience => $"http://localhost:{server.Port}/mcp";
-    private static long InAnHour => DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds();
-
-    private async Task<HttpResponseMessage> Post(string token, string method = "ping", object @params = null)
-    {
-        using var http = new HttpClient();
-        var request = new HttpRequestMessage(HttpMethod.Post, Audience)
-        {
-            Content = new StringContent(JsonSerializer.Serialize(new { jsonrpc = "2.0", id = 1, method, @params }), Encoding.UTF8, "application/json"),
-        };
-        request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token);
-        return await http.SendAsync(request);
-    }
+    private string Audience => TestTokens.Audience(server.Port);
+    private static long InAnHour => TestTokens.InAnHour;
+    private static string Token(string iss, string aud, long exp, RSA signer = null) => TestTokens.Token(iss, aud, exp, signer);
+    private Task<HttpResponseMessage> Post(string token, string method = "ping", object @params = null) => TestTokens.Post(server.Port, token, method, @params);
 
     private async Task AssertRefused(string token, string why)
     {
@@ -45,28 +22,11 @@ public class GateTests(ServerFixture server)
         Assert.Contains(server.HostLog.ToArray(), l => l.Contains("401 Unauthorized for POST /mcp") && l.Contains(why));
     }
 
-    /// <summary>Points the server's own JWKS fetch (in its load context) at <paramref name="get"/> while <paramref name="body"/> runs.</summary>
-    private static async Task WithJwksFetch(Func<Uri, string> get, Func<Task> body)
-    {
-        var validator = ServerFixture.ServerAssembly.GetType("Dynamo.MCP.Server.JwksTokenValidator")!;
-        var seam = validator.GetProperty("HttpGet", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var clear = validator.GetMethod("ClearCache", BindingFlags.NonPublic | BindingFlags.Static)!;
-        var original = seam.GetValue(null);
-        seam.SetValue(null, get);
-        clear.Invoke(null, null);
-        try { await body(); }
-        finally
-        {
-            seam.SetValue(null, original);
-            clear.Invoke(null, null);
-        }
-    }
-
     [Fact]
     public async Task GateRefusesBadTokensAndLogsWhy()
     {
         var fetched = new List<Uri>();
-        await WithJwksFetch(uri => { fetched.Add(uri); throw new HttpRequestException("no network"); }, async () =>
+        await TestTokens.WithJwksFetch(uri => { fetched.Add(uri); throw new HttpRequestException("no network"); }, async () =>
         {
             await AssertRefused("not.a-token", "Tier 2: token is not a three-segment JWT");
             await AssertRefused(Token("https://developer.api.autodesk.com", Audience, 1_000_000_000), "Tier 2: token expired");
@@ -84,11 +44,9 @@ public class GateTests(ServerFixture server)
     [Fact]
     public async Task TokenSignedByServedKeyReachesToolCall()
     {
-        var p = key.ExportParameters(false);
-        var jwks = JsonSerializer.Serialize(new { keys = new[] { new { kty = "RSA", use = "sig", alg = "RS256", kid = "test", n = B64(p.Modulus), e = B64(p.Exponent) } } });
-        const string issuer = "https://developer-dev.api.autodesk.com";
+        const string issuer = TestTokens.Issuer;
         var fetched = new List<Uri>();
-        await WithJwksFetch(uri => { fetched.Add(uri); return jwks; }, async () =>
+        await TestTokens.WithJwksFetch(uri => { fetched.Add(uri); return TestTokens.Jwks; }, async () =>
         {
             var response = await Post(Token(issuer, Audience, InAnHour), "tools/call", new { name = "get_workspace_info", arguments = new { } });
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);

@@ -1,5 +1,5 @@
-using System.Reflection;
 using System.Text.Json;
+using Tests.Gate;
 
 namespace Tests.Server;
 
@@ -173,7 +173,7 @@ public class GraphEditingTests(ServerFixture server)
     }
 
     [Fact]
-    public void EditsInAnUndoGroupUndoAsOneStepAndTheGroupHasOneOwner()
+    public async Task EditsInAnUndoGroupUndoAsOneStepAndTheGroupHasOneOwner()
     {
         var ids = server.CreateNodes(("DoubleInput", "1"));
         var group = server.CallTool("begin_undo_group", new { label = "two edits" });
@@ -190,19 +190,23 @@ public class GraphEditingTests(ServerFixture server)
         Assert.Equal("Number", server.Node(ids[0]).Name);
         Assert.Contains("No undo group is open", server.CallTool("end_undo_group", new { }).ToString());
 
-        // While another client (here one with its own id) holds the group, this client can neither open one nor end it.
-        var undo = ServerFixture.ServerAssembly.GetType("Dynamo.MCP.Tools.UndoRedoToolInternal")!;
-        string Internal(string method, params object[] args)
-            => undo.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, args)!.ToString()!;
-        Assert.Contains("\"success\":true", Internal("BeginUndoGroupInternal", "other", "client-b", null));
-        try
+        // While another client (an HTTP session with its own id) holds the group, this client can neither open one nor end it.
+        await TestTokens.WithJwksFetch(_ => TestTokens.Jwks, async () =>
         {
-            Assert.Contains("another MCP client has one open", server.CallTool("begin_undo_group", new { }).ToString());
-            Assert.Contains("opened by another MCP client", server.CallTool("end_undo_group", new { }).ToString());
-        }
-        finally
-        {
-            Assert.Contains("\"success\":true", Internal("EndUndoGroupInternal", "client-b", null));
-        }
+            var token = TestTokens.Token(TestTokens.Issuer, TestTokens.Audience(server.Port), TestTokens.InAnHour);
+            async Task<bool> AsClientB(string tool)
+            {
+                var reply = await (await TestTokens.Post(server.Port, token, "tools/call",
+                    new { name = tool, arguments = new { } }, sessionId: "client-b")).Content.ReadAsStringAsync();
+                var text = JsonDocument.Parse(reply).RootElement.GetProperty("result").GetProperty("content")[0].GetProperty("text").GetString()!;
+                return JsonDocument.Parse(text).RootElement.GetProperty("success").GetBoolean();
+            }
+            Assert.True(await AsClientB("begin_undo_group"));
+            var begin = server.CallTool("begin_undo_group", new { }).ToString();
+            var end = server.CallTool("end_undo_group", new { }).ToString();
+            Assert.True(await AsClientB("end_undo_group"));
+            Assert.Contains("another MCP client has one open", begin);
+            Assert.Contains("opened by another MCP client", end);
+        });
     }
 }
