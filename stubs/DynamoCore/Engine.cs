@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using CoreNodeModels;
 using CoreNodeModels.Input;
 using Dynamo.Engine;
@@ -184,7 +185,9 @@ namespace Dynamo.Graph.Nodes
         {
             var names = new Dictionary<string, object>(inputs);
             var results = new List<object>();
-            foreach (var statement in (code ?? string.Empty).Split(';').Select(s => s.Trim()).Where(s => s.Length > 0))
+            // Comments go before the statements are read; a "string" stays as it is.
+            code = Regex.Replace(code ?? string.Empty, @"""[^""]*""|//[^\n]*|/\*.*?\*/", m => m.Value[0] == '"' ? m.Value : " ", RegexOptions.Singleline);
+            foreach (var statement in code.Split(';').Select(s => s.Trim()).Where(s => s.Length > 0))
             {
                 var eq = statement.IndexOf('=');
                 var target = eq > 0 ? statement[..eq].Trim() : null;

@@ -139,6 +139,24 @@ public class RunTests(ServerFixture server)
     }
 
     [Fact]
+    public void CodeBlocksMadeThroughTheToolsRunPastTheServersCommentLine()
+    {
+        Open(AddGraph());
+        var ids = server.CreateNodes(("CodeBlockNodeModel", "a = 10;\nb = [a, a * 2, \"x\"];"), ("CodeBlockNodeModel", "1 + 2; /* a\nsum */"),
+            ("CodeBlockNodeModel", "s = \"a//b\";"));
+        Assert.StartsWith("//", ((Dynamo.Graph.Nodes.CodeBlockNodeModel)server.Node(ids[0])).Code);
+        server.CallTool("run_workspace");
+
+        var values = server.CallTool("get_node_output_values", new { nodeIds = ids }).GetProperty("result");
+        var blocks = ids.Select(id => values.GetProperty(id)).ToList();
+        Assert.All(blocks, b => Assert.Equal("Active", b.GetProperty("nodeState").GetProperty("state").GetString()));
+        Assert.Equal("[10,[10,20,\"x\"]]", b(0).GetRawText());
+        Assert.Equal(3, b(1).GetDouble());
+        Assert.Equal("a//b", b(2).GetString());
+        JsonElement b(int i) => blocks[i].GetProperty("outputPorts")[0].GetProperty("value");
+    }
+
+    [Fact]
     public async Task CancelRunStopsARunInProgressAndMarksValuesStaleUntilACleanRun()
     {
         Open(AddGraph());
