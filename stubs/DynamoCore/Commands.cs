@@ -316,7 +316,7 @@ namespace Dynamo.Models
             /// </summary>
             private static void SetCode(CodeBlockNodeModel codeBlock, string code)
             {
-                var text = Regex.Replace(code, @"//[^\n]*|/\*.*?\*/|""(\\.|[^""\\])*""", " ", RegexOptions.Singleline);
+                var text = CodeBlockEvaluator.CommentOrString.Replace(code, " ");
                 var defined = new HashSet<string>();
                 var inputs = new List<string>();
                 var outputs = new List<(string Name, string ToolTip)>();

@@ -181,12 +181,15 @@ namespace Dynamo.Graph.Nodes
     /// <summary>A code block's statements: numbers, "strings", [lists], names of earlier statements or inputs, and + - * /.</summary>
     internal static class CodeBlockEvaluator
     {
+        /// <summary>A code block's comments and "strings", for the evaluator and for the port builder.</summary>
+        internal static readonly Regex CommentOrString = new(@"//[^\n]*|/\*.*?\*/|""(\\.|[^""\\])*""", RegexOptions.Singleline);
+
         internal static List<object> Evaluate(string code, Dictionary<string, object> inputs)
         {
             var names = new Dictionary<string, object>(inputs);
             var results = new List<object>();
             // Comments go before the statements are read; a "string" stays as it is.
-            code = Regex.Replace(code ?? string.Empty, @"""[^""]*""|//[^\n]*|/\*.*?\*/", m => m.Value[0] == '"' ? m.Value : " ", RegexOptions.Singleline);
+            code = CommentOrString.Replace(code ?? string.Empty, m => m.Value[0] == '"' ? m.Value : " ");
             foreach (var statement in code.Split(';').Select(s => s.Trim()).Where(s => s.Length > 0))
             {
                 var eq = statement.IndexOf('=');
