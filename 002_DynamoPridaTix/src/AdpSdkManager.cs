@@ -389,12 +389,10 @@ namespace Dynamo.PridaTix
                 return result;
             }
 
-            // handle locale request from the Assistant with fake data for testing - randomly selects one of the supported locales
+            // handle locale request from the Assistant - answers the host's UI language
             public int getRandomLocale(out string locale)
             {
-                var locales = new[] { "en-US", "fr-FR", "de-DE", "es-ES", "ja-JP" };
-                var rand = new Random();
-                locale = locales[rand.Next(locales.Length)];
+                locale = System.Globalization.CultureInfo.CurrentUICulture.Name;
                 return 0;
             }
 

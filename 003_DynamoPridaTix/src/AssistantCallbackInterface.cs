@@ -108,9 +108,7 @@ namespace Dynamo.PridaTix
 
             public int getRandomLocale(out string locale)
             {
-                string[] locales = { "en-US", "fr-FR", "de-DE", "es-ES", "ja-JP" };
-                var random = new Random();
-                locale = locales[random.Next(locales.Length)];
+                locale = System.Globalization.CultureInfo.CurrentUICulture.Name;
                 return Constant.T_OK;
             }
             private int ADP_close(JsonValue args, out JsonValue outResult)

@@ -48,7 +48,7 @@ public class AssistantRegistrationTests
             Assert.Equal(("dark", "high"), (theme.GetObjectForKey<string>("color"), theme.GetObjectForKey<string>("density")));
 
             Assert.Equal(Constant.T_OK, FromUI("locale", panelId, new JsonValue(), out var locale));
-            Assert.Contains(locale.ToString(), new[] { "en-US", "fr-FR", "de-DE", "es-ES", "ja-JP" });
+            Assert.Equal(System.Globalization.CultureInfo.CurrentUICulture.Name, locale.ToString());
 
             Assert.False(Manager.IsPanelReady);
             Assert.Equal(Constant.T_OK, FromUI("panelReady", panelId, new JsonValue(), out var readyReply));
