@@ -150,7 +150,7 @@ namespace Autodesk.DesignScript.Geometry
                     disposedWrongThread = true;
                 }
 
-                this.mEntity.Dispose();
+                this.mEntity?.Dispose();
                 this.mEntity = null;
                 this.mConstructor = null;
                 // IsDisposed is set only on this path; the finalizer path leaves it false.
@@ -230,7 +230,7 @@ namespace Autodesk.DesignScript.Geometry
         {
             // An entity whose kernel object cannot draw adds nothing. The caller's parameters
             // object is modified to carry the current scale factor.
-            if (!(this.mEntity is IGraphicItem host))
+            if (!((this.mEntity ?? (this.mConstructor != null ? this.HostImpl : null)) is IGraphicItem host))
                 return;
             parameters.ScaleFactor = scaleFactor;
             host.Tessellate(package, parameters);
