@@ -89,7 +89,7 @@ internal static class AiChangeRecorder
     /// <summary>
     /// The turn id the calling tool is editing under, or null off of a tool call.
     /// </summary>
-    internal static string? ActiveTurnId => activeTurnId;
+    internal static string? ActiveTurnId => activeTurnId.Value;
 
     /// <summary>
     /// True when this Dynamo exposes the full change-record API (DYN-10998/10999).
@@ -229,17 +229,17 @@ internal static class AiChangeRecorder
                 }
             }
         }
-        // activeTurnId is one static shared by every caller. Saving and restoring it lets a nested
-        // call hand the outer turn id back when it finishes.
-        var previousTurnId = activeTurnId;
-        activeTurnId = turnId;
+        // activeTurnId is held per async flow, so parallel calls keep their own turn id. Saving and
+        // restoring it lets a nested call hand the outer turn id back when it finishes.
+        var previousTurnId = activeTurnId.Value;
+        activeTurnId.Value = turnId;
         try
         {
             return action();
         }
         finally
         {
-            activeTurnId = previousTurnId;
+            activeTurnId.Value = previousTurnId;
             editScope?.Dispose();
             if (raisedDetunedFlag)
                 legacyEditFlagSetter!.Invoke(workspace, [false]);
@@ -566,13 +566,13 @@ internal static class AiChangeRecorder
 
     // The turn the calling tool operates under; change-record writes are
     // tagged with it.
-    private static string? activeTurnId;
+    private static readonly AsyncLocal<string?> activeTurnId = new();
 
     private static bool TryGetContext(out WorkspaceModel? workspace, out string? turnId)
     {
         workspace = null;
         // Outside RunAsAIEdit the turn id is null, and nothing is recorded.
-        turnId = activeTurnId;
+        turnId = activeTurnId.Value;
 
         if (turnId == null)
             return false;
