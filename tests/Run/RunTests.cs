@@ -300,6 +300,11 @@ public class RunTests(ServerFixture server)
         var scoped = server.CallTool("auto_layout_workspace", new { resetPositions = true, nodeIds = new[] { G(1), G(2) } });
         Assert.Equal(0, scoped.GetProperty("result").GetProperty("overlapCount").GetInt32());
         Assert.Equal((x, y), (sum.X, sum.Y));
+
+        // A list where no id names a node lays nothing out, not the whole workspace.
+        sum.X += 500;
+        server.CallTool("auto_layout_workspace", new { nodeIds = new[] { Guid.NewGuid().ToString() } });
+        Assert.Equal(x + 500, sum.X);
     }
 
     [Fact]

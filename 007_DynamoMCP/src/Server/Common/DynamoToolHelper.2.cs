@@ -836,10 +836,10 @@ namespace Dynamo.MCP.Server.Common
                     nodesToLayout = allNodes;
                 }
 
-                // This checks the whole workspace, not the requested subset. With two or more
-                // nodes in the graph, a request that resolves to zero or one node still goes on to
-                // run the layout.
-                if (allNodes.Count < 2)
+                // This checks the whole workspace, and the requested subset only for being empty.
+                // With two or more nodes in the graph, a request that resolves to one node still
+                // goes on to run the layout.
+                if (allNodes.Count < 2 || nodesToLayout.Count == 0)
                 {
                     var noop = new AutoLayoutMetrics
                     {

@@ -780,8 +780,9 @@ namespace Dynamo.MCP.Server.Common
                     targetNodes = allNodes;
                 }
 
-                // If the graph has fewer than 2 nodes, there is nothing to do.
-                if (allNodes.Count < 2)
+                // If the graph has fewer than 2 nodes, or none of the listed nodes is in it, there
+                // is nothing to do: an empty selection would lay out the whole workspace.
+                if (allNodes.Count < 2 || targetNodes.Count == 0)
                 {
                     var metricsEarly = new AutoLayoutMetrics
                     {
@@ -789,7 +790,7 @@ namespace Dynamo.MCP.Server.Common
                         OverlapCount = 0,
                         BoundingBox = ComputeBoundingBox(allNodes)
                     };
-                    return new AutoLayoutResponse(true, "No auto-layout performed (fewer than 2 nodes)", metricsEarly);
+                    return new AutoLayoutResponse(true, allNodes.Count < 2 ? "No auto-layout performed (fewer than 2 nodes)" : "No auto-layout performed (none of the listed nodes is in the workspace)", metricsEarly);
                 }
 
                 // Ensure method is initialized (uses cached value after first call)
