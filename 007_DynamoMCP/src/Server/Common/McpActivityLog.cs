@@ -396,7 +396,7 @@ namespace Dynamo.MCP.Server.Common
             }
             // Double quotes become single quotes because the detail is written inside double
             // quotes on the log line.
-            return CleanForLog(text.Replace('"', '\''), MaxErrorMessageLength);
+            return CleanForLog(Redact(text).Replace('"', '\''), MaxErrorMessageLength);
         }
 
         /// <summary>
