@@ -120,6 +120,17 @@ namespace Dynamo.MCP.Server.Common
                 if (openGroupId != null)
                 {
                     autoClosed = CloseCore(ClosedByAutoClose);
+                    // A refused close leaves the previous group open, so it stays tracked and no
+                    // new group begins; the caller gets its id back to retry the close.
+                    if (!autoClosed.CloseSucceeded)
+                    {
+                        return new UndoGroupOpenResult(
+                            openGroupId,
+                            openLabel,
+                            false,
+                            autoClosed.CloseFailureReason,
+                            autoClosed);
+                    }
                 }
 
                 // Read through the property so a provider is created lazily on first use; the lock
