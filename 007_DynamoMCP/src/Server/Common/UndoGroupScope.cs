@@ -251,6 +251,15 @@ internal static class UndoGroupScope
                 // returned with the open result.
                 autoClosed = CloseCore(
                     reassigningInactiveOwner ? ClosedByOwnerInactive : ClosedByAutoClose);
+
+                // The previous group could not be ended, so it is still open and keeps its id.
+                if (!autoClosed.CloseSucceeded)
+                {
+                    refusedReason =
+                        "Cannot open an undo group: the group already open could not be closed. " +
+                        (autoClosed.CloseFailureReason ?? string.Empty);
+                    return null;
+                }
             }
 
             // An unsupported build reports failure here, and the group is still opened:
