@@ -93,13 +93,13 @@ namespace Dynamo.MCP.Server
                     if (genericArgs[0] == typeof(string))
                     {
                         Type valueType = genericArgs[1];
-                        // The value type's schema sits directly under "properties", so
+                        // The value type's schema sits under "additionalProperties", so
                         // Dictionary<string, int> produces
-                        // {"type":"object","properties":{"type":"integer"}}.
+                        // {"type":"object","additionalProperties":{"type":"integer"}}.
                         var schema = new Dictionary<string, object>
                         {
                             ["type"] = "object",
-                            ["properties"] = BuildSchemaForType(valueType)
+                            ["additionalProperties"] = BuildSchemaForType(valueType)
                         };
 
                         return schema;
@@ -119,9 +119,21 @@ namespace Dynamo.MCP.Server
             // Handle complex objects recursively - use underlying type to build schema
             if (underlyingType.IsClass && underlyingType != typeof(string))
             {
-                // Recursion has no depth limit, so a type whose property refers back to itself
-                // recurses until the stack overflows.
-                return BuildObjectSchema(underlyingType);
+                // A type already being described further up is given as a plain object, so a
+                // property that refers back to its own type ends the recursion.
+                typesInProgress ??= new HashSet<Type>();
+                if (!typesInProgress.Add(underlyingType))
+                {
+                    return new Dictionary<string, object> { ["type"] = "object" };
+                }
+                try
+                {
+                    return BuildObjectSchema(underlyingType);
+                }
+                finally
+                {
+                    typesInProgress.Remove(underlyingType);
+                }
             }
 
             // Fallback to string for unknown types
@@ -441,6 +453,10 @@ namespace Dynamo.MCP.Server
             return JsonSerializer.Deserialize(jsonElement.GetRawText(), targetType, ToolArgumentJsonDeserializeOptions);
         }
 
+
+        // Types whose object schema is currently being built on this thread
+        [ThreadStatic]
+        private static HashSet<Type>? typesInProgress;
 
         // Reuse the same JsonSerializerOptions instance for tool argument deserialization
         private static readonly JsonSerializerOptions ToolArgumentJsonDeserializeOptions = new()
