@@ -123,7 +123,8 @@ namespace Dynamo.MCP.Server.Tools
                 wants3D,
                 includeExampleGraph,
                 overwrite,
-                maxImageDimension);
+                maxImageDimension,
+                outputDir: outputDir);
             // Writing the files, refusing overwrites and the round-trip check all happen in the
             // internal export; this method only gates and packs the request.
             return (string)NodeHelpDocToolInternal.ExportNodeHelpDocInternal(request);
