@@ -1417,8 +1417,8 @@ namespace Dynamo.MCP.Tools
                     : new List<Guid>();
 
                 var batchSet = batch.ToHashSet();
-                // Used only to confirm that at least one id in the batch exists. The delete loop
-                // still walks every id in the batch, not just the ones found.
+                // Only ids in the batch that match a group in the workspace are deleted. If none
+                // match, the call fails.
                 var groupsToUngroup = workspace.Annotations.Where(a => batchSet.Contains(a.GUID)).ToList();
                 if (groupsToUngroup.Count == 0)
                 {
@@ -1428,7 +1428,7 @@ namespace Dynamo.MCP.Tools
                 string? failureMessage = null;
                 using (DynamoToolHelper.BeginDelayedGraphExecution(runWhenComplete: false))
                 {
-                    foreach (var groupGuid in batch)
+                    foreach (var groupGuid in groupsToUngroup.Select(a => a.GUID))
                     {
                         try
                         {
@@ -1478,7 +1478,7 @@ namespace Dynamo.MCP.Tools
 
                 return new UngroupResponse(anyUngrouped, message, new UngroupInfo
                 {
-                    UngroupedGroupId = batch,
+                    UngroupedGroupId = groupsToUngroup.Select(a => a.GUID).ToList(),
                     RemainingGroupId = remaining
                 });
             }
