@@ -85,7 +85,9 @@ public class GroupNoteTests(ServerFixture server)
         var byId = Group("First", ids[0]);
         var byTitle = Group("Second  Group", ids[1]);
 
-        Assert.True(server.CallTool("ungroup_by_guid", new { groupIds = new[] { byId } }).GetProperty("success").GetBoolean());
+        // A node id in the same batch is not a group: the node stays and is not reported.
+        var ungrouped = server.CallTool("ungroup_by_guid", new { groupIds = new[] { byId, ids[0] } });
+        Assert.Equal(byId, ungrouped.GetProperty("result").GetProperty("ungroupedGroupId").EnumerateArray().Single().GetString());
         Assert.Contains("Some groups were not found: nope",
             server.CallTool("ungroup_by_title", new { groupTitles = new[] { "second group", "nope" } }).GetProperty("message").GetString());
         Assert.Null(Annotation(byId));

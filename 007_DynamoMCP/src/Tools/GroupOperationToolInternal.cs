@@ -847,7 +847,7 @@ namespace Dynamo.MCP.Tools
                 string errorMessage = null;
                 using (DynamoToolHelper.BeginDelayedGraphExecution())
                 {
-                    foreach (var groupGuid in limitedGroupGuids)
+                    foreach (var groupGuid in annotationsToUngroup.Select(a => a.GUID))
                     {
                         try
                         {
@@ -894,11 +894,11 @@ namespace Dynamo.MCP.Tools
                     message = $"Successfully ungrouped {ungroupedGroups.Count} group(s)";
                 }
 
-                // UngroupedGroupId lists every id in the capped batch, not only the ones that
-                // named an existing group.
+                // UngroupedGroupId lists only the ids in the capped batch that named an existing
+                // group.
                 var response = new UngroupResponse(success, message, new UngroupInfo
                 {
-                    UngroupedGroupId = limitedGroupGuids,
+                    UngroupedGroupId = annotationsToUngroup.Select(a => a.GUID).ToList(),
                     RemainingGroupId = remainingGroupGuids
                 });
 
