@@ -651,6 +651,8 @@ namespace Dynamo.MCP.Tools
                 totalPages = -1;
                 var outputInfo = targetNodes?.Select(n =>
                 {
+                    var ports = BuildOutputPort(n, shapeOnly, pageNumber, out int nodePages);
+                    totalPages = Math.Max(totalPages, nodePages);
                     var info = new Data.OutputModels.NodeOutputInfo
                     {
                         NodeIdentifier = new Data.OutputModels.NodeIdentifier
@@ -659,7 +661,7 @@ namespace Dynamo.MCP.Tools
                             NodeName = n.Name,
                             NodeType = n.GetType().Name,
                         },
-                        OutputPorts = BuildOutputPort(n, shapeOnly, pageNumber, out totalPages),
+                        OutputPorts = ports,
                         NodeState = new Data.OutputModels.NodeState
                         {
                             State = Server.Data.Conversions.GetNodeExecutionState(n),
