@@ -988,6 +988,11 @@ namespace Autodesk.IDSDK
       StatusCode = statusCode;
     }
 
+    protected IdSdkException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context)
+    {
+      StatusCode = (idsdk_status_code?)info.GetValue(SerilaizationStatusCodeName, typeof(object));
+    }
+
     public idsdk_status_code? StatusCode { get; set; }
 
     private const string SerilaizationStatusCodeName = "StatusCode";
@@ -1019,6 +1024,9 @@ namespace Autodesk.IDSDK
 
     public CallbackRegistrationException(idsdk_status_code statusCode, string message, Exception inner) : base(statusCode, message, inner)
     { }
+
+    protected CallbackRegistrationException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context)
+    { }
   }
 
   [Serializable]
@@ -1038,6 +1046,9 @@ namespace Autodesk.IDSDK
     { }
 
     public CallbackDeregistrationException(idsdk_status_code statusCode, string message, Exception inner) : base(statusCode, message, inner)
+    { }
+
+    protected CallbackDeregistrationException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context) : base(info, context)
     { }
   }
 

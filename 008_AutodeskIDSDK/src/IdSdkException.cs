@@ -35,6 +35,11 @@ namespace Autodesk.IDSDK
             StatusCode = statusCode;
         }
 
+        protected IdSdkException(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+            StatusCode = (idsdk_status_code?)info.GetValue(SerilaizationStatusCodeName, typeof(object));
+        }
+
         /// <summary>
         /// Null when the exception was built by a constructor that takes no status code.
         /// </summary>
@@ -80,6 +85,10 @@ namespace Autodesk.IDSDK
         public CallbackRegistrationException(idsdk_status_code statusCode, string message, Exception inner) : base(statusCode, message, inner)
         {
         }
+
+        protected CallbackRegistrationException(SerializationInfo info, StreamingContext context) : base(info, context)
+        {
+        }
     };
 
     /// <summary>
@@ -110,6 +119,10 @@ namespace Autodesk.IDSDK
         }
 
         public CallbackDeregistrationException(idsdk_status_code statusCode, string message, Exception inner) : base(statusCode, message, inner)
+        {
+        }
+
+        protected CallbackDeregistrationException(SerializationInfo info, StreamingContext context) : base(info, context)
         {
         }
     };
