@@ -328,7 +328,7 @@ namespace Dynamo.PridaTix
                 }
                 else if ("locale" == message)
                 {
-                    result = getRandomLocale(out string locale);
+                    result = getLocale(out string locale);
                     // Replaces the object result with a bare string value.
                     outResult = locale;
                 }
@@ -390,7 +390,7 @@ namespace Dynamo.PridaTix
             }
 
             // handle locale request from the Assistant - answers the host's UI language
-            public int getRandomLocale(out string locale)
+            public int getLocale(out string locale)
             {
                 locale = System.Globalization.CultureInfo.CurrentUICulture.Name;
                 return 0;

@@ -35,7 +35,7 @@ namespace Dynamo.PridaTix
                 }
                 else if ("locale" == message)
                 {
-                    errorCode = getRandomLocale(out var locale);
+                    errorCode = getLocale(out var locale);
                     outResult = (JsonValue)locale;
                 }
                 else if ("groupinfo" == message)
@@ -106,7 +106,7 @@ namespace Dynamo.PridaTix
                 return errorCode;
             }
 
-            public int getRandomLocale(out string locale)
+            public int getLocale(out string locale)
             {
                 locale = System.Globalization.CultureInfo.CurrentUICulture.Name;
                 return Constant.T_OK;
