@@ -1,102 +1,52 @@
 using Dynamo.MCP.Server.Common;
+using Dynamo.Logging;
+using ModelContextProtocol.Server;
+using System.ComponentModel;
 
 namespace Dynamo.MCP.Server.Tools
 {
     /// <summary>
-    /// A host that can start Dynamo with its UI.
+    /// Exposes the open_dynamo tool. The description text is what the assistant reads. Keep its
+    /// promises in step with DynamoUiInternal.OpenDynamoInternal: nothing is saved, Dynamo
+    /// restarts, and overlaps trigger a layout.
     /// </summary>
-    internal interface IDynamoUiLauncher
+    [McpServerToolType]
+    public sealed class DynamoUiTool
     {
-        /// <summary>The host name as shown to the user.</summary>
-        string DisplayName { get; }
-
-        /// <summary>True when <paramref name="hostName"/> is this host.</summary>
-        bool Supports(string hostName);
-
         /// <summary>
-        /// Asks the host to open Dynamo and its UI.
+        /// Same value every tool class passes to Analytics.TrackEvent. Keep them equal so all tool
+        /// calls are recorded under one action.
         /// </summary>
-        /// <param name="timedOut">
-        /// True when the host did not answer in time; Dynamo may still start afterwards.
-        /// </param>
-        /// <returns>An error message, or null on success.</returns>
-        string? RequestUi(out bool timedOut);
-    }
+        private const Actions ToolCallAction = (Actions)64;
 
-    /// <summary>A Dynamo Player host, e.g. Civil 3D, Alias or Tyto.</summary>
-    internal class PlayerDynamoUiLauncher : IDynamoUiLauncher
-    {
-        private readonly string hostNameFragment;
+        [McpServerTool(Name = "open_dynamo", ReadOnly = false, Destructive = false, Idempotent = true, OpenWorld = false)]
+        [DoesNotRecordUndo]
+        [Description(@"Open the Dynamo window with the graph that is currently open, so the user can see and work on it in Dynamo. Use it when the user asks to open Dynamo, or to see or continue the graph in Dynamo.
 
-        internal PlayerDynamoUiLauncher(string displayName, string hostNameFragment)
+            PREREQUISITES:
+            - Works in Revit, Civil 3D, Alias and Tyto. In any other host (for example Dynamo Sandbox running without a window) it returns an error saying so.
+            - Nothing else is needed. Do NOT save the graph first and do NOT ask the user where to save: this tool saves nothing.
+
+            BEHAVIOR:
+            - A graph that is saved and has no changes (checked against its file, so edits made through the assistant count as changes) is reopened from its own file. If the auto layout described below runs on it, it then has unsaved changes.
+            - A new graph, or one with changes since its last save, is NOT saved. It opens in Dynamo as unsaved changes: Dynamo asks to save it when closed, and a graph that already had a file stays linked to it, so Save writes back to that file.
+            - Dynamo is restarted with its window, so run results and undo history are lost. Node ids stay the same.
+            - Nodes placed while Dynamo had no window have no measured sizes and can overlap once the window draws them. After the graph opens, the tool waits for Dynamo to measure the nodes and, only if some overlap, lays the graph out with Dynamo's auto layout (the message says so). A graph with no overlaps is left as it is, so do not call auto_layout_workspace afterwards for this.
+            - Returns immediately with success if Dynamo already has its window.
+            - If no graph was open, Dynamo opens with an empty graph.
+            - Custom node (.dyf) workspaces are not supported yet: the tool says so and changes nothing.
+            - Only one call runs at a time; a second call while one is running returns an error.
+            - If the graph cannot be kept for the restart, Dynamo is NOT opened, so nothing is lost. If Dynamo is not restarted, the graph stays open as it was. If something fails after Dynamo restarts, the message gives the path of a recovery copy to open from File > Open.
+            - After this, tools that need the Dynamo window (save_workspace, set_run_mode, auto_layout_workspace, export_screenshot) work.")]
+        public static string OpenDynamo()
         {
-            DisplayName = displayName;
-            this.hostNameFragment = hostNameFragment;
+            // Recorded before any check, so every call is counted, including ones that end in an
+            // error.
+            Analytics.TrackEvent(ToolCallAction, "MCP", "open_dynamo", 1);
+
+            // This method adds no state check and no RunAction wrapper. The host check, the
+            // one-call-at-a-time guard and the restart all sit inside OpenDynamoInternal.
+            return DynamoUiInternal.OpenDynamoInternal();
         }
-
-        public string DisplayName { get; }
-
-        /// <summary>
-        /// The match is a case-insensitive substring test, so any host name that contains the
-        /// fragment is accepted. A short fragment such as "Civil" therefore matches every name that
-        /// contains it.
-        /// </summary>
-        public bool Supports(string hostName) =>
-            hostName.Contains(hostNameFragment, StringComparison.OrdinalIgnoreCase);
-
-        public string? RequestUi(out bool timedOut)
-        {
-            // An out parameter must be set on every path, including both catch blocks.
-            timedOut = false;
-            try
-            {
-                // A no-op that requires the UI: waiting for it waits until the host has started
-                // Dynamo with its UI.
-                DynamoToolHelper
-                    .RunActionRequiringUI(() => true)
-                    .GetAwaiter()
-                    .GetResult();
-                return null;
-            }
-            catch (TimeoutException)
-            {
-                // Callers treat a timeout as a possible restart, so a recovery copy is kept rather
-                // than deleted.
-                timedOut = true;
-                return $"Timed out waiting for {DisplayName} to start Dynamo with its UI. Dynamo may still open; " +
-                    $"check {DisplayName}, and try again once it is idle.";
-            }
-            catch (Exception ex)
-            {
-                return $"{DisplayName} could not start Dynamo with its UI: {ex.Message}";
-            }
-        }
-    }
-
-    /// <summary>
-    /// The Revit host.
-    /// </summary>
-    internal sealed class RevitDynamoUiLauncher : PlayerDynamoUiLauncher
-    {
-        internal RevitDynamoUiLauncher() : base("Revit", "Revit") { }
-    }
-
-    /// <summary>The hosts open_dynamo can start the UI from.</summary>
-    internal static class DynamoUiLaunchers
-    {
-        /// <summary>
-        /// Find takes the first launcher whose fragment the host name contains, so the order of
-        /// entries decides overlaps. The list has a setter, and Find reads it on every call.
-        /// </summary>
-        internal static IReadOnlyList<IDynamoUiLauncher> All { get; set; } = new IDynamoUiLauncher[]
-        {
-            new RevitDynamoUiLauncher(),
-            new PlayerDynamoUiLauncher("Civil 3D", "Civil"),
-            new PlayerDynamoUiLauncher("Alias", "Alias"),
-            new PlayerDynamoUiLauncher("Tyto", "Tyto"),
-        };
-
-        internal static IDynamoUiLauncher? Find(string hostName) =>
-            All.FirstOrDefault(launcher => launcher.Supports(hostName));
     }
 }
