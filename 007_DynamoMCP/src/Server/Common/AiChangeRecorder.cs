@@ -10,7 +10,7 @@ using System.Collections;
 namespace Dynamo.MCP.Server.Common;
 
 /// <summary>
-/// Reflection bridge for the per-turn change record of Dynamo (DYN-10998/10999).
+/// Reflection bridge for the per-turn change record of Dynamo.
 /// The APIs are resolved once; on Dynamo builds without them this falls back
 /// to a plain "AI is editing" flag.
 /// </summary>
@@ -92,7 +92,7 @@ internal static class AiChangeRecorder
     internal static string? ActiveTurnId => activeTurnId.Value;
 
     /// <summary>
-    /// True when this Dynamo exposes the full change-record API (DYN-10998/10999).
+    /// True when this Dynamo exposes the full change-record API.
     /// </summary>
     internal static bool IsAvailable => missingApiMembers.Value.Count == 0;
 
@@ -281,7 +281,7 @@ internal static class AiChangeRecorder
     }
 
     /// <summary>
-    /// StartAITurn (DYN-11002) may be missing: say so once.
+    /// StartAITurn may be missing: say so once.
     /// </summary>
     private static void ReportMissingStartTurnOnce()
     {

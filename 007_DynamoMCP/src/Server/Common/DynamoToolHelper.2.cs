@@ -1020,7 +1020,7 @@ namespace Dynamo.MCP.Server.Common
         }
 
         /// <summary>
-        /// Checks whether the loaded DynamoCore exposes graph-run cancellation (DYN-10864).
+        /// Checks whether the loaded DynamoCore exposes graph-run cancellation.
         /// </summary>
         internal static bool IsGraphRunCancellationSupported() => graphRunCancellationSupported.Value;
 

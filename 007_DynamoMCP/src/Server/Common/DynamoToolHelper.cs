@@ -40,11 +40,10 @@ namespace Dynamo.MCP.Server.Common
             public void Dispose() { }
         }
 
-        // Whether the Dynamo Core supports cancelling a running graph (DYN-10864,
-        // https://github.com/DynamoDS/Dynamo/pull/17332). Detected once by reflection: the
-        // Core change added an `EvaluationCompletedEventArgs.WasCancelled` property, and the
-        // MCP server cannot be referenced against such a Core because it has to stay
-        // compatible with older ones.
+        // Whether the Dynamo Core supports cancelling a running graph. Detected once by
+        // reflection: the Core change added an `EvaluationCompletedEventArgs.WasCancelled`
+        // property, and the MCP server cannot be referenced against such a Core because it has
+        // to stay compatible with older ones.
         private static readonly Lazy<bool> graphRunCancellationSupported = new Lazy<bool>(() =>
         {
             // throwOnError: false makes an older Core yield false rather than throw. The Lazy runs
@@ -237,7 +236,7 @@ namespace Dynamo.MCP.Server.Common
         internal static readonly int outputValuePageSize = 30;
 
         // Dynamo's PathManager directories. Powers the MCP resources that surface Dynamo's
-        // Samples and Templates folders (DYN-11111) and resolves MCP.DynamoDefinitions/
+        // Samples and Templates folders and resolves MCP.DynamoDefinitions/
         // MCP.DynamoGraph names — queried via the player because the MCP server can run on an
         // external HTTP thread, where reading the model directly is unsafe.
         internal static string GetSamplesDirectory()
@@ -1025,8 +1024,7 @@ namespace Dynamo.MCP.Server.Common
 
         #region run_cancellation
         /// <summary>
-        /// True when the loaded Dynamo Core implements graph-run cancellation
-        /// (<see href="https://github.com/DynamoDS/Dynamo/pull/17332">DYN-10864</see>).
+        /// True when the loaded Dynamo Core implements graph-run cancellation.
         /// </summary>
         internal static bool IsGraphRunCancellationSupported() => graphRunCancellationSupported.Value;
 

@@ -308,7 +308,7 @@ namespace Dynamo.MCP.Server.Tools
         }
 
         /// <summary>
-        /// Requests stopping of the current graph execution (cooperative; DYN-10864).
+        /// Requests stopping of the current graph execution (cooperative).
         /// </summary>
         [McpServerTool(Name = "cancel_run", ReadOnly = false, Destructive=false, Idempotent=true, OpenWorld=false)]
         [Description(

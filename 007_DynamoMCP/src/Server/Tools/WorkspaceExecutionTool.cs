@@ -334,7 +334,7 @@ public sealed class WorkspaceExecutionTool
         // too.
         Analytics.TrackEvent(Actions.Click, "MCP", "cancel_run");
         
-        // Cancel is DYN-10864 and shipped in Dynamo 4.3.
+        // Cancel shipped in Dynamo 4.3.
         if (!cancellationSupported)
         {
             // An unsupported runtime always reports cancelled=false, so a caller never reads it as
