@@ -169,7 +169,7 @@ namespace Dynamo.MCP.Server.Tools
                 // so it counts attempts, including those that end up creating nothing.
                 Dynamo.Logging.Analytics.TrackEvent(Actions.Create, "MCP", "create_nodes", nodes?.Count ?? 0);
 
-                // Authoring onto an EMPTY canvas is a build, not an edit (AUTO-268):
+                // Authoring onto an EMPTY canvas is a build, not an edit:
                 // Run Auto returns before it reads the workspace's own run type, so
                 // "Run Auto builds it when you create nodes" is false while the
                 // preference reads Auto. Switch to Manual and remember why, so the
