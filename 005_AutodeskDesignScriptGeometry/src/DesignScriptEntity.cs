@@ -230,7 +230,7 @@ namespace Autodesk.DesignScript.Geometry
         {
             // An entity whose kernel object cannot draw adds nothing. The caller's parameters
             // object is modified to carry the current scale factor.
-            if (!((this.mEntity ?? (this.mConstructor != null ? this.HostImpl : null)) is IGraphicItem host))
+            if (!((this.mConstructor != null ? this.HostImpl : this.mEntity) is IGraphicItem host))
                 return;
             parameters.ScaleFactor = scaleFactor;
             host.Tessellate(package, parameters);
